@@ -8,9 +8,6 @@ using log4net;
 using FennoNo.AllaTia.Library.ApiCaller;
 using FennoNo.AllaTia.Library.Providers;
 using FennoNo.AllaTia.Library.Service;
-using FennoNo.AllaTia.Library.ApiCaller.FennoNoApiCaller;
-using FennoNo.AllaTia.Library.AppConfig;
-using FennoNo.AllaTia.Windows.AllaTia.Library.UniversalSettings;
 using FennoNo.AllaTia.Windows;
 
 namespace FennoNo.AllaTia.Library

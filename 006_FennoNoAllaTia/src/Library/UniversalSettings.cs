@@ -1,5 +1,4 @@
 using Microsoft.Win32;
-using FennoNo.AllaTia.Library.Win32;
 using Newtonsoft.Json;
 using System;
 using System.Diagnostics.CodeAnalysis;

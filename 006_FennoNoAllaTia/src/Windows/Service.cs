@@ -1,5 +1,4 @@
 using FennoNo.AllaTia.Library;
-using FennoNo.AllaTia.Library.Model;
 using FennoNo.AllaTia.Library.Provider;
 using System;
 using System.Reflection;

@@ -2,8 +2,6 @@ using System.Threading.Tasks;
 using log4net;
 using FennoNo.AllaTia.Library;
 using FennoNo.AllaTia.Library.ApiModels;
-using FennoNo.AllaTia.Library.Exceptions;
-using FennoNo.AllaTia.Library.LogHelpers;
 using System;
 using System.Net;
 

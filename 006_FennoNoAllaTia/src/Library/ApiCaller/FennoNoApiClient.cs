@@ -1,6 +1,4 @@
 using log4net;
-using FennoNo.AllaTia.Library.Exceptions;
-using FennoNo.AllaTia.Library.LogHelpers;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 using System;

@@ -1,6 +1,7 @@
 using log4net;
 using FennoNo.AllaTia.Library.Service;
 using System;
+using System.Net;
 using System.Reflection;
 using System.Runtime.Serialization;
 
@@ -13,6 +14,15 @@ namespace FennoNo.AllaTia.Library.ApiCaller
     [Serializable]
     public class FennoNoApiException : SpsException
     {
+        public enum ExceptionType
+        {
+            Unknown,
+            InvalidToken
+        }
+
+        public HttpStatusCode ErrorCode { get; set; }
+        public ExceptionType Type { get; set; }
+
         private static ILog _log;
         /// <summary>
         /// The logger is created on first use and shared by all derived exceptions. DeclaringType

@@ -9,7 +9,6 @@ namespace FennoNo.AllaTia.Library.ApiCaller
     [Serializable]
     public class FennoNoApiMethodException : FennoNoApiException
     {
-        public HttpStatusCode ErrorCode { get; set; }
         public string ErrorMessage { get; private set; }
         /// <summary>
         /// Keeps the raw error payload out of JSON produced for this exception. Message serializes

@@ -1,4 +1,3 @@
-using FennoNo.AllaTia.Library.NetManagement;
 using Newtonsoft.Json;
 using SnmpSharpNet;
 using System;

@@ -8,7 +8,6 @@ using System.Security.Cryptography.X509Certificates;
 using Microsoft.Win32;
 using FennoNo.CSharp.Library.LPR.Server;
 using FennoNo.CSharp.Library.LPR.Shared.Commands;
-using FennoNo.AllaTia.Library.Configuration;
 using FennoNo.AllaTia.Library.Service.Queues;
 using FennoNo.AllaTia.Windows;
 using FennoNo.AllaTia.Windows.ServerConfiguration;
@@ -189,7 +188,7 @@ namespace FennoNo.AllaTia.Library.Service
             this.DestinationPort = UniversalSettings.LprPort;
             this.ValidateCertificate = UniversalSettings.Instance.ValidateCertificate;
 
-            if (UniversalSettings.Instance.ValidateCertificate)
+            if (!UniversalSettings.Instance.ValidateCertificate)
             {
                 log.Info("Unsecure communication is allowed, disabling certificate validation.");
             }

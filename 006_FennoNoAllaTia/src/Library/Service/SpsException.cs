@@ -1,4 +1,3 @@
-using FennoNo.AllaTia.Library.Models;
 using System;
 using System.Runtime.Serialization;
 

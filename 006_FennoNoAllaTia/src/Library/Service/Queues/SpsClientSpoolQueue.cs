@@ -14,7 +14,6 @@ using FennoNo.AllaTia.Library.Service;
 using FennoNo.AllaTia.Windows.AllaTia.Library.Service.Queues;
 using FennoNo.AllaTia.Library.Service.UdpCaller;
 using FennoNo.AllaTia.Windows.AllaTia.Library.Utils;
-using FennoNo.AllaTia.Library.Resources;
 
 namespace FennoNo.AllaTia.Library.Service.Queues
 {

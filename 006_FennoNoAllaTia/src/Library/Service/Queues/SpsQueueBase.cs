@@ -16,13 +16,11 @@ using log4net;
 using Newtonsoft.Json;
 
 using FennoNo.CSharp.Library.LPR.Server;
-using FennoNo.CSharp.Library.LPR.Server.Configuration;
 using FennoNo.CSharp.Library.LPR.Shared.Commands;
-using FennoNo.CSharp.Library.LPR.Server.LPQ;
-using FennoNo.CSharp.Library.LPR.Shared.Configuration;
 using XDMessaging;
 using XDMessaging.Entities.Listeners;
 using Wsf;
+using Nito.AsyncEx;
 using FennoNo.SmarPrintService.Library.Providers;
 using FennoNo.AllaTia.Library.ApiModels;
 using FennoNo.AllaTia.Library.ApiCaller;
@@ -296,6 +294,7 @@ namespace FennoNo.AllaTia.Library.Service.Queues
         {
             // With a button style this blocks the calling thread until a reply arrives on
             // SpsToastNotificationReturn. There is no timeout.
+            waitHandle.Reset();
             _service.NotificationProvider?.Show(userNotification, notificationButtonStyle);
             if (notificationButtonStyle != NotificationButtonStyle.None)
             {
@@ -1021,7 +1020,7 @@ namespace FennoNo.AllaTia.Library.Service.Queues
                     return true;
                 }
 
-                if (!resp.IsOnline && UniversalSettings.OfflineModeBehaviour == OfflineMode.Always)
+                if (resp?.IsOnline != true && UniversalSettings.OfflineModeBehaviour == OfflineMode.Always)
                 {
                     Log.Error("SPS is running with always accounting the job: Job will be sent to the LPM printer");
                     // In Always mode, offline any rejection except Deleted or OfflinePrinting is
@@ -1035,13 +1034,13 @@ namespace FennoNo.AllaTia.Library.Service.Queues
                 }
                 else
                 {
-                    if (!resp.IsOnline && UniversalSettings.OfflineModeBehaviour == OfflineMode.Restricted)
+                    if (resp?.IsOnline != true && UniversalSettings.OfflineModeBehaviour == OfflineMode.Restricted)
                     {
                         Log.Error("SPS is running as Restricted means can't validate all the conditions and some information is missing so, the job will be discarded");
                     }
                     else if (UniversalSettings.OfflineModeBehaviour == OfflineMode.OnlyOnline)
                     {
-                        if (!resp.IsOnline)
+                        if (resp?.IsOnline != true)
                         {
                             Log.Error("SPS in offline mode is not supported, job will be discarded");
                             job.reasonForRejection = FennoNoJob.RejectReason.OfflinePrinting;

@@ -1,7 +1,7 @@
 using System;
 using System.Management;
 
-using FennoNo.AllaTia.Library.PrintDevice;
+using static FennoNo.AllaTia.Library.PrintDevice;
 
 namespace FennoNo.AllaTia.Windows.AllaTia.Library.Utils
 {

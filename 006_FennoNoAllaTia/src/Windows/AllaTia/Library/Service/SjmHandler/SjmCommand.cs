@@ -1,5 +1,5 @@
 using FennoNo.AllaTia.Library;
-using FennoNo.AllaTia.Library.ApiModels.FennoNoJob;
+using static FennoNo.AllaTia.Library.ApiModels.FennoNoJob;
 using Newtonsoft.Json;
 using System;
 

@@ -1,0 +1,10 @@
+namespace FennoNo.SmarPrintService.Library.Providers
+{
+    public enum NotificationButtonStyle
+    {
+        None,
+        BtnRetryCancel,
+        BtnYesNo,
+        BtnDismiss
+    }
+}

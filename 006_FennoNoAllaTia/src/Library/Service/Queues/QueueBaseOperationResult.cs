@@ -1,0 +1,8 @@
+namespace FennoNo.AllaTia.Library.Service.Queues
+{
+    public enum QueueBaseOperationResult
+    {
+        Succeed,
+        SendToServerFail
+    }
+}

@@ -1,0 +1,24 @@
+using System.Net.NetworkInformation;
+using FennoNo.AllaTia.Library.Service;
+
+namespace FennoNo.AllaTia.Library
+{
+    /// <summary>
+    /// Formats a user name as a user principal name: "user@domain", with the computer's domain.
+    /// </summary>
+    public class UpnFormatProvider : UsernameFormatter
+    {
+        public override string ApplyFormatting(string username)
+        {
+            var domain = IPGlobalProperties.GetIPGlobalProperties().DomainName;
+            if (string.IsNullOrEmpty(username) || string.IsNullOrEmpty(domain))
+            {
+                return username;
+            }
+
+            // "DOMAIN\user" keeps only the user part.
+            var user = username.Substring(username.LastIndexOf('\\') + 1);
+            return user.Contains("@") ? user : $"{user}@{domain}";
+        }
+    }
+}

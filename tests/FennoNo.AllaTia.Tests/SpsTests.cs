@@ -1,0 +1,74 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using FennoNo.AllaTia.Library.Service;
+using FennoNo.CSharp.Library.LPR.Shared;
+using FennoNo.CSharp.Library.LPR.Shared.Commands;
+using Newtonsoft.Json;
+using Xunit;
+
+namespace FennoNo.AllaTia.Tests
+{
+    /// <summary>
+    /// The service's own Sps with its queue, receiving on the LPR port as the service does (needs
+    /// root: port 515 and Mono's machine registry). No server answers, so received jobs stay stored.
+    /// </summary>
+    public class SpsTests : IDisposable
+    {
+        private readonly Sps _sps;
+
+        public SpsTests()
+        {
+            Installer.Program.Main(new[] { @"Settings\ServerPort=1", @"Settings\ClientSpooling=1" });
+            _sps = new Sps();
+            foreach (var file in Directory.GetFiles(Sps.JobStorageFolder))
+            {
+                File.Delete(file);
+            }
+        }
+
+        public void Dispose()
+        {
+            _sps.Dispose();
+        }
+
+        [Fact]
+        public void ReceivedJobIsStoredAsSpsJob()
+        {
+            _sps.Start();
+            var controlFile = new ControlFile();
+            controlFile.AddLine(ControlFile.LineNames.HostName, "WS01");
+            controlFile.AddLine(ControlFile.LineNames.UserIdentification, "alice");
+            controlFile.AddLine(ControlFile.LineNames.JobNameForBannerPage, "report.pdf");
+            FennoNo.CSharp.Library.LPR.Client.SendPrinterJob(new IPEndPoint(IPAddress.Loopback, 515), "WS01", "office", false, controlFile, new MemoryStream(new byte[1234]));
+
+            var job = JsonConvert.DeserializeObject<SpsJob>(File.ReadAllText(Assert.Single(Directory.GetFiles(Sps.JobStorageFolder, "*.spsjob"))));
+            Assert.Equal("report.pdf", job.JobName);
+            Assert.Equal("alice", job.GetJobUser());
+            Assert.Equal("office", job.GetQueue());
+            Assert.Equal(1234, job.GetJobSize());
+            job.Verify();
+        }
+
+        [Fact]
+        public void StoredJobsAreRestoredAndEmptyMetadataIsDiscarded()
+        {
+            var data = new ReceiveJobSubCommand { CommandCode = ReceiveJobSubCommand.CommandCodes.ReceiveDataFile, ByteCount = 3 };
+            data.DeserializeCommand(System.Text.Encoding.ASCII.GetBytes("\x03" + "3 dfA001WS01\n"), Guid.NewGuid());
+            File.WriteAllBytes(data.BackingDataFilePath, new byte[] { 1, 2, 3 });
+            var command = new DaemonCommand { Queue = "office", CommandCode = DaemonCommand.CommandCodes.ReceivePrintJob };
+            command.AddSubcommand(data);
+            new SpsJob("stored", command);
+            File.WriteAllText(Path.Combine(Sps.JobStorageFolder, "broken.spsjob"), "");
+            File.WriteAllText(Path.Combine(Sps.JobStorageFolder, "broken.df"), "x");
+
+            var restored = Assert.Single(_sps.RetrieveStoredJobs().ToList());
+
+            Assert.Equal("stored", restored.LocalJobId);
+            Assert.Equal(3, restored.GetJobSize());
+            Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(restored.GetJobDataFile()));
+            Assert.Empty(Directory.GetFiles(Sps.JobStorageFolder, "broken.*"));
+        }
+    }
+}
