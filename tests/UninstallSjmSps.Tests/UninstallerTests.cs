@@ -1,0 +1,55 @@
+using System;
+using System.IO;
+using Microsoft.Win32;
+using Xunit;
+
+namespace UninstallSjmSps.Tests
+{
+    /// <summary>
+    /// Runs the uninstaller on brand keys seeded by the installer stand-in (needs root for Mono's
+    /// machine registry), with the cmd.exe and sc stand-ins on PATH.
+    /// </summary>
+    public class UninstallerTests
+    {
+        private const string Brand = "UninstallTestBrand";
+
+        public UninstallerTests()
+        {
+            var stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/bin"));
+            Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+            Installer.Program.Main(new[] { "--brand", Brand });
+        }
+
+        private static bool BrandKeyExists(string name)
+        {
+            using (var key = Registry.LocalMachine.OpenSubKey($@"SOFTWARE\{Brand}\{name}"))
+            {
+                return key != null;
+            }
+        }
+
+        private static void Run(bool onlyRunUninstallSjm)
+        {
+            var logger = new Logger(Path.GetTempFileName());
+            new Uninstaller(logger, new Tools(logger)).Run(new[] { Brand }, false, onlyRunUninstallSjm);
+        }
+
+        [Fact]
+        public void RunRemovesTheBrandKeys()
+        {
+            Run(false);
+
+            Assert.False(BrandKeyExists("AllaTia"));
+            Assert.False(BrandKeyExists("Smart Job Manager"));
+        }
+
+        [Fact]
+        public void OnlyRunUninstallSjmLeavesTheBrandKeys()
+        {
+            Run(true);
+
+            Assert.True(BrandKeyExists("AllaTia"));
+            Assert.True(BrandKeyExists("Smart Job Manager"));
+        }
+    }
+}
