@@ -21,16 +21,24 @@ namespace FennoNo.AllaTia.Tests
         public SpsTests()
         {
             Installer.Program.Main(new[] { @"Settings\ServerPort=1", @"Settings\ClientSpooling=1" });
+            // Nothing is restored at the start, so each test sees only its own jobs.
+            ClearJobFolder();
             _sps = new Sps();
-            foreach (var file in Directory.GetFiles(Sps.JobStorageFolder))
-            {
-                File.Delete(file);
-            }
         }
 
         public void Dispose()
         {
             _sps.Dispose();
+            ClearJobFolder();
+        }
+
+        private static void ClearJobFolder()
+        {
+            var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "SPS", "Jobs");
+            if (Directory.Exists(folder))
+            {
+                Array.ForEach(Directory.GetFiles(folder), File.Delete);
+            }
         }
 
         [Fact]
