@@ -12,7 +12,7 @@ namespace FennoNo.AllaTia.Library
     /// </summary>
     public static class JobParser
     {
-        private static readonly Regex PjlSet = new Regex(@"^@PJL\s+SET\s+(\w+)\s*=\s*""?([^""\r\n]*)", RegexOptions.IgnoreCase | RegexOptions.Multiline);
+        private static readonly Regex PjlSet = new Regex(@"@PJL\s+SET\s+(\w+)\s*=\s*""?([^""\r\n]*)", RegexOptions.IgnoreCase);
         private static readonly Regex PostScriptPage = new Regex(@"^%%Page:", RegexOptions.Multiline);
 
         public static JobInfo Parse(string dataFilePath)

@@ -10,8 +10,9 @@ namespace FennoNo.AllaTia.Library
     {
         public override string ApplyFormatting(string username)
         {
+            // Linux reports a machine without a domain as "(none)".
             var domain = IPGlobalProperties.GetIPGlobalProperties().DomainName;
-            if (string.IsNullOrEmpty(username) || string.IsNullOrEmpty(domain))
+            if (string.IsNullOrEmpty(username) || string.IsNullOrEmpty(domain) || domain == "(none)")
             {
                 return username;
             }
