@@ -20,25 +20,15 @@ namespace FennoNo.AllaTia.Tests
 
         public SpsTests()
         {
-            Installer.Program.Main(new[] { @"Settings\ServerPort=1", @"Settings\ClientSpooling=1" });
             // Nothing is restored at the start, so each test sees only its own jobs.
-            ClearJobFolder();
+            TestEnvironment.InstallSettings(@"Settings\ServerPort=1", @"Settings\ClientSpooling=1");
             _sps = new Sps();
         }
 
         public void Dispose()
         {
             _sps.Dispose();
-            ClearJobFolder();
-        }
-
-        private static void ClearJobFolder()
-        {
-            var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "SPS", "Jobs");
-            if (Directory.Exists(folder))
-            {
-                Array.ForEach(Directory.GetFiles(folder), File.Delete);
-            }
+            TestEnvironment.ClearJobFolder();
         }
 
         [Fact]
