@@ -74,10 +74,14 @@ namespace FennoNo.AllaTia.Tests
         private readonly Process _process;
         private readonly HttpClient _client = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = (m, c, ch, e) => true });
 
+        public int LprPort { get; } = TestEnvironment.FreePort();
+
+        public string SpoolFolder { get; } = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+
         public ServerStandIn(params string[] arguments)
         {
             var dll = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/Server/bin/Debug/net10.0/Server.dll"));
-            _process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --https-port {TestEnvironment.ServerPort} --lpr-port {TestEnvironment.FreePort()} --spool \"{Path.GetTempPath()}spooled\" " + string.Join(" ", arguments))
+            _process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --https-port {TestEnvironment.ServerPort} --lpr-port {LprPort} --spool \"{SpoolFolder}\" " + string.Join(" ", arguments))
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true
