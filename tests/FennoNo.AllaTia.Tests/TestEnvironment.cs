@@ -23,7 +23,6 @@ namespace FennoNo.AllaTia.Tests
     internal static class TestEnvironment
     {
         public const int ServerPort = 18443;
-        private static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.."));
 
         public static void InstallSettings(params string[] settings)
         {
@@ -80,7 +79,7 @@ namespace FennoNo.AllaTia.Tests
 
         public ServerStandIn(params string[] arguments)
         {
-            var dll = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/Server/bin/Debug/net10.0/Server.dll"));
+            var dll = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(ServerStandIn).Assembly.Location), "../../../../../stubs/Server/bin/Debug/net10.0/Server.dll"));
             _process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --https-port {TestEnvironment.ServerPort} --lpr-port {LprPort} --spool \"{SpoolFolder}\" " + string.Join(" ", arguments))
             {
                 UseShellExecute = false,

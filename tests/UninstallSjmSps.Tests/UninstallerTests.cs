@@ -15,7 +15,7 @@ namespace UninstallSjmSps.Tests
 
         public UninstallerTests()
         {
-            var stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/commands"));
+            var stubs = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(UninstallerTests).Assembly.Location), "../../../../../stubs/commands"));
             Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
             Installer.Program.Main(new[] { "--brand", Brand });
         }
