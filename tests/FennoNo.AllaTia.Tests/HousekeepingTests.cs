@@ -1,0 +1,83 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading.Tasks;
+using FennoNo.AllaTia.Library.Service;
+using FennoNo.AllaTia.Windows;
+using FennoNo.CSharp.Library.LPR.Shared;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using XDMessaging;
+using Xunit;
+
+namespace FennoNo.AllaTia.Tests
+{
+    /// <summary>
+    /// Job expiry and the job folder's size limit, through the service's own Sps against the server stand-in.
+    /// </summary>
+    public class HousekeepingTests : IDisposable
+    {
+        private readonly ServerStandIn _server = new ServerStandIn("--users", "alice");
+        private Sps _sps;
+
+        public HousekeepingTests()
+        {
+            TestEnvironment.InstallSettings($@"Settings\ServerPort={TestEnvironment.ServerPort}", @"Settings\ClientSpooling=1", @"Settings\Storage\MaxJobStorageFolderSize=1");
+            _sps = new Sps { NotificationProvider = new WindowsNotificationProvider() };
+            _sps.Start();
+        }
+
+        public void Dispose()
+        {
+            _sps.Dispose();
+            _server.Dispose();
+            TestEnvironment.ClearJobFolder();
+        }
+
+        private void Send(string name, int size)
+        {
+            var controlFile = new ControlFile();
+            controlFile.AddLine(ControlFile.LineNames.UserIdentification, "alice");
+            controlFile.AddLine(ControlFile.LineNames.JobNameForBannerPage, name);
+            FennoNo.CSharp.Library.LPR.Client.SendPrinterJob(new IPEndPoint(IPAddress.Loopback, 515), "WS01", "lp", false, controlFile, new MemoryStream(new byte[size]));
+        }
+
+        [Fact]
+        public void ExpiredJobIsRemovedHereAndOnTheServer()
+        {
+            Send("old.ps", 10);
+            TestEnvironment.WaitFor(() => _server.State()["jobs"].FirstOrDefault());
+            var metadata = Directory.GetFiles(Sps.JobStorageFolder, "*.spsjob").Single();
+            TestEnvironment.WaitFor(() => JObject.Parse(File.ReadAllText(metadata)).GetValue("sentToFennoNo", StringComparison.OrdinalIgnoreCase).Value<bool>() ? "sent" : null);
+            _sps.Dispose();
+            var job = JsonConvert.DeserializeObject<SpsJob>(File.ReadAllText(metadata));
+            job.JobExpirationDate = DateTime.Now.AddMinutes(-1);
+            job.Save();
+
+            _sps = Task.Run(() => new Sps()).Result;
+
+            Assert.False(File.Exists(metadata));
+            Assert.Empty(_server.State()["jobs"]);
+        }
+
+        [Fact]
+        public void OverFullFolderDropsTheOldestJob()
+        {
+            var shown = new BlockingCollection<JObject>();
+            var listener = new XDMessagingClient().Listeners.GetListenerForMode(XDTransportMode.Compatibility);
+            listener.RegisterChannel("SpsNotification");
+            listener.MessageReceived += (sender, e) => shown.Add(JObject.Parse(e.DataGram.Message));
+
+            Send("first.ps", 700000);
+            TestEnvironment.WaitFor(() => _server.State()["jobs"].FirstOrDefault());
+            Send("second.ps", 700000);
+
+            Assert.True(shown.TryTake(out var notification, 20000));
+            listener.UnRegisterChannel("SpsNotification");
+            Assert.Equal("The job first.ps was deleted to free space in the job storage.", (string)notification.GetValue("body", StringComparison.OrdinalIgnoreCase));
+            TestEnvironment.WaitFor(() => Directory.GetFiles(Sps.JobStorageFolder, "*.spsjob").Length == 1 ? "one" : null);
+        }
+    }
+}
