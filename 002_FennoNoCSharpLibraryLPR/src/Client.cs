@@ -63,10 +63,7 @@ namespace FennoNo.CSharp.Library.LPR
                 int answer;
                 while ((answer = stream.ReadByte()) >= 0)
                 {
-                    if (answer != (int)Responses.Accepted)
-                    {
-                        throw new LprException($"Printer refused the job: {(Responses)answer}");
-                    }
+                    CheckAnswer(answer);
                 }
             }
         }
@@ -100,7 +97,11 @@ namespace FennoNo.CSharp.Library.LPR
         {
             var bytes = Encoding.ASCII.GetBytes(command);
             stream.Write(bytes, 0, bytes.Length);
-            var answer = stream.ReadByte();
+            CheckAnswer(stream.ReadByte());
+        }
+
+        private static void CheckAnswer(int answer)
+        {
             if (answer != (int)Responses.Accepted)
             {
                 throw new LprException(answer < 0 ? "Connection closed by the printer" : $"Printer refused the job: {(Responses)answer}");

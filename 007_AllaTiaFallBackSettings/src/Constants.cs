@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -16,21 +17,26 @@ namespace AllaTia.FallBackSettings
 
         public static string Branding => ReadConfig("Brand") ?? string.Empty;
 
-        private static string ReadConfig(string key)
+        // config.ini is read once, on first use.
+        private static readonly Lazy<ILookup<string, string>> Config = new Lazy<ILookup<string, string>>(() =>
         {
             try
             {
-                var value = File.ReadAllLines(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "config.ini"))
+                return File.ReadAllLines(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "config.ini"))
                     .Select(x => x.Split(new[] { '=' }, 2))
-                    .Where(x => x.Length == 2 && x[0].Trim() == key)
-                    .Select(x => x[1].Trim('"'))
-                    .FirstOrDefault();
-                return string.IsNullOrEmpty(value) ? null : value;
+                    .Where(x => x.Length == 2)
+                    .ToLookup(x => x[0].Trim(), x => x[1].Trim('"'));
             }
             catch (IOException)
             {
-                return null;
+                return new string[0].ToLookup(x => x);
             }
+        });
+
+        private static string ReadConfig(string key)
+        {
+            var value = Config.Value[key].FirstOrDefault();
+            return string.IsNullOrEmpty(value) ? null : value;
         }
     }
 }

@@ -6,7 +6,6 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using FennoNo.AllaTia.Library.Service;
-using FennoNo.CSharp.Library.LPR.Shared;
 using Xunit;
 
 namespace FennoNo.AllaTia.Tests
@@ -37,10 +36,7 @@ namespace FennoNo.AllaTia.Tests
 
         private string SendJobToService()
         {
-            var controlFile = new ControlFile();
-            controlFile.AddLine(ControlFile.LineNames.UserIdentification, "alice");
-            controlFile.AddLine(ControlFile.LineNames.JobNameForBannerPage, "report.ps");
-            FennoNo.CSharp.Library.LPR.Client.SendPrinterJob(new IPEndPoint(IPAddress.Loopback, 515), "WS01", "lp", false, controlFile, new MemoryStream(Encoding.ASCII.GetBytes(Document)));
+            TestEnvironment.SendJob("report.ps", Encoding.ASCII.GetBytes(Document));
             var job = TestEnvironment.WaitFor(() => _server.State()["jobs"].FirstOrDefault());
             return (string)job["uuid"];
         }

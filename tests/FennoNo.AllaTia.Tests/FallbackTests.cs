@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using FennoNo.AllaTia.Library;
 using FennoNo.AllaTia.Library.Service;
 using FennoNo.AllaTia.Windows;
-using FennoNo.CSharp.Library.LPR.Shared;
 using FennoNo.CSharp.Library.LPR.Shared.Commands;
 using Newtonsoft.Json.Linq;
 using XDMessaging;
@@ -86,10 +85,7 @@ namespace FennoNo.AllaTia.Tests
             using (var sps = new Sps { NotificationProvider = new WindowsNotificationProvider() })
             {
                 sps.Start();
-                var controlFile = new ControlFile();
-                controlFile.AddLine(ControlFile.LineNames.UserIdentification, "alice");
-                controlFile.AddLine(ControlFile.LineNames.JobNameForBannerPage, "report.ps");
-                FennoNo.CSharp.Library.LPR.Client.SendPrinterJob(new IPEndPoint(IPAddress.Loopback, 515), "WS01", "lp", false, controlFile, new MemoryStream(Encoding.ASCII.GetBytes("%!PS\nshowpage\n")));
+                TestEnvironment.SendJob("report.ps", Encoding.ASCII.GetBytes("%!PS\nshowpage\n"));
 
                 Assert.True(received.Wait(20000));
                 Assert.Equal("%!PS\nshowpage\n", received.Result);

@@ -6,7 +6,6 @@ using System.Net;
 using System.Threading.Tasks;
 using FennoNo.AllaTia.Library.Service;
 using FennoNo.AllaTia.Windows;
-using FennoNo.CSharp.Library.LPR.Shared;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using XDMessaging;
@@ -36,18 +35,10 @@ namespace FennoNo.AllaTia.Tests
             TestEnvironment.ClearJobFolder();
         }
 
-        private void Send(string name, int size)
-        {
-            var controlFile = new ControlFile();
-            controlFile.AddLine(ControlFile.LineNames.UserIdentification, "alice");
-            controlFile.AddLine(ControlFile.LineNames.JobNameForBannerPage, name);
-            FennoNo.CSharp.Library.LPR.Client.SendPrinterJob(new IPEndPoint(IPAddress.Loopback, 515), "WS01", "lp", false, controlFile, new MemoryStream(new byte[size]));
-        }
-
         [Fact]
         public void ExpiredJobIsRemovedHereAndOnTheServer()
         {
-            Send("old.ps", 10);
+            TestEnvironment.SendJob("old.ps", new byte[10]);
             TestEnvironment.WaitFor(() => _server.State()["jobs"].FirstOrDefault());
             var metadata = Directory.GetFiles(Sps.JobStorageFolder, "*.spsjob").Single();
             TestEnvironment.WaitFor(() => JObject.Parse(File.ReadAllText(metadata)).GetValue("sentToFennoNo", StringComparison.OrdinalIgnoreCase).Value<bool>() ? "sent" : null);
@@ -70,9 +61,9 @@ namespace FennoNo.AllaTia.Tests
             listener.RegisterChannel("SpsNotification");
             listener.MessageReceived += (sender, e) => shown.Add(JObject.Parse(e.DataGram.Message));
 
-            Send("first.ps", 700000);
+            TestEnvironment.SendJob("first.ps", new byte[700000]);
             TestEnvironment.WaitFor(() => _server.State()["jobs"].FirstOrDefault());
-            Send("second.ps", 700000);
+            TestEnvironment.SendJob("second.ps", new byte[700000]);
 
             Assert.True(shown.TryTake(out var notification, 20000));
             listener.UnRegisterChannel("SpsNotification");

@@ -6,7 +6,6 @@ using System.Net;
 using System.Text;
 using FennoNo.AllaTia.Library.Service;
 using FennoNo.AllaTia.Windows;
-using FennoNo.CSharp.Library.LPR.Shared;
 using Newtonsoft.Json.Linq;
 using XDMessaging;
 using Xunit;
@@ -54,10 +53,7 @@ namespace FennoNo.AllaTia.Tests
         [Fact]
         public void FailedSendAsksToRetryOrDiscard()
         {
-            var controlFile = new ControlFile();
-            controlFile.AddLine(ControlFile.LineNames.UserIdentification, "alice");
-            controlFile.AddLine(ControlFile.LineNames.JobNameForBannerPage, "report.ps");
-            FennoNo.CSharp.Library.LPR.Client.SendPrinterJob(new IPEndPoint(IPAddress.Loopback, 515), "WS01", "lp", false, controlFile, new MemoryStream(new byte[] { 1 }));
+            TestEnvironment.SendJob("report.ps", new byte[] { 1 });
             var metadata = Directory.GetFiles(Sps.JobStorageFolder, "*.spsjob").Single();
             const string retry = "Your job could not be sent to the FennoNo server. Retry, or cancel the job?";
             const string discard = "The job report.ps will be discarded.";

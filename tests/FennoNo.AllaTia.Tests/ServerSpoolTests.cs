@@ -6,7 +6,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using FennoNo.AllaTia.Library.Service;
-using FennoNo.CSharp.Library.LPR.Shared;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -38,10 +37,7 @@ namespace FennoNo.AllaTia.Tests
         [Fact]
         public void JobIsForwardedOnceAndCleanedUpAtTheNextStart()
         {
-            var controlFile = new ControlFile();
-            controlFile.AddLine(ControlFile.LineNames.UserIdentification, "alice");
-            controlFile.AddLine(ControlFile.LineNames.JobNameForBannerPage, "report.ps");
-            FennoNo.CSharp.Library.LPR.Client.SendPrinterJob(new IPEndPoint(IPAddress.Loopback, 515), "WS01", "lp", false, controlFile, new MemoryStream(Encoding.ASCII.GetBytes("%!PS\nshowpage\n")));
+            TestEnvironment.SendJob("report.ps", Encoding.ASCII.GetBytes("%!PS\nshowpage\n"));
 
             var data = TestEnvironment.WaitFor(() => Directory.Exists(_server.SpoolFolder) ? Directory.GetFiles(_server.SpoolFolder, "*.df").FirstOrDefault() : null);
             Assert.Equal("%!PS\nshowpage\n", File.ReadAllText(data));

@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using FennoNo.AllaTia.Library.Service;
-using FennoNo.CSharp.Library.LPR.Shared;
 using FennoNo.CSharp.Library.LPR.Shared.Commands;
 using Newtonsoft.Json;
 using Xunit;
@@ -35,11 +34,7 @@ namespace FennoNo.AllaTia.Tests
         public void ReceivedJobIsStoredAsSpsJob()
         {
             _sps.Start();
-            var controlFile = new ControlFile();
-            controlFile.AddLine(ControlFile.LineNames.HostName, "WS01");
-            controlFile.AddLine(ControlFile.LineNames.UserIdentification, "alice");
-            controlFile.AddLine(ControlFile.LineNames.JobNameForBannerPage, "report.pdf");
-            FennoNo.CSharp.Library.LPR.Client.SendPrinterJob(new IPEndPoint(IPAddress.Loopback, 515), "WS01", "office", false, controlFile, new MemoryStream(new byte[1234]));
+            TestEnvironment.SendJob("report.pdf", new byte[1234], "office");
 
             var job = JsonConvert.DeserializeObject<SpsJob>(File.ReadAllText(Assert.Single(Directory.GetFiles(Sps.JobStorageFolder, "*.spsjob"))));
             Assert.Equal("report.pdf", job.JobName);

@@ -8,6 +8,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using FennoNo.AllaTia.Windows.ServerConfiguration;
+using FennoNo.CSharp.Library.LPR.Shared;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -38,6 +39,17 @@ namespace FennoNo.AllaTia.Tests
             {
                 Array.ForEach(Directory.GetFiles(folder), File.Delete);
             }
+        }
+
+        /// <summary>
+        /// Sends a job to the service's LPR port as Windows' LPR port monitor would.
+        /// </summary>
+        public static void SendJob(string jobName, byte[] data, string queue = "lp")
+        {
+            var controlFile = new ControlFile();
+            controlFile.AddLine(ControlFile.LineNames.UserIdentification, "alice");
+            controlFile.AddLine(ControlFile.LineNames.JobNameForBannerPage, jobName);
+            FennoNo.CSharp.Library.LPR.Client.SendPrinterJob(new IPEndPoint(IPAddress.Loopback, 515), "WS01", queue, false, controlFile, new MemoryStream(data));
         }
 
         public static int FreePort()

@@ -34,7 +34,6 @@ namespace FennoNo.AllaTia.Library.Service.Queues
 
                 job.SentToFennoNo = true;
                 job.Save();
-                CheckJobList();
                 Log.Info($"Job {job.LocalJobId} sent to {Constants.Branding}");
                 return Task.FromResult(QueueBaseOperationResult.Succeed);
             }
