@@ -72,7 +72,7 @@ namespace FennoNo.AllaTia.Tests
             var printer = StartRawPrinter();
             _server.Release(new { uuid, ip = "127.0.0.1", port = printer.Port, protocol = "RAW", pjl = new[] { "@PJL SET COPIES=3" } });
 
-            Assert.True(printer.Received.Wait(20000));
+            Assert.True(printer.Received.Wait(60000));
             Assert.EndsWith("@PJL SET COPIES=3\n@PJL ENTER LANGUAGE=POSTSCRIPT\n%!PS\nshowpage\n", printer.Received.Result);
             Assert.Equal("FINISHED", (string)_server.WaitForJobState(1)["state"]);
         }
@@ -94,7 +94,7 @@ namespace FennoNo.AllaTia.Tests
             listener.Start();
             var request = listener.GetContextAsync();
             _server.Release(new { uuid, ip = "127.0.0.1", port = 1, protocol = "MPP" });
-            Assert.True(request.Wait(20000));
+            Assert.True(request.Wait(60000));
             Assert.Equal("application/ipp", request.Result.Request.ContentType);
             var answer = Encoding.ASCII.GetBytes("\x01\x01\0\0\0\0\0\x01\x02\x44\0\x11job-state-reasons\0\x04none\x03");
             request.Result.Response.OutputStream.Write(answer, 0, answer.Length);

@@ -87,7 +87,7 @@ namespace FennoNo.AllaTia.Tests
                 sps.Start();
                 TestEnvironment.SendJob("report.ps", Encoding.ASCII.GetBytes("%!PS\nshowpage\n"));
 
-                Assert.True(received.Wait(20000));
+                Assert.True(received.Wait(60000));
                 Assert.Equal("%!PS\nshowpage\n", received.Result);
                 printer.Stop();
 

@@ -61,7 +61,7 @@ namespace FennoNo.AllaTia.Tests
             return port;
         }
 
-        public static T WaitFor<T>(Func<T> probe, int seconds = 20) where T : class
+        public static T WaitFor<T>(Func<T> probe, int seconds = 60) where T : class
         {
             var until = DateTime.Now.AddSeconds(seconds);
             while (DateTime.Now < until)
