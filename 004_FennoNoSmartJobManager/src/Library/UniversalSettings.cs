@@ -10,6 +10,7 @@ using FennoNo.SmartJobManager.Windows;
 using System.Reflection;
 using System.DirectoryServices.ActiveDirectory;
 using FennoNo.SmartJobManager.Windows.External;
+using Wsf.Crypto;
 
 namespace FennoNo.SmartJobManager.Library
 {

@@ -9,7 +9,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.IO;
 using System.Timers;
-using Hardcodet.Wpf.TaskbarNotification;
+using H.NotifyIcon;
 using log4net;
 using log4net.Config;
 using FennoNo.SmartJobManager.Library;
@@ -155,7 +155,7 @@ namespace FennoNo.SmartJobManager.Windows
             MessagingManager.Instance.PrintRequestReceived += MessagingManagerOnPrintRequestReceived;
             SessionManager.ConnectionStateChanged += SessionManager_ConnectionStateChanged;
             
-            if (UniversalSettings.ServerSource != UniversalSettings.ServerSourceType.Manual)
+            if (UniversalSettings.ServerSource != ServerSource.StandAlone)
             {
                 MessagingManager.Instance.SendServerSettingsRequest();
             }
@@ -169,7 +169,7 @@ namespace FennoNo.SmartJobManager.Windows
             if (UniversalSettings.ConnectToServerAfterStart)
             {
                 // Connect runs on the thread pool so that startup does not wait for the server.
-                Task.Run(async () => { await SessionManager.Connect(isCalledFromSettings:false); });
+                Task.Run(async () => { await SessionManager.Connect(showMessage:false); });
             }
         }
 
@@ -201,8 +201,8 @@ namespace FennoNo.SmartJobManager.Windows
                         // The session is connected before jobs are refreshed, because the refresh
                         // needs it.
                         SessionManager.ResetIdleChecker();
-                        await SessionManager.Connect(isCalledFromSettings:false);
-                        await JobManager.RefreshJobs(fromUdp: true);
+                        await SessionManager.Connect(showMessage:false);
+                        await JobManager.RefreshJobs(updateCurrentUserAccounts: true);
                         break;
                     case Packet.MessageTypes.PopupAction:
                         var udpPopupAction = JsonConvert.DeserializeObject<PopupAction>(e.Message);
@@ -287,7 +287,7 @@ namespace FennoNo.SmartJobManager.Windows
             if (Application.Current.Windows.OfType<TaskbarAppletWindow>().Any() == false)
                 new UI.TaskbarAppletWindow().Show();
 
-            if (!SessionManager.IsConnected) Task.Run(async () => await SessionManager.Connect(isCalledFromSettings:true));
+            if (!SessionManager.IsConnected) Task.Run(async () => await SessionManager.Connect(showMessage:true));
         }
 
         private void MenuLogout_Click(object sender, RoutedEventArgs e)

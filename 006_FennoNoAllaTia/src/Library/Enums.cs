@@ -8,11 +8,7 @@ namespace FennoNo.AllaTia.Library
     {
         StandAlone,
         CentralServer,
-        CsvFile,
-        /// <summary>
-        /// Settings are never refreshed automatically.
-        /// </summary>
-        Manual
+        CsvFile
     }
 
     /// <summary>

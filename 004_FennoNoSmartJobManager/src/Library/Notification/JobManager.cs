@@ -344,7 +344,7 @@ namespace FennoNo.SmartJobManager.Library.Notification {
         #region middle part
         public static void ProcessJob() {
             switch (UniversalSettings.AuthenticationType) {
-                case UniversalSettings.AuthenticationModes.CardOnly:
+                case UniversalSettings.AuthenticationModes.UserList:
                 case UniversalSettings.AuthenticationModes.Authentication:
                     if (SessionManager.UserSession == null) {
                         notificationProvider.ShowLogin(false);
@@ -410,7 +410,7 @@ namespace FennoNo.SmartJobManager.Library.Notification {
                 lock (_popupLock) {
                     if (!connected) {
                         log.Error("Server offline, login screen is skipped.");
-                    } else if (SessionManager.UserSession == null && (UniversalSettings.AuthenticationType == UniversalSettings.AuthenticationModes.Authentication || UniversalSettings.AuthenticationType == UniversalSettings.AuthenticationModes.CardOnly)) {
+                    } else if (SessionManager.UserSession == null && (UniversalSettings.AuthenticationType == UniversalSettings.AuthenticationModes.Authentication || UniversalSettings.AuthenticationType == UniversalSettings.AuthenticationModes.UserList)) {
                         notificationProvider.ShowLogin(true);
                         // UserSession is read again after the login prompt. If it is still null,
                         // the external job is not shown.

@@ -43,10 +43,10 @@ namespace FennoNo.SmartJobManager.Library.Session
         {
             switch (UniversalSettings.ServerSource)
             {
-                case ServerSource.Configured:
+                case ServerSource.StandAlone:
                     break;
-                case ServerSource.MyQX:
-                case ServerSource.QueueAdmin:
+                case ServerSource.CentralServer:
+                case ServerSource.CsvFile:
                     try
                     {
                         NetworkManager.IpAddressChanged += NetworkManagerOnIpAddressChanged;
@@ -272,10 +272,10 @@ namespace FennoNo.SmartJobManager.Library.Session
 
             switch (UniversalSettings.ServerSource)
             {
-                case ServerSource.Configured:
+                case ServerSource.StandAlone:
                     break;
-                case ServerSource.QueueAdmin:
-                case ServerSource.MyQX:
+                case ServerSource.CsvFile:
+                case ServerSource.CentralServer:
                     MessagingManager.Instance.SendServerSettingsRequest();
 
                     if (IsConnected)

@@ -107,7 +107,7 @@ public class NotificationProvider : INotificationProvider
             // close button.
             if (!LoginCredentialsWindow.Instance.Showing)
             {
-                if (UniversalSettings.AuthenticationType is LoginType.Integrated)
+                if (UniversalSettings.AuthenticationType == UniversalSettings.AuthenticationModes.UserList)
                     LoginCredentialsWindow.Instance.LoadUsers();
 
                 LoginCredentialsWindow.Instance.Show();

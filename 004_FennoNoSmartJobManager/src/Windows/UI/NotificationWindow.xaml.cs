@@ -17,7 +17,6 @@ using FennoNo.SmartJobManager.Library.ApiModels;
 using FennoNo.SmartJobManager.Library.Notification;
 using FennoNo.SmartJobManager.Library.Search;
 using FennoNo.SmartJobManager.Library.Session;
-using FennoNo.SmartJobManager.Library.Support;
 using FennoNo.SmartJobManager.Windows.External;
 using FennoNo.SmartJobManager.Windows.Properties;
 using static FennoNo.SmartJobManager.Library.Constants;
@@ -25,7 +24,7 @@ using Timer = System.Timers.Timer;
 
 namespace FennoNo.SmartJobManager.Windows.UI
 {
-    public partial class NotificationWindow : PropertyChangedWindow, IDisposable
+    public partial class NotificationWindow : PropertyChangedWindow, IDisposable, INotificationWindow
     {
         #region Properties
 
@@ -290,7 +289,7 @@ namespace FennoNo.SmartJobManager.Windows.UI
         /// <summary>
         /// An external request always counts as one job, whatever JobManager holds.
         /// </summary>
-        public string JobCountText => string.Format(Resources.Jobs, IsExternal ? 1 : JobManager.JobCount);
+        public string JobCountText => string.Format(Properties.Resources.Jobs, IsExternal ? 1 : JobManager.JobCount);
 
         public string ShowedJobName => _job.Name;
 
@@ -299,13 +298,13 @@ namespace FennoNo.SmartJobManager.Windows.UI
         /// null Duplex counts as simplex. Example: "Pages 3, Copies 1, Color, A4, Duplex".
         /// </summary>
         public string ShowedJobDetails =>
-            $"{Resources.Pages} {_job.PageCount}, {Resources.Copies} {_job.Copies}, {(_job.ColorCount > 0 ? Resources.Color : Resources.BlackAndWhite)}{(_job.PaperFormat == SessionManager.LanguageController.GetTranslation("UnknownPaperTypeText") ? string.Empty : $", {_job.PaperFormat}")}{(_job.Duplex.GetValueOrDefault() ? $", {Resources.Duplex}" : string.Empty)}{(_job.ShowPrice ? $", {_job.Price}" : string.Empty)}";
+            $"{Properties.Resources.Pages} {_job.PageCount}, {Properties.Resources.Copies} {_job.Copies}, {(_job.ColorCount > 0 ? Properties.Resources.Color : Properties.Resources.BlackAndWhite)}{(_job.PaperFormat == SessionManager.LanguageController.GetTranslation("UnknownPaperTypeText") ? string.Empty : $", {_job.PaperFormat}")}{(_job.Duplex.GetValueOrDefault() ? $", {Properties.Resources.Duplex}" : string.Empty)}{(_job.ShowPrice ? $", {_job.Price}" : string.Empty)}";
 
         /// <summary>
         /// The paper format is also left out when Paper is -1.
         /// </summary>
         public string MultipleJobsDetails =>
-            $"{Resources.TotalPages} {MultipleJobs.PageCount}, {(MultipleJobs.ColorCount > 0 ? Resources.Color : Resources.BlackAndWhite)}{((MultipleJobs.Paper == -1 || MultipleJobs.PaperFormat == SessionManager.LanguageController.GetTranslation("UnknownPaperTypeText")) ? string.Empty : $", {MultipleJobs.PaperFormat}")}{(MultipleJobs.Duplex.GetValueOrDefault() ? $", {Resources.Duplex}" : string.Empty)}{(MultipleJobs.ShowPrice ? $", {MultipleJobs.Price}" : string.Empty)}";
+            $"{Properties.Resources.TotalPages} {MultipleJobs.PageCount}, {(MultipleJobs.ColorCount > 0 ? Properties.Resources.Color : Properties.Resources.BlackAndWhite)}{((MultipleJobs.Paper == -1 || MultipleJobs.PaperFormat == SessionManager.LanguageController.GetTranslation("UnknownPaperTypeText")) ? string.Empty : $", {MultipleJobs.PaperFormat}")}{(MultipleJobs.Duplex.GetValueOrDefault() ? $", {Properties.Resources.Duplex}" : string.Empty)}{(MultipleJobs.ShowPrice ? $", {MultipleJobs.Price}" : string.Empty)}";
 
         public string SelectedAccountDetails
         {
@@ -313,7 +312,7 @@ namespace FennoNo.SmartJobManager.Windows.UI
             {
                 if (SelectedAccount != null)
                 {
-                    return $"{Resources.Account} {SelectedAccount.Name} {SelectedAccount.Balance}";
+                    return $"{Properties.Resources.Account} {SelectedAccount.Name} {SelectedAccount.Balance}";
                 }
 
                 return string.Empty;
@@ -416,13 +415,13 @@ namespace FennoNo.SmartJobManager.Windows.UI
         {
             get
             {
-                string subtitle = IsOnline ? string.Empty : Resources.Offline;
+                string subtitle = IsOnline ? string.Empty : Properties.Resources.Offline;
                 if (!NeedAccountOrProjectSelection)
                 {
                     return subtitle;
                 }
 
-                return $"{(IsAccountSelectionScreenActive ? Resources.SelectAccount : Resources.SelectProject)}  {subtitle}";
+                return $"{(IsAccountSelectionScreenActive ? Properties.Resources.SelectAccount : Properties.Resources.SelectProject)}  {subtitle}";
             }
         }
 
@@ -479,7 +478,7 @@ namespace FennoNo.SmartJobManager.Windows.UI
                     // OnlyOnline is refused; any other mode goes on to the interactive window.
                     AccountingMode accountingMode = isFailoverPrinting ? UniversalSettings.GetFbAccountingModeFromRegistry() : UniversalSettings.GetAccountingModeFromRegistry();
                     if (UniversalSettings.AuthenticationType != UniversalSettings.AuthenticationModes.MachineSession &&
-                        accountingMode != AccountingMode.Automatic)
+                        accountingMode != AccountingMode.Always)
                     {
                         _log.Info($"Offline mode is not supported for authentication mode {UniversalSettings.AuthenticationType}.");
                         IsClosed = true;
@@ -487,7 +486,7 @@ namespace FennoNo.SmartJobManager.Windows.UI
                         return;
                     }
 
-                    if (accountingMode == AccountingMode.Automatic)
+                    if (accountingMode == AccountingMode.Always)
                     {
                         _log.Info($"The job is printed without user interaction in offline mode and accounting mode {accountingMode}.");
                         IsClosed = true;

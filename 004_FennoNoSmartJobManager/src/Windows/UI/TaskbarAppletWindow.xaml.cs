@@ -8,13 +8,10 @@ using System.Windows.Media.Animation;
 using System.Windows.Navigation;
 using System.Windows.Threading;
 using log4net;
-using FennoNo.SmartJobManager.Common.Http;
-using FennoNo.SmartJobManager.Common.Utils;
 using FennoNo.SmartJobManager.Library;
 using FennoNo.SmartJobManager.Library.ApiCaller;
 using FennoNo.SmartJobManager.Library.ApiModels;
-using FennoNo.SmartJobManager.Library.Constants;
-using FennoNo.SmartJobManager.Library.Logging;
+using static FennoNo.SmartJobManager.Library.Constants;
 using FennoNo.SmartJobManager.Library.Session;
 using FennoNo.SmartJobManager.Windows.Properties;
 

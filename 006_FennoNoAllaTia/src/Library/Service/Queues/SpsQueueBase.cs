@@ -512,7 +512,7 @@ namespace FennoNo.AllaTia.Library.Service.Queues
 
             using (await _jobsLock.LockAsync())
             {
-                if (UniversalSettings.ServerSource != ServerSource.Manual)
+                if (UniversalSettings.ServerSource != ServerSource.StandAlone)
                 {
                     ServerSettingsHelper.RefreshUpdateServerSettings(false);
                 }
