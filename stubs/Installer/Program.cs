@@ -1,5 +1,5 @@
 // Stand-in for the Windows installer of the print service: writes the registry settings the
-// service reads (HKLM Software\<Brand>\AllaTia\Settings and its subkeys, string values) and the keys
+// service and the Smart Job Manager read (HKLM Software\<Brand>\AllaTia\Settings and its subkeys, string values) and the keys
 // an installed Windows machine holds (the Uninstall entry, the brand's AllaTia and Smart Job Manager
 // keys), with the server and the fallback printer on this machine.
 // Usage: mono Installer.exe [--brand NAME] [Subkey\Name=Value ...]   e.g. Settings\ClientSpooling=0
@@ -24,6 +24,10 @@ namespace Installer
             [@"Settings\LastNPrinterUsed"] = "0",
             [@"Settings\AllowUnsecureCommunication"] = "1",
             [@"Settings\InactivityTimeout"] = "0",
+            [@"Settings\AuthenticationType"] = "2",
+            [@"Settings\LoginType"] = "u",
+            [@"Settings\RememberMe"] = "0",
+            [@"Settings\EnabledDeletePendingJobs"] = "0",
             [@"Settings\FallbackPrinter\PrinterProtocol"] = "RAW",
             [@"Settings\FallbackPrinter\FallbackEnabled"] = "0",
             [@"Settings\FallbackPrinter\AlterFallbackPrinter"] = "0",

@@ -224,10 +224,12 @@ namespace FennoNo.SmartJobManager.Windows
                     case Packet.MessageTypes.PingLogin:
                     case Packet.MessageTypes.SendJobToPrinter:
                     case Packet.MessageTypes.SettingsUpdated:
+                    case Packet.MessageTypes.ResourcesUpdated:
                     case Packet.MessageTypes.PopupNotice:
                     case Packet.MessageTypes.PopupInformation:
                     case Packet.MessageTypes.PopupWarning:
                     case Packet.MessageTypes.PopupError:
+                    case Packet.MessageTypes.HeartBeatCheckJobList:
                         break;
                     default:
                         throw new InvalidEnumArgumentException("PacketType", (int)e.PacketType, typeof(Packet.MessageTypes));

@@ -26,6 +26,7 @@ namespace FennoNo.SmartJobManager.Library.ApiModels
         public bool? Duplex { get; set; }
         [JsonProperty("paperFormat")]
         private string _paperFormat;
+        [JsonIgnore]
         public string PaperFormat => _paperFormat ?? SessionManager.LanguageController.GetTranslation("UnknownPaperTypeText");
         public Price PriceRange { get; set; }
         public bool ShowPrice => PriceRange != null && PriceRange.IsActual;

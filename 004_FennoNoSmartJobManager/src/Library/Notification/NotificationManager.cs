@@ -90,7 +90,7 @@ namespace FennoNo.SmartJobManager.Library.Notification
                     .AnswerQuestions(jobId, questions.Answers);
             if (nextQuestions != null && nextQuestions.Count > 0)
             {
-                await ManageQuestionsAsync(jobId, nextQuestions.Scripts.Single(x => x.JobId == jobId).FieldSets, answers);
+                if (!await ManageQuestionsAsync(jobId, nextQuestions.Scripts.Single(x => x.JobId == jobId).FieldSets, answers)) return false;
             }
 
             return true;

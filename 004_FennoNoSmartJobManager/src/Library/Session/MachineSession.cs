@@ -53,6 +53,7 @@ namespace FennoNo.SmartJobManager.Library.Session
                     case Packet.MessageTypes.PopupInformation:
                     case Packet.MessageTypes.PopupWarning:
                     case Packet.MessageTypes.PopupError:
+                    case Packet.MessageTypes.HeartBeatCheckJobList:
                         break;
                     default:
                         throw new InvalidEnumArgumentException(

@@ -350,7 +350,7 @@ namespace FennoNo.SmartJobManager.Library.Session
                 log.Info($"Failed connecting to server {UniversalSettings.FennoNoAddress}:{UniversalSettings.Port}");
                 if (UniversalSettings.ConnectToServerAfterStart)
                 {
-                    log.Info("Reconnecting in 1,5 minutes", e, false);
+                    log.Info("Reconnecting in 30 seconds", e, false);
                     reconnectionTimer.Start();
                     IsReconnecting = false;
                 }

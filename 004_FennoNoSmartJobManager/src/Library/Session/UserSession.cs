@@ -140,6 +140,7 @@ namespace FennoNo.SmartJobManager.Library.Session
                     case Packet.MessageTypes.PopupInformation:
                     case Packet.MessageTypes.PopupWarning:
                     case Packet.MessageTypes.PopupError:
+                    case Packet.MessageTypes.HeartBeatCheckJobList:
                         break;
                     // Unlisted values throw, but the catch below logs them, so nothing leaves this
                     // event handler.

@@ -66,6 +66,7 @@ namespace FennoNo.SmartJobManager.Windows.External
 
                 User.Id = SessionManager.CurrentSession.User.Id;
                 User.Policies = SessionManager.CurrentSession.User.Policies;
+                User.Username = SessionManager.CurrentSession.User.Username;
 
 
                 await ApiCallerAccessor.Caller.UpdateUserAccounts(User, false);

@@ -64,7 +64,7 @@ namespace FennoNo.SmartJobManager.Windows.UI.Controls
                 else
                 {
                     // First throws if no item equals the current value.
-                    field.Items.First(x => x.Value == field.Value).Seleted = true;
+                    field.Items.First(x => Equals(x.Value, field.Value)).Seleted = true;
                 }                
             }
             foreach (var field in e.Question.Fields.OfType<MultiSelectField>())
@@ -73,7 +73,7 @@ namespace FennoNo.SmartJobManager.Windows.UI.Controls
                 var values = field.Value as object[];
                 if (values != null)
                 {
-                    field.Items.Where(x => values.Any(y => y == x.Value)).ToList().ForEach(x => x.Seleted = true);
+                    field.Items.Where(x => values.Any(y => Equals(y, x.Value))).ToList().ForEach(x => x.Seleted = true);
                 }
             }
 
