@@ -18,6 +18,8 @@ namespace FennoNo.AllaTia.Tests.SmartJobManager
         [Fact]
         public void OfflinePriceCountsClicksColourAndPaper()
         {
+            // A price is made for the session's user, so the session manager needs its settings.
+            TestEnvironment.InstallSettings();
             var prices = new UserPriceList { counterPrice = new List<double> { 0.1, 0.5, 0, 0, 0, 0, 0.02 } };
             var job = new Job { PageCount = 10, ColorCount = 4, Copies = 2, Paper = 6, Duplex = true };
 
