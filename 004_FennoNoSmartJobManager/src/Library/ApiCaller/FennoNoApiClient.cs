@@ -1,8 +1,9 @@
 using log4net;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
+using FennoNo.AllaTia.Library.ApiCaller;
 using FennoNo.SmartJobManager.Library.ApiModels;
-using FennoNo.SmartJobManager.Library.Extensions;
+using FennoNo.AllaTia.Windows.AllaTia.Library.Extensions;
 using FennoNo.SmartJobManager.Library.Notification;
 using FennoNo.SmartJobManager.Library.Session;
 using FennoNo.SmartJobManager.Library.UdpCaller;

@@ -5,6 +5,7 @@ using System.Net.Http.Headers;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using FennoNo.AllaTia.Library.ApiCaller;
 using FennoNo.SmartJobManager.Library.ApiModels;
 using FennoNo.SmartJobManager.Library.Session;
 using Newtonsoft.Json;

@@ -3,7 +3,7 @@ using FennoNo.SmartJobManager.Windows.Control;
 using FennoNo.SmartJobManager.Windows.External;
 using FennoNo.SmartJobManager.Library.ApiCaller;
 using FennoNo.SmartJobManager.Library.ApiModels;
-using FennoNo.SmartJobManager.Library.Extensions;
+using FennoNo.AllaTia.Windows.AllaTia.Library.Extensions;
 using FennoNo.SmartJobManager.Library.Notification;
 using FennoNo.SmartJobManager.Library.ServerSelection;
 using FennoNo.SmartJobManager.Library.UdpCaller;

@@ -4,7 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using log4net;
-using FennoNo.SmartJobManager.Library.Extensions;
+using FennoNo.AllaTia.Windows.AllaTia.Library.Extensions;
 
 namespace FennoNo.SmartJobManager.Library.UdpCaller
 {

@@ -1,7 +1,7 @@
 using FennoNo.SmartJobManager.Library;
 using FennoNo.SmartJobManager.Library.ApiCaller;
 using FennoNo.SmartJobManager.Library.ApiModels;
-using FennoNo.SmartJobManager.Library.Extensions;
+using FennoNo.AllaTia.Windows.AllaTia.Library.Extensions;
 using FennoNo.SmartJobManager.Library.Search;
 using FennoNo.SmartJobManager.Library.Session;
 using System;
