@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
+using FennoNo.AllaTia.Library;
 using FennoNo.AllaTia.Library.Service;
 using FennoNo.AllaTia.Windows;
 using Newtonsoft.Json;
@@ -69,6 +70,27 @@ namespace FennoNo.AllaTia.Tests
             listener.UnRegisterChannel("SpsNotification");
             Assert.Equal("The job first.ps was deleted to free space in the job storage.", (string)notification.GetValue("body", StringComparison.OrdinalIgnoreCase));
             TestEnvironment.WaitFor(() => Directory.GetFiles(Sps.JobStorageFolder, "*.spsjob").Length == 1 ? "one" : null);
+        }
+
+        [Fact]
+        public void StartOverTheLimitDropsTheOldestJob()
+        {
+            _sps.Dispose();
+            TestEnvironment.InstallSettings($@"Settings\ServerPort={TestEnvironment.ServerPort}", @"Settings\ClientSpooling=1", @"Settings\Storage\MaxJobStorageFolderSize=2");
+            _sps = new Sps();
+            _sps.Start();
+            TestEnvironment.SendJob("first.ps", new byte[700000]);
+            TestEnvironment.WaitFor(() => _server.State()["jobs"].FirstOrDefault());
+            TestEnvironment.SendJob("second.ps", new byte[700000]);
+            TestEnvironment.WaitFor(() => _server.State()["jobs"].Skip(1).FirstOrDefault());
+            _sps.Dispose();
+            Installer.Program.Main(new[] { $@"Settings\ServerPort={TestEnvironment.ServerPort}", @"Settings\ClientSpooling=1", @"Settings\Storage\MaxJobStorageFolderSize=1" });
+            UniversalSettings.ResetSettings();
+
+            _sps = Task.Run(() => new Sps()).Result;
+
+            var kept = Directory.GetFiles(Sps.JobStorageFolder, "*.spsjob").Single();
+            Assert.Equal("second.ps", JsonConvert.DeserializeObject<SpsJob>(File.ReadAllText(kept)).JobName);
         }
     }
 }

@@ -294,7 +294,7 @@ namespace FennoNo.AllaTia.Library.Service.Queues
         {
             // With a button style this blocks the calling thread until a reply arrives on
             // SpsToastNotificationReturn. There is no timeout.
-            waitHandle.Reset();
+            if (notificationButtonStyle != NotificationButtonStyle.None) { waitHandle.Reset(); }
             _service.NotificationProvider?.Show(userNotification, notificationButtonStyle);
             if (notificationButtonStyle != NotificationButtonStyle.None)
             {
