@@ -23,7 +23,7 @@ namespace Installer
             [@"Settings\ConnectAfterStart"] = "0",
             [@"Settings\LastNPrinterUsed"] = "0",
             [@"Settings\AllowUnsecureCommunication"] = "1",
-            [@"Settings\InactivityTimeout"] = "0",
+            [@"Settings\InactivityTimeout"] = "5",
             [@"Settings\AuthenticationType"] = "2",
             [@"Settings\LoginType"] = "u",
             [@"Settings\RememberMe"] = "0",

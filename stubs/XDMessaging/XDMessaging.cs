@@ -8,6 +8,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading;
+using System.Threading.Tasks;
 using XDMessaging.Entities.Listeners;
 
 namespace XDMessaging
@@ -73,7 +74,8 @@ namespace XDMessaging
 
     internal static class Mailboxes
     {
-        public static readonly string Root = Path.Combine(Path.GetTempPath(), "XDMessaging");
+        // On Windows the temp folder is per user, so the mailboxes live in the machine-wide application data folder.
+        public static readonly string Root = Path.Combine(Environment.OSVersion.Platform == PlatformID.Unix ? Path.GetTempPath() : Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "XDMessaging");
 
         [DllImport("libc", SetLastError = true)]
         private static extern int chmod(string path, uint mode);
@@ -149,12 +151,13 @@ namespace XDMessaging.Entities.Listeners
 {
     /// <summary>
     /// Listens on the mailbox folders of its channels and raises MessageReceived for each message,
-    /// in the order they were sent, on a background thread.
+    /// in the order they were sent on its channel, on the thread pool.
     /// </summary>
     public class MailboxListener : IXDListener
     {
         private readonly string _id = $"{Process.GetCurrentProcess().Id}-{Guid.NewGuid():N}";
         private readonly Dictionary<string, string> _mailboxes = new Dictionary<string, string>();
+        private readonly Dictionary<string, Task> _raised = new Dictionary<string, Task>();
 
         public MailboxListener()
         {
@@ -219,7 +222,11 @@ namespace XDMessaging.Entities.Listeners
                     {
                         var message = File.ReadAllText(file);
                         File.Delete(file);
-                        MessageReceived?.Invoke(this, new XDMessageEventArgs(new DataGram(mailbox.Key, message)));
+                        // Raised on the thread pool, one message of a channel after the other, so a handler that
+                        // waits for a message on another channel does not hold that message back.
+                        var args = new XDMessageEventArgs(new DataGram(mailbox.Key, message));
+                        _raised.TryGetValue(mailbox.Key, out var previous);
+                        _raised[mailbox.Key] = (previous ?? Task.CompletedTask).ContinueWith(raised => MessageReceived?.Invoke(this, args), TaskScheduler.Default);
                     }
                 }
             }

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using FennoNo.AllaTia.Library.ApiModels;
 using FennoNo.AllaTia.Windows.AllaTia.Library.Service.SjmHandler;
 using FennoNo.SmartJobManager.Library;
@@ -15,7 +16,18 @@ namespace FennoNo.AllaTia.Tests.SmartJobManager
     /// </summary>
     public class SjmExchangeTests
     {
-        private static readonly SjmController Service = new SjmController();
+        private readonly SjmController Service;
+
+        public SjmExchangeTests()
+        {
+            // The controllers of other tests' Sps stay in this process: only this test's answers the server settings.
+            var requests = Path.Combine(Path.GetTempPath(), "XDMessaging", "ServerSettingsRequest");
+            if (Directory.Exists(requests))
+            {
+                Directory.Delete(requests, true);
+            }
+            Service = new SjmController();
+        }
 
         [Fact]
         public void PrintRequestOfTheServiceIsAnsweredWithTheUsersChoice()
@@ -45,13 +57,39 @@ namespace FennoNo.AllaTia.Tests.SmartJobManager
         }
 
         [Fact]
+        public void PrintRequestHandlerGetsTheServerSettingsMeanwhile()
+        {
+            TestEnvironment.InstallSettings(@"Settings\ServerAddress=print.example", @"Settings\InactivityTimeout=0");
+            UniversalSettings.FennoNoAddress = "old.example";
+            UniversalSettings.ServerSource = ServerSource.CsvFile;
+            string addressWhileHandling = null;
+            // As SessionManager.Connect asks for them when a job of the service comes before the SJM is connected.
+            EventHandler<PrintRequest> answer = (sender, request) =>
+            {
+                MessagingManager.Instance.SendServerSettingsRequest();
+                addressWhileHandling = UniversalSettings.FennoNoAddress;
+                MessagingManager.Instance.SendPrintResponse(new PrintResponse { Result = PrintResult.Credit });
+            };
+            MessagingManager.Instance.PrintRequestReceived += answer;
+            try
+            {
+                Service.SendPrintRequestAndWaitForResponse(new FennoNoJob { id = 13, name = "late.pdf", jobInfo = new JobInfo() }, true);
+
+                Assert.Equal("print.example", addressWhileHandling);
+            }
+            finally
+            {
+                MessagingManager.Instance.PrintRequestReceived -= answer;
+            }
+        }
+
+        [Fact]
         public void ServerSettingsComeFromTheService()
         {
             TestEnvironment.InstallSettings(@"Settings\ServerAddress=print.example", @"Settings\ServerPort=9443");
             UniversalSettings.FennoNoAddress = "old.example";
             UniversalSettings.Port = 1;
             UniversalSettings.ServerSource = ServerSource.CsvFile;
-            GC.KeepAlive(Service);
 
             MessagingManager.Instance.SendServerSettingsRequest();
 
