@@ -147,6 +147,8 @@ namespace FennoNo.SmartJobManager.Windows
             // state.
             barIcon.Icon = ConnectedIcon;
             barIcon.TrayLeftMouseDown += BarIcon_TrayLeftMouseDown;
+            // The icon is kept in the resources, outside any window, so it is created here.
+            barIcon.ForceCreate(enablesEfficiencyMode: false);
 
             // Handlers are attached before the settings request and the connect attempt, so events
             // raised by those calls are not missed.

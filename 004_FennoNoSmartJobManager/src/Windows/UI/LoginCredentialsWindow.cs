@@ -70,7 +70,17 @@ public class LoginCredentialsWindow : Window, INotificationWindow
         {
             IsClosed = !IsVisible;
             Showing = IsVisible;
+            // Starts filled with the credentials remembered at the last login.
+            if (IsVisible && UniversalSettings.HasUserAuthenticationInfo)
+            {
+                var remembered = UniversalSettings.UserAuthenticationInfo;
+                _userName.Text = remembered.User;
+                _password.Password = remembered.Pwd ?? string.Empty;
+                _pin.Password = remembered.Pin ?? string.Empty;
+                _card.Password = remembered.Card ?? string.Empty;
+            }
         };
+        WindowTools.AlignToBottomRight(this);
         Closing += (sender, e) =>
         {
             e.Cancel = true;

@@ -32,7 +32,7 @@ public class PopupActionWindow : Window, INotificationWindow
         panel.Children.Add(new TextBlock { Text = action.Text, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(10) });
         panel.Children.Add(close);
         Content = panel;
-        Loaded += (sender, e) => WindowTools.RealignPopups();
+        WindowTools.AlignToBottomRight(this);
         Closed += (sender, e) =>
         {
             Showing = false;

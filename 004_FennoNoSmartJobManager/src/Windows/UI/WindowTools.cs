@@ -26,11 +26,23 @@ public static class WindowTools
         }
     }
 
+    /// <summary>
+    /// Called before Show, when the window has no size yet: it is placed once WPF has measured it,
+    /// and the notification windows are stacked again when the UI is idle, after a new window has
+    /// rendered and is showing.
+    /// </summary>
     public static void AlignToBottomRight(Window window)
     {
-        var workArea = SystemParameters.WorkArea;
-        window.Left = workArea.Right - window.ActualWidth;
-        window.Top = workArea.Bottom - window.ActualHeight;
+        SizeChangedEventHandler place = null;
+        place = (sender, e) =>
+        {
+            window.SizeChanged -= place;
+            var workArea = SystemParameters.WorkArea;
+            window.Left = workArea.Right - window.ActualWidth;
+            window.Top = workArea.Bottom - window.ActualHeight;
+            RequestRealign(false);
+        };
+        window.SizeChanged += place;
     }
 
     public static void AnimateMargin(FrameworkElement element, Thickness margin, IEasingFunction easing, Action onCompleted = null)
@@ -57,9 +69,9 @@ public static class WindowTools
         Application.Current.Dispatcher.Invoke(() =>
         {
             var bottom = SystemParameters.WorkArea.Bottom;
-            foreach (var window in Application.Current.Windows.OfType<INotificationWindow>().Where(window => window.Showing))
+            foreach (var window in Application.Current.Windows.OfType<Window>().Where(window => window is INotificationWindow notification && notification.Showing))
             {
-                window.Top = bottom - window.Height;
+                window.Top = bottom - window.ActualHeight;
                 bottom = window.Top;
             }
         });
