@@ -72,6 +72,20 @@ namespace FennoNo.AllaTia.Tests
         }
 
         [Fact]
+        public void UnansweredPromptsCountAsNoAndTheQueueGoesOn()
+        {
+            // A negative inactivity timeout ends each wait for an answer at once.
+            TestEnvironment.InstallSettings(@"Settings\ServerPort=1", @"Settings\ClientSpooling=1", @"Settings\InactivityTimeout=-1");
+            TestEnvironment.SendJob("report.ps", new byte[] { 1 });
+
+            foreach (var button in new[] { "Retry", "Yes", "Retry" })
+            {
+                Assert.Equal(button, (string)NextPrompt().GetValue("yesButtonText", StringComparison.OrdinalIgnoreCase));
+            }
+            Assert.Single(Directory.GetFiles(Sps.JobStorageFolder, "*.spsjob"));
+        }
+
+        [Fact]
         public void EveryNotificationTextExistsAndTakesItsParameter()
         {
             var keys = new[]

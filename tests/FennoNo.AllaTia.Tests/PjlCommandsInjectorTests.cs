@@ -15,8 +15,7 @@ namespace FennoNo.AllaTia.Tests
             new PjlCommandsInjector().InjectPjlCommands(new MemoryStream(Encoding.ASCII.GetBytes(source)), injected, new[] { "@PJL SET DUPLEX=ON", "@PJL SET HOLD=ON" }).Wait();
             Assert.EndsWith("@PJL SET COPIES=2\n@PJL SET DUPLEX=ON\n@PJL SET HOLD=ON\n@PJL ENTER LANGUAGE=PCL\nDATA\n", File.ReadAllText(injected));
 
-            // Data without a PJL header is left as it is.
-            File.Delete(injected);
+            // Data without a PJL header is left as it is, and replaces a longer earlier file whole.
             new PjlCommandsInjector().InjectPjlCommands(new MemoryStream(Encoding.ASCII.GetBytes("%!PS\nDATA\n")), injected, new[] { "@PJL SET HOLD=ON" }).Wait();
             Assert.EndsWith("%!PS\nDATA\n", File.ReadAllText(injected));
             Assert.DoesNotContain("HOLD", File.ReadAllText(injected));

@@ -49,6 +49,7 @@ namespace FennoNo.AllaTia.Tests
             _sjm.UnRegisterChannel("PrintRequest");
             _sjm.UnRegisterChannel("ServerSettingsResponse");
             _sjm.UnRegisterChannel("SpsNotification");
+            _sjm.UnRegisterChannel("PrintResponse");
             _sps?.Dispose();
             TestEnvironment.ClearJobFolder();
         }
@@ -88,6 +89,23 @@ namespace FennoNo.AllaTia.Tests
             // Refused jobs are accounted as external jobs, except those refused for offline printing.
             var accounted = Directory.GetFiles(Sps.JobStorageFolder, "External-*.spsjob").Any();
             Assert.Equal(!allowed && reason != FennoNoJob.RejectReason.OfflinePrinting, accounted);
+        }
+
+        [Fact]
+        public void ReplyAfterATimeoutDoesNotAnswerTheNextRequest()
+        {
+            StartService("1", answered: false);
+            Assert.False(_sps.Queue.IsJobAllowedToPrint(new FennoNoJob { name = "first.ps", owner = "alice" }));
+            _received.Take();
+
+            _sjm.RegisterChannel("PrintResponse");
+            _messaging.Broadcasters.GetBroadcasterForMode(XDTransportMode.Compatibility).SendToChannel("PrintResponse", "{\"result\":0,\"isOnline\":true}");
+            Assert.True(_received.TryTake(out _, 10000));
+            System.Threading.Thread.Sleep(500);
+
+            var job = new FennoNoJob { name = "second.ps", owner = "alice" };
+            Assert.False(_sps.Queue.IsJobAllowedToPrint(job));
+            Assert.Equal(FennoNoJob.RejectReason.NoInformation, job.reasonForRejection);
         }
 
         [Fact]

@@ -45,6 +45,18 @@ namespace FennoNo.AllaTia.Tests
         }
 
         [Fact]
+        public void SettingsAreReadAgainAfterAFailedLoad()
+        {
+            var other = $@"Software\{Library.Constants.Branding}\AllaTia\Settings\Other";
+            Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(other);
+            Library.UniversalSettings.ResetSettings();
+            Assert.ThrowsAny<Exception>(() => Library.UniversalSettings.SjmInactivityTimeout);
+
+            Microsoft.Win32.Registry.LocalMachine.CreateSubKey(other).Close();
+            Assert.Equal(5, Library.UniversalSettings.SjmInactivityTimeout);
+        }
+
+        [Fact]
         public void StoredJobsAreRestoredAndEmptyMetadataIsDiscarded()
         {
             var data = new ReceiveJobSubCommand { CommandCode = ReceiveJobSubCommand.CommandCodes.ReceiveDataFile, ByteCount = 3 };

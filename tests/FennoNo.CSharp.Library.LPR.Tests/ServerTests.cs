@@ -111,6 +111,36 @@ namespace FennoNo.CSharp.Library.LPR.Tests
         }
 
         [Fact]
+        public void FileEndingZeroSentApartIsNotTakenForTheNextCommand()
+        {
+            using (var client = new TcpClient())
+            {
+                client.Connect(_endPoint);
+                var stream = client.GetStream();
+                void Write(string text)
+                {
+                    var bytes = Encoding.ASCII.GetBytes(text);
+                    stream.Write(bytes, 0, bytes.Length);
+                }
+                Write("\x02lp\n");
+                Assert.Equal(0, stream.ReadByte());
+                foreach (var (command, content) in new[] { ("\x02" + "11 cfA001WS01\n", "HWS01\nPbob\n"), ("\x03" + "4 dfA001WS01\n", "data") })
+                {
+                    Write(command);
+                    Assert.Equal(0, stream.ReadByte());
+                    Write(content);
+                    System.Threading.Thread.Sleep(300);
+                    Write("\0");
+                    Assert.Equal(0, stream.ReadByte());
+                }
+                client.Client.Shutdown(SocketShutdown.Send);
+                Assert.Equal(0, stream.ReadByte());
+            }
+            var cmd = Assert.Single(_defaultQueue.Received);
+            Assert.Equal("data", File.ReadAllText(cmd.SubCommands[1].BackingDataFilePath));
+        }
+
+        [Fact]
         public void UnknownSubCommandIsRejected()
         {
             using (var client = new TcpClient())
@@ -139,8 +169,7 @@ namespace FennoNo.CSharp.Library.LPR.Tests
             var sub = new ReceiveJobSubCommand();
             Assert.Equal("BackingDataFilePath", Assert.Throws<ArgumentNullException>(() => sub.Verify()).Message);
 
-            // A line may still carry the terminating \0 of the previous file.
-            sub.DeserializeCommand(Encoding.ASCII.GetBytes("\0\x03" + "5 dfA001host\n"), Guid.NewGuid());
+            sub.DeserializeCommand(Encoding.ASCII.GetBytes("\x03" + "5 dfA001host\n"), Guid.NewGuid());
             Assert.Equal(ReceiveJobSubCommand.CommandCodes.ReceiveDataFile, sub.CommandCode);
             Assert.Equal(5, sub.ByteCount);
             Assert.Throws<FileNotFoundException>(() => sub.Verify());

@@ -154,9 +154,10 @@ namespace FennoNo.CSharp.Library.LPR.Server
             using (var fileStream = new System.IO.FileStream(outPath, System.IO.FileMode.OpenOrCreate))
             {
                 remaining = currentSubCommand.ByteCount;
-                while (remaining > 0 && !ct.IsCancellationRequested)
+                // Reads up to and including the terminating \0, never into the next command.
+                while (remaining >= 0 && !ct.IsCancellationRequested)
                 {
-                    var nrOfBytes = stream.Read(buf, 0, 4096);
+                    var nrOfBytes = stream.Read(buf, 0, Math.Min(4096, remaining + 1));
                     if (nrOfBytes == 0)
                     {
                         break;

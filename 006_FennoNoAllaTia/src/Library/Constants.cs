@@ -33,7 +33,7 @@ namespace FennoNo.AllaTia.Library
 						configSps.Add("BrandIcon", string.Empty);
 					}
 				}
-				return configSps["Brand"];
+				return configSps.TryGetValue("Brand", out var brand) ? brand : string.Empty;
 			}
 		}
 		/// <summary>
@@ -78,7 +78,7 @@ namespace FennoNo.AllaTia.Library
             return File.ReadAllLines(Path.Combine(configDataPath, "config.ini"))
                                             .Select(x => x.Split(new char[] { '=' }, 2))
                                             .Where(x => x.Length == 2)
-                                            .ToDictionary(x => x[0].Trim(), x => x[1].Trim('"'));
+                                            .ToDictionary(x => x[0].Trim(), x => x[1].Trim().Trim('"'));
         }
     }
 }

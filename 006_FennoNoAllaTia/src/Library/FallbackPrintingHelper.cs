@@ -22,9 +22,12 @@ namespace FennoNo.AllaTia.Library
         public static string getUserName()
         {
 
-            ManagementObjectSearcher query = new ManagementObjectSearcher("SELECT UserName FROM Win32_ComputerSystem") { Options = { ReturnImmediately = true, Timeout = TimeSpan.FromSeconds(2) } };
-            ManagementObjectCollection objCol = query.Get();
-            string username = (string)objCol.Cast<ManagementBaseObject>().First()["UserName"];
+            string username;
+            using (ManagementObjectSearcher query = new ManagementObjectSearcher("SELECT UserName FROM Win32_ComputerSystem") { Options = { ReturnImmediately = true, Timeout = TimeSpan.FromSeconds(2) } })
+            using (ManagementObjectCollection objCol = query.Get())
+            {
+                username = (string)objCol.Cast<ManagementBaseObject>().First()["UserName"];
+            }
             if (string.IsNullOrEmpty(username))
             { 
                 //we need to get it on this way

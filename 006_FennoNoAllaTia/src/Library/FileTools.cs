@@ -30,7 +30,7 @@ namespace FennoNo.AllaTia.Library
                     streamWriter.WriteLine("DeviceName,IpAddress,Location");
                     foreach (FennoNoPrinter printer in content)
                     {
-                        var toWrite = $"\"{printer.Name}\"," + $"{printer.IpAddress},\"{printer.Location}\"";
+                        var toWrite = $"\"{printer.Name?.Replace("\"", "\"\"")}\"," + $"{printer.IpAddress},\"{printer.Location?.Replace("\"", "\"\"")}\"";
                         streamWriter.WriteLine(toWrite);
                     }
                 }

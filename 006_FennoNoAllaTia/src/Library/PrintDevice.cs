@@ -11,6 +11,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
@@ -132,10 +133,11 @@ namespace FennoNo.AllaTia.Library
             HttpClient client = null;
             client = new HttpClient(new HttpClientHandler()
             {
-                SslProtocols = SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12,
+                SslProtocols = SslProtocols.Tls12,
+                // As for the server: only AllowUnsecureCommunication lets an invalid certificate pass.
                 ServerCertificateCustomValidationCallback = (httpRequestMessage, cert, cetChain, policyErrors) =>
                 {
-                    return true;
+                    return policyErrors == SslPolicyErrors.None || !UniversalSettings.Instance.ValidateCertificate;
                 }
             });
 

@@ -70,11 +70,11 @@ namespace FennoNo.AllaTia.Library
                 {
                     if (_loadedSettings == null)
                     {
-                        // The instance is assigned before loading, so if LoadSettings throws, the
-                        // exception reaches this caller, and later calls get the partly filled
-                        // instance without another registry read.
-                        _loadedSettings = new UniversalSettings();
-                        _loadedSettings.LoadSettings();
+                        // The instance is kept only once it is loaded, so if LoadSettings throws,
+                        // the exception reaches this caller and the next access reads again.
+                        var settings = new UniversalSettings();
+                        settings.LoadSettings();
+                        _loadedSettings = settings;
                     }
                     // Runs on every access, not only after loading, so a stored or assigned 0
                     // always reads back as 60 seconds.
@@ -329,6 +329,7 @@ namespace FennoNo.AllaTia.Library
                 InactivityTimeout = settingsKey.GetValueInt("InactivityTimeout");
 
                 settingsKey.Close();
+                fallbackKey.Close();
                 lpmKey.Close();
                 storageKey.Close();
                 otherKey.Close();
@@ -440,8 +441,8 @@ namespace FennoNo.AllaTia.Library
                 lpm.SetValue("LPMJobParserEnabled", LocalPrintMonitoringParser, RegistryValueKind.String);
                 // String.Join throws on a null array, so ports must be set before storing.
                 lpm.SetValue("LPMPorts", String.Join(",", LocalPrintMonitoringPorts));
-                // With the String kind the enum is written by its name, not its number.
-                lpm.SetValue("AccountingMode", OfflineModeBehavior, RegistryValueKind.String);
+                // Written as its number, which LoadSettings reads back.
+                lpm.SetValue("AccountingMode", (int)OfflineModeBehavior, RegistryValueKind.String);
 
                 var storage = settingsKey.OpenSubKey("Storage", true);
                 if (storage == null)

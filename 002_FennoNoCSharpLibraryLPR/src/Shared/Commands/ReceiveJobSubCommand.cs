@@ -25,8 +25,7 @@ namespace FennoNo.CSharp.Library.LPR.Shared.Commands
 
         public void DeserializeCommand(byte[] line, Guid id)
         {
-            // The terminating \0 of the previous file may still be in front of this line.
-            var text = Encoding.ASCII.GetString(line).TrimStart('\0').TrimEnd('\n');
+            var text = Encoding.ASCII.GetString(line).TrimEnd('\n');
             if (text.Length == 0)
             {
                 throw new LprException("Empty sub-command");

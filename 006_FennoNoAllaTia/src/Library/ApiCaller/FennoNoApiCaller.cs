@@ -56,7 +56,7 @@ namespace FennoNo.AllaTia.Library.ApiCaller
 
         public async Task<User> GetUserId(string username)
         {
-            var userList = await ExecuteCall(() => _httpClient.GetAsync<FennoNoUsers>("/api/v2/users?username=" + username));
+            var userList = await ExecuteCall(() => _httpClient.GetAsync<FennoNoUsers>("/api/v2/users?username=" + Uri.EscapeDataString(username)));
             var userFound = new User();
             if (userList.Count > 0)
             {

@@ -74,6 +74,8 @@ namespace FennoNo.AllaTia.Library.Service
                     return;
 
                 _operationMode = value;
+                this.Queue?.Dispose();
+                this.Queue = null;
                 switch (_operationMode)
                 {
                     case OperationModes.ServerSpool:

@@ -157,14 +157,15 @@ namespace FennoNo.AllaTia.Windows.ServerConfiguration
         {
             int attemps = 0;
 
-            // Polls up to three times with 2-second sleeps, and reaching three attempts throws.
+            // Polls up to three times with 2-second sleeps, and throws if the network is still
+            // unavailable after the last one.
             while (!NetworkInterface.GetIsNetworkAvailable() && attemps < 3)
             {
                 attemps++;
                 Thread.Sleep(2000);
             }
 
-            if (attemps >= 3)
+            if (!NetworkInterface.GetIsNetworkAvailable())
             {
                 throw new Exception($"No network connection is available.");
             }

@@ -109,7 +109,7 @@ namespace FennoNo.AllaTia.Library.Service.Queues
 
                         var printer = CreatePrintDevice(jobReleaseInfo);
 
-                        var requestedJob = Jobs.FirstOrDefault(x => x.LocalJobId == jobReleaseInfo.Uuid);
+                        var requestedJob = base.JobsToSend.FirstOrDefault(x => x.LocalJobId == jobReleaseInfo.Uuid);
 
                         var serverReleaseInfo = new FinishJobRelease();
                         if (requestedJob == null)
@@ -200,15 +200,20 @@ namespace FennoNo.AllaTia.Library.Service.Queues
                     {
                         var tempJobFile = Path.GetTempFileName();
 
-                        var pjlInjector = new PjlCommandsInjector();
-                        await pjlInjector.InjectPjlCommands(sourceData, tempJobFile, jobReleaseInfo.Pjl);
-
-                        using (Stream pjlJobData = new FileStream(tempJobFile, FileMode.Open, FileAccess.ReadWrite))
+                        try
                         {
-                            printer.Print(jobReleaseInfo.Protocol, pjlJobData);
-                        }
+                            var pjlInjector = new PjlCommandsInjector();
+                            await pjlInjector.InjectPjlCommands(sourceData, tempJobFile, jobReleaseInfo.Pjl);
 
-                        File.Delete(tempJobFile);
+                            using (Stream pjlJobData = new FileStream(tempJobFile, FileMode.Open, FileAccess.ReadWrite))
+                            {
+                                printer.Print(jobReleaseInfo.Protocol, pjlJobData);
+                            }
+                        }
+                        finally
+                        {
+                            File.Delete(tempJobFile);
+                        }
                     }
                     else
                     {

@@ -154,8 +154,12 @@ namespace FennoNo.AllaTia.Library.Service.Queues
         {
             get
             {
-                // A copy, so callers are not affected when Jobs changes during their loop.
-                return this._jobs.ToList();
+                // A copy, so callers are not affected when Jobs changes during their loop. Jobs
+                // changes only under this lock, as the receive, timer and pending threads share it.
+                lock (_jobsLock)
+                {
+                    return this._jobs.ToList();
+                }
             }
         }
 
@@ -293,13 +297,14 @@ namespace FennoNo.AllaTia.Library.Service.Queues
         private void ShowNotification(Notification userNotification, NotificationButtonStyle notificationButtonStyle = NotificationButtonStyle.None)
         {
             // With a button style this blocks the calling thread until a reply arrives on
-            // SpsToastNotificationReturn. There is no timeout.
+            // SpsToastNotificationReturn, or one minute past SjmInactivityTimeout, which counts
+            // as no. Without a notification provider nobody is asked, so nothing is awaited.
             if (notificationButtonStyle != NotificationButtonStyle.None) { waitHandle.Reset(); }
             _service.NotificationProvider?.Show(userNotification, notificationButtonStyle);
-            if (notificationButtonStyle != NotificationButtonStyle.None)
+            if (notificationButtonStyle != NotificationButtonStyle.None && _service.NotificationProvider != null)
             {
                 //wait to user responde toast notification
-                waitHandle.WaitOne();
+                waitHandle.WaitOne(TimeSpan.FromMinutes(UniversalSettings.SjmInactivityTimeout + 1));
                 waitHandle.Reset();
             }
         }
@@ -405,7 +410,7 @@ namespace FennoNo.AllaTia.Library.Service.Queues
         /// dropped. A failed job goes to the back of the queue so others get a turn, followed by a
         /// pause of 15000 / 10 = 1500 ms.
         /// </summary>
-        private async void AccountLPMAndFallbackPrintedJobsAsync()
+        private void AccountLPMAndFallbackPrintedJobsAsync()
         {
             Log.Debug("Lpm and Fb printed job thread: Started");
             while (_jobLpmFbSenderWaitHandle.WaitOne(_defaultSendInterval))
@@ -417,16 +422,17 @@ namespace FennoNo.AllaTia.Library.Service.Queues
                     bool success = false;
                     if (!job.HasJobData)
                     {
-                        success = await CheckForAccountingJob(job);
+                        success = CheckForAccountingJob(job).Result;
                     }
                     else if (job.PrintedToFailOver && UniversalSettings.AccountJobAfterFallbackPrint)
                     {
-                        success = await AccountFailoverPrintedJob(job) == QueueBaseOperationResult.Succeed;
+                        success = AccountFailoverPrintedJob(job).Result == QueueBaseOperationResult.Succeed;
                     }
                     else
                     {
                         Log.Debug("Pending jobs queue: The job " + job.LocalJobId + " SHOULD not be on this queue and will be discarded");
                         RemoveLocalJob(job);
+                        continue;
                     }
 
                     if (success)
@@ -457,7 +463,10 @@ namespace FennoNo.AllaTia.Library.Service.Queues
             // Queued before removal, so the job is always in one of the two collections. Removal
             // fires CollectionChanged and CheckJobList.
             _pendingJobs.Add(job);
-            Jobs.Remove(job);
+            lock (_jobsLock)
+            {
+                Jobs.Remove(job);
+            }
         }
         /// <summary>
         /// Jobs without a rejection reason produce no notification.
@@ -510,81 +519,93 @@ namespace FennoNo.AllaTia.Library.Service.Queues
             // Set before taking the lock so the timer is stopped while this tick may wait.
             Processing = true;
 
-            using (await _jobsLock.LockAsync())
+            try
             {
-                if (UniversalSettings.ServerSource != ServerSource.StandAlone)
+                using (await _jobsLock.LockAsync())
                 {
-                    ServerSettingsHelper.RefreshUpdateServerSettings(false);
-                }
-
-                QueueBaseOperationResult processJobResult = QueueBaseOperationResult.SendToServerFail;
-                FallbackPrinterOperationResult fallbackPrinterOperationResult = FallbackPrinterOperationResult.SendToFbPrinterSucceed;
-                var currentJob = JobsToSend.FirstOrDefault();
-
-                if (!currentJob.HasJobData)
-                {
-                    if (!await CheckForAccountingJob(currentJob))
+                    if (UniversalSettings.ServerSource != ServerSource.StandAlone)
                     {
-                        MoveJobToPendingJobsQueue(currentJob);
+                        ServerSettingsHelper.RefreshUpdateServerSettings(false);
                     }
-                }
-                else if (currentJob.PrintedToFailOver && UniversalSettings.AccountJobAfterFallbackPrint)
-                {
-                    processJobResult = await AccountFailoverPrintedJob(currentJob);
-                    if (processJobResult == QueueBaseOperationResult.Succeed)
+
+                    QueueBaseOperationResult processJobResult = QueueBaseOperationResult.SendToServerFail;
+                    FallbackPrinterOperationResult fallbackPrinterOperationResult = FallbackPrinterOperationResult.SendToFbPrinterSucceed;
+                    var currentJob = JobsToSend.FirstOrDefault();
+
+                    if (currentJob == null)
                     {
-                        RemoveLocalJob(currentJob);
+                        // Expiry or the pending thread emptied the list while this tick waited.
+                    }
+                    else if (!currentJob.HasJobData)
+                    {
+                        if (!await CheckForAccountingJob(currentJob))
+                        {
+                            MoveJobToPendingJobsQueue(currentJob);
+                        }
+                    }
+                    else if (currentJob.PrintedToFailOver && UniversalSettings.AccountJobAfterFallbackPrint)
+                    {
+                        processJobResult = await AccountFailoverPrintedJob(currentJob);
+                        if (processJobResult == QueueBaseOperationResult.Succeed)
+                        {
+                            RemoveLocalJob(currentJob);
+                        }
+                        else
+                        {
+                            MoveJobToPendingJobsQueue(currentJob);
+                        }
                     }
                     else
                     {
-                        MoveJobToPendingJobsQueue(currentJob);
-                    }
-                }
-                else
-                {
-                    processJobResult = await OnSendTimerElapsed(currentJob);
+                        processJobResult = await OnSendTimerElapsed(currentJob);
 
-                    // Fallback printing is tried only after a failed send, with a fallback printer
-                    // configured, and never twice for the same job.
-                    if (processJobResult != QueueBaseOperationResult.Succeed && _fallbackPrinter != null && !currentJob.PrintedToFailOver)
-                    {
-                        if (UniversalSettings.JobParserEnabled)
+                        // Fallback printing is tried only after a failed send, with a fallback printer
+                        // configured, and never twice for the same job.
+                        if (processJobResult != QueueBaseOperationResult.Succeed && _fallbackPrinter != null && !currentJob.PrintedToFailOver)
                         {
-                            // The job is parsed here only when no jobInfo exists yet, so
-                            // IsJobAllowedToPrint can use it.
-                            if (currentJob.ServerJobData?.jobInfo == null)
+                            if (UniversalSettings.JobParserEnabled)
                             {
-                                currentJob.UpdateFennoNoJobInfo(await CreateFennoNoJob(currentJob, UniversalSettings.JobParserEnabled));
+                                // The job is parsed here only when no jobInfo exists yet, so
+                                // IsJobAllowedToPrint can use it.
+                                if (currentJob.ServerJobData?.jobInfo == null)
+                                {
+                                    currentJob.UpdateFennoNoJobInfo(await CreateFennoNoJob(currentJob, UniversalSettings.JobParserEnabled));
+                                }
+                            }
+
+                            fallbackPrinterOperationResult = SendJobToFailOverPrinter(currentJob);
+
+                            if (fallbackPrinterOperationResult == FallbackPrinterOperationResult.SendToFbPrinterSucceed)
+                            {
+                                currentJob.Save();
+                                //it's necessary wait until user accounting the job
+                                if (UniversalSettings.AccountJobAfterFallbackPrint)
+                                {
+                                    MoveJobToPendingJobsQueue(currentJob);                            
+                                }
+                                else
+                                {
+                                    RemoveLocalJob(currentJob);
+                                }
                             }
                         }
 
-                        fallbackPrinterOperationResult = SendJobToFailOverPrinter(currentJob);
-
-                        if (fallbackPrinterOperationResult == FallbackPrinterOperationResult.SendToFbPrinterSucceed)
+                        // && binds tighter than ||, so this reads (server failed and no fallback
+                        // printer) or (fallback printer exists and its result is not
+                        // SendToFbPrinterSucceed). The result starts as SendToFbPrinterSucceed, so
+                        // with a fallback printer nobody is prompted when the server send succeeded or
+                        // the job was already printed to the failover printer.
+                        if (processJobResult != QueueBaseOperationResult.Succeed && _fallbackPrinter == null || _fallbackPrinter != null && fallbackPrinterOperationResult != FallbackPrinterOperationResult.SendToFbPrinterSucceed)
                         {
-                            currentJob.Save();
-                            //it's necessary wait until user accounting the job
-                            if (UniversalSettings.AccountJobAfterFallbackPrint)
-                            {
-                                MoveJobToPendingJobsQueue(currentJob);                            
-                            }
-                            else
-                            {
-                                RemoveLocalJob(currentJob);
-                            }
+                            KeepOrDiscardJob(currentJob, fallbackPrinterOperationResult);
                         }
                     }
-
-                    // && binds tighter than ||, so this reads (server failed and no fallback
-                    // printer) or (fallback printer exists and its result is not
-                    // SendToFbPrinterSucceed). The result starts as SendToFbPrinterSucceed, so
-                    // with a fallback printer nobody is prompted when the server send succeeded or
-                    // the job was already printed to the failover printer.
-                    if (processJobResult != QueueBaseOperationResult.Succeed && _fallbackPrinter == null || _fallbackPrinter != null && fallbackPrinterOperationResult != FallbackPrinterOperationResult.SendToFbPrinterSucceed)
-                    {
-                        KeepOrDiscardJob(currentJob, fallbackPrinterOperationResult);
-                    }
                 }
+            }
+            catch (Exception x)
+            {
+                // An async void handler must not let an exception escape, or the process ends.
+                Log.Error("Error while processing the job list", x);
             }
 
             Processing = false;
@@ -766,7 +787,10 @@ namespace FennoNo.AllaTia.Library.Service.Queues
             }
 
             Log.Debug("Adding job to processing list");
-            Jobs.Add(job);
+            lock (_jobsLock)
+            {
+                Jobs.Add(job);
+            }
         }
 
         private void DeleteJobInServer(SpsJob job, string serverJobId, bool isExpiration)
@@ -815,7 +839,10 @@ namespace FennoNo.AllaTia.Library.Service.Queues
         }
         private void RemoveLocalJob(SpsJob job)
         {
-            Jobs.Remove(job);
+            lock (_jobsLock)
+            {
+                Jobs.Remove(job);
+            }
             Log.Debug("Job " + job.LocalJobId + " removed from processing list");
 
             job.Dispose();
@@ -897,7 +924,12 @@ namespace FennoNo.AllaTia.Library.Service.Queues
                     // The snapshot is taken before removing so Jobs can change during the loop.
                     // The first removal that throws ends the whole pass, and the remaining expired
                     // jobs wait for the next hourly run.
-                    foreach (var expiredJob in Jobs.Where(x => DateTime.Now > x.JobExpirationDate).ToArray())
+                    SpsJob[] expiredJobs;
+                    lock (_jobsLock)
+                    {
+                        expiredJobs = Jobs.Where(x => DateTime.Now > x.JobExpirationDate).ToArray();
+                    }
+                    foreach (var expiredJob in expiredJobs)
                     {
                         Log.Debug("Job " + expiredJob.LocalJobId + " expired");
                         RemoveJob(expiredJob, true);
@@ -967,13 +999,18 @@ namespace FennoNo.AllaTia.Library.Service.Queues
             }
             else
             {
-                return Jobs.OrderBy(x => x.JobCreationDate).FirstOrDefault();
+                lock (_jobsLock)
+                {
+                    return Jobs.OrderBy(x => x.JobCreationDate).FirstOrDefault();
+                }
             }
         }
 
         public virtual void Dispose()
         {
             _jobCleanupTimer.Stop();
+            _resendTimer.Stop();
+            listener.UnRegisterChannel(SpsToastNotificationReturn);
 
             // dont dispose job folder!
 

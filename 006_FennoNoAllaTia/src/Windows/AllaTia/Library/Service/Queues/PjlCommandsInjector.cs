@@ -43,7 +43,7 @@ namespace FennoNo.AllaTia.Windows.AllaTia.Library.Service.Queues
 			bool pclHeader = false;
 			using (var sr = new StreamReader(sourceData, Encoding.Default))
 			{
-				using (var sw = new StreamWriter(new FileStream(targetInjected, FileMode.OpenOrCreate), Encoding.Default))
+				using (var sw = new StreamWriter(new FileStream(targetInjected, FileMode.Create), Encoding.Default))
 				{
 					// This is needed for right split up pjl commands while inject it.
 					sw.NewLine = "\n";

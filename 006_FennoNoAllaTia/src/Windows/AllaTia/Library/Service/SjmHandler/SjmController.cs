@@ -153,6 +153,8 @@ namespace FennoNo.AllaTia.Windows.AllaTia.Library.Service.SjmHandler
                 Log.Info($"Job ID {fennonoJob.id} IPC SjmController Print command sent to SJM: {messageRequest}");
 
                 var broadcaster = Client.Broadcasters.GetBroadcasterForMode(XDTransportMode.Compatibility);
+                // A reply that came after an earlier request timed out must not answer this one.
+                SjmWaitHandle.Reset();
                 broadcaster.SendToChannel(SjmRequestChannelName, messageRequest);
 
                 // Waits one minute longer than SjmInactivityTimeout; with a setting of 5 it waits
