@@ -265,7 +265,7 @@ namespace AllaTia.FallBackSettings
             }
             catch (Exception ex)
             {
-                log.WarnFormat("Error while loading the last printer selected.", ex.Message);
+                log.WarnFormat("Error while loading the last printer selected. {0}", ex.Message);
             }
         }
 
@@ -308,7 +308,14 @@ namespace AllaTia.FallBackSettings
 
         private void Print_Click(object sender, RoutedEventArgs e)
         {
-            // Relies on SelectedPrinter being set; the Print button is enabled only while it is.
+            // The availability check may drop the selection while Print is still enabled; that
+            // click answers as Close does.
+            if (SelectedPrinter == null)
+            {
+                CloseBtn_Click(sender, e);
+                return;
+            }
+
             PrinterSettings selectedPrinterSettings = new PrinterSettings
             {
                 PrinterAddress = SelectedPrinter.IpAddress
@@ -326,7 +333,7 @@ namespace AllaTia.FallBackSettings
             }
             catch (Exception ex)
             {
-                log.WarnFormat("Error while storing the config file " + SelectedPrinter.IpAddress + " to file " + this.ConfigurationFile + ". ", ex.Message);
+                log.WarnFormat("Error while storing the config file {0} to file {1}. {2}", SelectedPrinter.IpAddress, this.ConfigurationFile, ex.Message);
             }
 
             // The address is sent even if saving failed; a null address goes out as an empty
@@ -440,18 +447,14 @@ namespace AllaTia.FallBackSettings
         private void CalculatePosition()
         {
             // Queued at Background priority so it runs after layout, when ActualWidth and
-            // ActualHeight are known and the window has a PresentationSource.
+            // ActualHeight are known.
             this.Dispatcher.BeginInvoke(DispatcherPriority.Background, (Action)(() =>
             {
+                // WorkArea is already in device-independent units, as Left and Top are.
                 var workingArea = SystemParameters.WorkArea;
-                var transform =
-                    PresentationSource.FromVisual(this).CompositionTarget
-                        .TransformFromDevice;
-                var corner = transform.Transform(new System.Windows.Point(
-                    workingArea.Right, workingArea.Bottom));
+                var corner = new System.Windows.Point(workingArea.Right, workingArea.Bottom);
 
-                // With an identity transform, a work area ending at 1920×1040 and a 300×200 window
-                // give Left 1620 and Top 840.
+                // A work area ending at 1920×1040 and a 300×200 window give Left 1620 and Top 840.
                 this.Left = corner.X - this.ActualWidth;
                 this.Top = corner.Y - this.ActualHeight;
             }));

@@ -158,7 +158,7 @@ namespace AllaTia.FallBackSettings
             {
                 // Missing or malformed JSON only logs; the box stays empty and Print stays
                 // disabled.
-                log.WarnFormat("Error while loading the last printer selected.", ex.Message);
+                log.WarnFormat("Error while loading the last printer selected. {0}", ex.Message);
             }
         }
 
@@ -188,7 +188,7 @@ namespace AllaTia.FallBackSettings
             }
             catch (Exception ex)
             {
-                log.WarnFormat("Error while storing the config file " + textPrinterIp.Text + " to file " + this.CfgFile + ". ", ex.Message);
+                log.WarnFormat("Error while storing the config file {0} to file {1}. {2}", textPrinterIp.Text, this.CfgFile, ex.Message);
             }
 
             // Sent even if saving failed.
@@ -217,12 +217,9 @@ namespace AllaTia.FallBackSettings
         {
             Dispatcher.BeginInvoke(DispatcherPriority.Background, (Action)(() =>
             {
+                // WorkArea is already in device-independent units, as Left and Top are.
                 var workingArea = SystemParameters.WorkArea;
-                var transform =
-                    PresentationSource.FromVisual(this).CompositionTarget
-                        .TransformFromDevice;
-                var corner = transform.Transform(new System.Windows.Point(
-                    workingArea.Right, workingArea.Bottom));
+                var corner = new System.Windows.Point(workingArea.Right, workingArea.Bottom);
 
                 this.Left = corner.X - this.ActualWidth;
                 this.Top = corner.Y - this.ActualHeight;

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Microsoft.Win32;
 
@@ -52,10 +53,10 @@ namespace UninstallSjmSps
                         using (var foundKey = uninstallKey.OpenSubKey(foundKeyName))
                         {
                             var command = (string)foundKey.GetValue("UninstallString");
-                            // A command beginning "msiexec.exe /i" becomes "msiexec.exe /x ...
-                            // /quiet". For other commands, ".exe /i" is replaced by ".exe\" /x", a
-                            // leading quote is added and " /quiet" is appended. Anything else is
-                            // run unchanged.
+                            // A command beginning "msiexec.exe /i", in any case, becomes
+                            // "msiexec.exe /x ... /quiet". For other commands, ".exe /i" is replaced
+                            // by ".exe\" /x", a leading quote is added and " /quiet" is appended.
+                            // Anything else is run unchanged.
                             command = ChangeCommandToSilentUninstall(command);
                             _logger.WriteLine("Found uninstall command in key " + foundKeyName);
                             ExecuteCommand(command);
@@ -132,6 +133,7 @@ namespace UninstallSjmSps
             }
 
             process.WaitForExit();
+            process.Dispose();
         }
 
         public void DeleteDirectory(string path)
@@ -206,13 +208,14 @@ namespace UninstallSjmSps
 
         private string ChangeCommandToSilentUninstall(string command)
         {
-            if (command.StartsWith("msiexec.exe /i"))
+            // Uninstall entries usually write "MsiExec.exe /I{...}", so case is ignored.
+            if (command.StartsWith("msiexec.exe /i", StringComparison.OrdinalIgnoreCase))
             {
-                return command.Replace("msiexec.exe /i", "msiexec.exe /x") + " /quiet";
+                return Regex.Replace(command, "msiexec\\.exe /i", "msiexec.exe /x", RegexOptions.IgnoreCase) + " /quiet";
             }
-            else if (command.IndexOf(".exe /i") != -1)
+            else if (command.IndexOf(".exe /i", StringComparison.OrdinalIgnoreCase) != -1)
             {
-                return "\"" + command.Replace(".exe /i", ".exe\" /x") + " /quiet";
+                return "\"" + Regex.Replace(command, "\\.exe /i", ".exe\" /x", RegexOptions.IgnoreCase) + " /quiet";
             }
             else
             {

@@ -44,6 +44,23 @@ namespace UninstallSjmSps.Tests
         }
 
         [Fact]
+        public void AMixedCaseMsiCommandRunsAsASilentUninstall()
+        {
+            // Mono gives registry key names back in lower case, so the entry's name is written so.
+            const string entry = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\uninstalltestbrand mixedcase";
+            using (var key = Registry.LocalMachine.CreateSubKey(entry))
+            {
+                key.SetValue("UninstallString", "MsiExec.exe /I{11111111-2222-3333-4444-555555555555}");
+            }
+            var log = Path.GetTempFileName();
+
+            new Tools(new Logger(log)).SearchAndRunUninstallers("uninstalltestbrand mixedcase");
+            Registry.LocalMachine.DeleteSubKeyTree(entry);
+
+            Assert.Contains("Executing command msiexec.exe /x{11111111-2222-3333-4444-555555555555} /quiet", File.ReadAllText(log));
+        }
+
+        [Fact]
         public void OnlyRunUninstallSjmLeavesTheBrandKeys()
         {
             Run(true);

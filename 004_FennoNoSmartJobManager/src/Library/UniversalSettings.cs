@@ -237,13 +237,17 @@ namespace FennoNo.SmartJobManager.Library
             {
                 if (loadedSettings?.UserAuthInfo == null)
                 {
+                    // Only the stored login is read again; the other settings stay as loaded.
                     if (Constants.CurrentPlatform == Constants.Platforms.Windows)
-                        _loadedSettings = UniversalSettingsExtensions.LoadWindowsRegisterSettings();
+                    {
+                        if (_loadedSettings != null)
+                            _loadedSettings.UserAuthInfo = UniversalSettingsExtensions.LoadWindowsRegisterSettings()?.UserAuthInfo;
+                    }
                     else
                         LoadUserAuthInfoForMac();
                 }
 
-                return loadedSettings.UserAuthInfo != null;
+                return loadedSettings?.UserAuthInfo != null;
             }
         }
 
@@ -514,7 +518,7 @@ namespace FennoNo.SmartJobManager.Library
             log.Debug("operation system version: " + osVersion);
             try
             {
-                GetSettings(Registry.CurrentUser);
+                GetSettings(Registry.CurrentUser)?.Dispose();
                 using (var keyLogin = Registry.CurrentUser?.CreateSubKey(
                     $"Software\\{Constants.Branding}\\AllaTia\\Settings\\Login",
                     RegistryKeyPermissionCheck.ReadWriteSubTree))
@@ -622,8 +626,10 @@ namespace FennoNo.SmartJobManager.Library
                 RememberMe = int.Parse((string)settReg.GetValue(RememberMe)),
                 EnabledDeletePendingJobs = int.Parse((string)settReg.GetValue(EnabledDeletePendingJobs)),
                 IdleClientTimeChecker = int.Parse((string)settReg.GetValue(IdleClientTime)),
-                ConnectAfterStart = int.Parse((string)settReg.GetValue("ConnectAfterStart")),
-                ServerSourceType = (ServerSource)int.Parse((string)settReg.GetValue("ServerSource")),
+                // StoreInRegistry writes no ConnectAfterStart, ServerSource or ServerSSL: missing is 0.
+                ConnectAfterStart = int.Parse((string)settReg.GetValue("ConnectAfterStart", "0")),
+                ServerSourceType = (ServerSource)int.Parse((string)settReg.GetValue("ServerSource", "0")),
+                SetupSsl = int.Parse((string)settReg.GetValue(ServerSSL, "0")),
             };
         }
 

@@ -138,7 +138,8 @@ namespace ToastNotification
         /// <param name="e"></param>
         private void CloseWindowTimer_Tick(object sender, EventArgs e)
         {
-            // Close goes through the Closing handler, so the fade-out runs first.
+            // One tick is enough; Close goes through the Closing handler, so the fade-out runs first.
+            closeWindowTimer.Stop();
             this.Close();
         }
 
@@ -149,6 +150,7 @@ namespace ToastNotification
         /// <param name="e"></param>
         private void ToastNotificationWindow_MouseDown(object sender, MouseButtonEventArgs e)
         {
+            closeWindowTimer.Stop();
             this.Close();
         }
 
@@ -197,10 +199,8 @@ namespace ToastNotification
             this.Dispatcher.BeginInvoke(DispatcherPriority.Background, (Action)(() =>
             {
                 var desktopWorkingArea = SystemParameters.WorkArea;
-                // Maps the work-area corner through the window's device transform before it is
-                // used with Left and Top.
-                var transform = PresentationSource.FromVisual(this).CompositionTarget.TransformFromDevice;
-                var corner = transform.Transform(new Point(desktopWorkingArea.Right, desktopWorkingArea.Bottom));
+                // WorkArea is already in device-independent units, as Left and Top are.
+                var corner = new Point(desktopWorkingArea.Right, desktopWorkingArea.Bottom);
 
                 // Leaves a 10-unit gap from the right and bottom edges; with corner.X 1920 and
                 // width 350, Left becomes 1560.

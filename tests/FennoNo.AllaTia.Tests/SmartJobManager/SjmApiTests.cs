@@ -24,7 +24,8 @@ namespace FennoNo.AllaTia.Tests.SmartJobManager
     {
         private readonly HttpListener _server = new HttpListener();
         private readonly ConcurrentQueue<(string Request, string Authorization, string Body)> _requests = new ConcurrentQueue<(string, string, string)>();
-        private Func<string, (int Status, string Json)> _scriptAnswer;
+        private Func<string, (int Status, string Json)> _scriptAnswer = body => (200, "{\"count\":0,\"scripts\":[]}");
+        private (int, string) _processAnswer = (200, "{\"count\":1,\"scripts\":[{\"jobId\":41,\"fieldSets\":[{\"id\":\"tray\",\"fields\":[{\"name\":\"a4\",\"type\":504},{\"name\":\"a3\",\"type\":504}]}]}]}");
 
         public SjmApiTests()
         {
@@ -92,8 +93,8 @@ namespace FennoNo.AllaTia.Tests.SmartJobManager
             if (request.StartsWith("GET /api/v3/jobs/paused?"))
                 return (200, "{\"jobs\":[{\"id\":41,\"name\":\"report.pdf\",\"queueId\":3,\"pageCount\":2,\"copies\":1,\"owner\":{\"id\":7}}]}");
             if (request == "POST /api/v3/jobs/process")
-                return (200, "{\"count\":1,\"scripts\":[{\"jobId\":41,\"fieldSets\":[{\"id\":\"tray\",\"fields\":[{\"name\":\"a4\",\"type\":504},{\"name\":\"a3\",\"type\":504}]}]}]}");
-            if (request == "POST /api/v3/jobs/41/script")
+                return _processAnswer;
+            if (request.StartsWith("POST /api/v3/jobs/") && request.EndsWith("/script"))
                 return _scriptAnswer(body);
             if (request.StartsWith("GET /api/v3/projects?"))
                 return (200, "{\"projects\":[{\"id\":5,\"name\":\"Lab 2\"}]}");
@@ -101,7 +102,8 @@ namespace FennoNo.AllaTia.Tests.SmartJobManager
         }
 
         /// <summary>
-        /// Answers each question with its field of that name, or cancels it when the name is null.
+        /// Answers each question with its field of that name (none for ""), or cancels it when the
+        /// name is null.
         /// </summary>
         private static EventHandler<NotificationProviderBlockObject> Answering(params string[] answers)
         {
@@ -111,7 +113,7 @@ namespace FennoNo.AllaTia.Tests.SmartJobManager
                 var answer = answers[next++];
                 if (answer != null)
                 {
-                    e.Question.Fields.Single(x => x.Name == answer).Value = true;
+                    if (answer != "") e.Question.Fields.Single(x => x.Name == answer).Value = true;
                     e.UserAnswered = true;
                 }
                 e.Value = true;
@@ -166,6 +168,22 @@ namespace FennoNo.AllaTia.Tests.SmartJobManager
 
             _scriptAnswer = body => (205, "{\"message\":\"the job changed\"}");
             Assert.False(await PrintAnswering("a4"));
+        }
+
+        [Fact]
+        public async Task AQuestionAnsweredWithNothingSelectedIsNotAskedAgainForTheNextJob()
+        {
+            var tray = "{\"id\":\"tray\",\"fields\":[{\"name\":\"a4\",\"type\":504}]}";
+            _processAnswer = (200, "{\"count\":2,\"scripts\":[{\"jobId\":41,\"fieldSets\":[" + tray + "]},{\"jobId\":42,\"fieldSets\":[" + tray + "]}]}");
+
+            Assert.True(await PrintAnswering(""));
+            Assert.Contains(_requests, r => r.Request == "POST /api/v3/jobs/42/script");
+        }
+
+        [Fact]
+        public async Task DownloadOfAMissingFileFails()
+        {
+            await Assert.ThrowsAsync<System.Net.Http.HttpRequestException>(() => ApiCallerAccessor.Caller.DownloadFile("/missing.png"));
         }
 
         [Theory]

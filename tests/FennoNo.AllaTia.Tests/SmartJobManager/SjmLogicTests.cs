@@ -21,15 +21,76 @@ namespace FennoNo.AllaTia.Tests.SmartJobManager
             // A price is made for the session's user, so the session manager needs its settings.
             TestEnvironment.InstallSettings();
             var prices = new UserPriceList { counterPrice = new List<double> { 0.1, 0.5, 0, 0, 0, 0, 0.02 } };
-            var job = new Job { PageCount = 10, ColorCount = 4, Copies = 2, Paper = 6, Duplex = true };
+            // Clicks: 5 mono and 4 colour pages, two clicks each, two copies; paper: 5 sheets a copy.
+            var job = new Job { PageCount = 9, ColorCount = 4, Copies = 2, Paper = 6, Duplex = true };
 
             PriceCalculator.UpdateJobPrice(job, prices);
-            Assert.Equal(10.5, job.PriceRange.Min, 6);
+            Assert.Equal(2 + 8 + 0.2, job.PriceRange.Min, 6);
 
             var old = job.PriceRange;
             job.Paper = 7;
             PriceCalculator.UpdateJobPrice(job, prices);
             Assert.Same(old, job.PriceRange);
+        }
+
+        [Fact]
+        public void OfflineQuotaIsLoweredForEveryCopy()
+        {
+            var cache = new CacheManager();
+            var limits = new AccountLimits { Total = 100, Color = 50, Mono = 50 };
+            cache.User.Accounts = new List<Account> { new Account { Type = "quota", Reference = "q1", Limits = limits } };
+
+            cache.DecreaseAccountLimitsOffline(new Job { PageCount = 10, ColorCount = 4, Copies = 2 }, "q1");
+
+            Assert.Equal((80, 42, 38), (limits.Total, limits.Color, limits.Mono));
+        }
+
+        [Fact]
+        public void MachineSettingsAreReadWithoutTheValuesSetupLeavesOut()
+        {
+            TestEnvironment.InstallSettings(@"Settings\ServerSSL=1");
+            using (var settings = Microsoft.Win32.Registry.LocalMachine.OpenSubKey($@"Software\{Constants.Branding}\AllaTia\Settings", true))
+            {
+                settings.DeleteValue("ConnectAfterStart");
+                settings.DeleteValue("ServerSource");
+            }
+
+            var loaded = UniversalSettingsExtensions.LoadWindowsRegisterSettings();
+            TestEnvironment.InstallSettings(@"Settings\ServerSSL=0");
+
+            Assert.Equal((0, 1), (loaded.ConnectAfterStart, loaded.SetupSsl));
+        }
+
+        [Fact]
+        public void LookingForAStoredLoginKeepsTheSettingsInMemory()
+        {
+            UniversalSettings.ResetUserAuthInfoSettings();
+            var port = UniversalSettings.Port;
+            UniversalSettings.Port = 1234;
+            try
+            {
+                Assert.False(UniversalSettings.HasUserAuthenticationInfo);
+                Assert.Equal(1234, UniversalSettings.Port);
+            }
+            finally
+            {
+                UniversalSettings.Port = port;
+            }
+        }
+
+        [Fact]
+        public void ResettingTheLanguageRestoresTheOriginalOne()
+        {
+            var controller = new FennoNo.SmartJobManager.Windows.Control.LanguageController();
+            controller.ChangeCulture("de");
+            controller.ChangeCulture();
+            Assert.NotEqual("de", System.Globalization.CultureInfo.CurrentUICulture.Name);
+        }
+
+        [Fact]
+        public void ASessionForAUserAloneCanBeDisposed()
+        {
+            new FennoNo.SmartJobManager.Library.Session.UserSession(new User { Id = 7, Username = "bob" }).Dispose();
         }
 
         [Fact]

@@ -339,7 +339,7 @@ namespace FennoNo.SmartJobManager.Library.ApiCaller
         {
             await _tokenManager.RefreshTokenAsync(TokenType.ClientCredentials);
             //Updating user policies is just in v3.
-            var userResult = await _ccHttpClientV3.GetAsync<UserCollection>("users/find?username=" + username + "&include=policies", ignoreCodes: HttpStatusCode.NotFound);
+            var userResult = await _ccHttpClientV3.GetAsync<UserCollection>("users/find?username=" + Uri.EscapeDataString(username) + "&include=policies", ignoreCodes: HttpStatusCode.NotFound);
 
             // A 404 is passed as an ignored code, and a null result yields null. When several
             // users match, the first one is returned.
@@ -402,12 +402,12 @@ namespace FennoNo.SmartJobManager.Library.ApiCaller
         public async Task<List<UserBasicInfo>> GetUsers(int limit, string searchString = null, SearchMode searchMode = SearchMode.Contains, SearchProperty searchProperty = SearchProperty.Code)
         {
             await _tokenManager.RefreshTokenAsync(TokenType.ClientCredentials);
-            // Results always start at offset 0. The search string is appended as given, and
-            // searchMode and searchProperty do not affect the request.
+            // Results always start at offset 0. The search string is escaped, and searchMode and
+            // searchProperty do not affect the request.
             var queryParams = $"queues/udt:sjm/users?start=0&limit={limit}";
             if (!string.IsNullOrEmpty(searchString))
             {
-                queryParams += $"&query={searchString}";
+                queryParams += $"&query={Uri.EscapeDataString(searchString)}";
             }
 
 
@@ -480,6 +480,7 @@ namespace FennoNo.SmartJobManager.Library.ApiCaller
             var requestMsg = new HttpRequestMessage(HttpMethod.Get, BaseAddress + source);
 
             var response = await http.SendAsync(requestMsg);
+            response.EnsureSuccessStatusCode();
 
             return await response.Content.ReadAsStreamAsync();
         }

@@ -173,7 +173,7 @@ namespace FennoNo.SmartJobManager.Library.Notification {
             }
             if (UniversalSettings.AuthenticationType != UniversalSettings.AuthenticationModes.MachineSession) {
                 //filters jobs to TS
-                if (SessionManager.CurrentSession?.UserId != 0) {
+                if ((SessionManager.CurrentSession?.UserId ?? 0) != 0) {
                     // Outside machine-session mode, and when the user id is not 0, only jobs owned
                     // by id 4 or by the current user are kept.
                     jobs = jobs.Where(j => j.Owner.Id == 4 || j.Owner.Id == SessionManager.CurrentSession.UserId).ToList();
@@ -265,11 +265,11 @@ namespace FennoNo.SmartJobManager.Library.Notification {
                     }
                 }
             }
-            var printResult = await ApiCallerAccessor.Caller.PrintJobs(listToPrint, username, project, account, null);
-            // A job is always compatible with itself, so its id is in the list. Dropping it here
-            // leaves it to UnloadJob below, which also runs JobFinish on it.
-            listToPrint.Remove(job.Id);
             try {
+                var printResult = await ApiCallerAccessor.Caller.PrintJobs(listToPrint, username, project, account, null);
+                // A job is always compatible with itself, so its id is in the list. Dropping it here
+                // leaves it to UnloadJob below, which also runs JobFinish on it.
+                listToPrint.Remove(job.Id);
                 if (await QuestionManager.ManageQuestionsAsync(printResult)) { // job id deleted => SmartJobManagerApiException is thrown 
                     lock (jobsLock) {
                         jobsNeedingAction
@@ -277,13 +277,18 @@ namespace FennoNo.SmartJobManager.Library.Notification {
                             .ToList()
                             .ForEach(x => jobsNeedingAction.Remove(x));
                     }
+                    CurrentJobId = null;
+                    UnloadJob(job);
                 }
-                CurrentJobId = null;
-                UnloadJob(job);
             } catch (SmartJobManagerApiException e) {
+                // As in Print: ResetContent resets the job, other API errors go to the caller.
                 if (e.StatusCode == HttpStatusCode.ResetContent) {
                     ResetJob(job);
+                } else {
+                    throw;
                 }
+            } finally {
+                CurrentJobId = null;
             }
         }
         public static void DeleteAll() {

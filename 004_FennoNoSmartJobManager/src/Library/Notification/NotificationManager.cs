@@ -54,7 +54,9 @@ namespace FennoNo.SmartJobManager.Library.Notification
                 if (answers.ContainsKey(question.Id))
                 {
                     string answer = answers[question.Id];
-                    question.Fields.FirstOrDefault(x => x.Name == answer).Value = true;
+                    // A question answered with no field selected recorded null, and selects none.
+                    var answeredField = question.Fields.FirstOrDefault(x => x.Name == answer);
+                    if (answeredField != null) answeredField.Value = true;
                     continue;
                 }
 

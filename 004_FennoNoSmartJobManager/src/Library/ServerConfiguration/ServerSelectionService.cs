@@ -72,7 +72,8 @@ namespace FennoNo.SmartJobManager.Library.ServerConfiguration
                 var ipAddress = IPAddress.Parse(ipAddressStr);
                 foreach (var serverInfo in Servers)
                 {
-                    var ipNetwork = IPNetwork.Parse(serverInfo.Subnet);
+                    // A malformed subnet row is skipped, so the rows after it are still checked.
+                    if (!IPNetwork.TryParse(serverInfo.Subnet, out IPNetwork ipNetwork)) continue;
                     if (ipNetwork.Contains(ipAddress))
                     {
                         _log.Info($"Matched ip address {ipAddress} to subnet {ipNetwork}");

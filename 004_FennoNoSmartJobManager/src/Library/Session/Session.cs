@@ -62,7 +62,7 @@ namespace FennoNo.SmartJobManager.Library.Session
             {
                 _user = Task.Run(() =>
                 {
-                    return ApiCallerAccessor.Caller.GetUser(User.Username, true);
+                    return ApiCallerAccessor.Caller.GetUser(_user.Username, true);
                 }).Result;
                 UserId = _user.Id;
             }
@@ -112,9 +112,9 @@ namespace FennoNo.SmartJobManager.Library.Session
                 var action = JsonConvert.DeserializeObject<PopupAction>(p.Message);
                 JobManager.ShowNotification(action);
             }
-            catch
+            catch (Exception e)
             {
-                log.Error("Invalid data received for popup action");
+                log.Error("Invalid data received for popup action", e);
             }
         }
 

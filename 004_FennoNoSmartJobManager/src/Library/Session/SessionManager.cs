@@ -490,9 +490,11 @@ namespace FennoNo.SmartJobManager.Library.Session
 
                     try
                     {
-                        ServiceController sc = new ServiceController(ServiceName);
-                        IsConnectedToService =
-                            sc.Status == ServiceControllerStatus.Running;
+                        using (ServiceController sc = new ServiceController(ServiceName))
+                        {
+                            IsConnectedToService =
+                                sc.Status == ServiceControllerStatus.Running;
+                        }
                     }
                     catch (Exception e)
                     {

@@ -104,8 +104,8 @@ namespace FennoNo.SmartJobManager.Library.Session
                 _sessionTimer.Stop();
                 _sessionTimer.Dispose();
             }
-            _sessionKeepAliveTimer.Stop();
-            _sessionKeepAliveTimer.Dispose();
+            _sessionKeepAliveTimer?.Stop();
+            _sessionKeepAliveTimer?.Dispose();
             JobManager.JobsListChanged -= JobManager_JobsListChanged;
             base.Dispose();
         }

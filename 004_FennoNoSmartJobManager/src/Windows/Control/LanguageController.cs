@@ -10,8 +10,8 @@ namespace FennoNo.SmartJobManager.Windows.Control;
 public class LanguageController : ILanguageController
 {
     /// <summary>
-    /// Captured on the first read and never refreshed, so later culture changes don't alter it; it
-    /// only holds the Windows setting if read before any change.
+    /// Captured before the first change of culture and never refreshed, so it holds the Windows
+    /// setting.
     /// </summary>
     private static CultureInfo _originalCultureInfo;
 
@@ -46,6 +46,7 @@ public class LanguageController : ILanguageController
     /// <param name="selectCulture"></param>
     public static void ChangeCulture(CultureInfo selectCulture)
     {
+        _originalCultureInfo ??= CultureInfo.CurrentUICulture;
         // Resources.Culture steers resource lookups on any thread; the Default* pair covers
         // threads that never set their own culture.
         Resources.Culture = selectCulture;

@@ -182,18 +182,18 @@ namespace FennoNo.SmartJobManager.Windows.External
                     // Only limits that are set are lowered; null ones stay null.
                     if (account.Limits.Total != null)
                     {
-                        account.Limits.Total = account.Limits.Total - job.PageCount;
+                        account.Limits.Total = account.Limits.Total - job.PageCount * job.Copies;
                     }
 
                     if (account.Limits.Color != null)
                     {
-                        account.Limits.Color -= job.ColorCount;
+                        account.Limits.Color -= job.ColorCount * job.Copies;
                     }
 
                     if (account.Limits.Mono != null)
                     {
-                        // Mono takes the non-colour pages: 10 pages with 4 colour lowers it by 6.
-                        account.Limits.Mono -= job.PageCount - job.ColorCount;
+                        // Mono takes the non-colour pages: 10 pages with 4 colour lowers it by 6 a copy.
+                        account.Limits.Mono -= (job.PageCount - job.ColorCount) * job.Copies;
                     }
 
                     if (account.Limits.Price != null)

@@ -82,6 +82,8 @@ namespace FennoNo.SmartJobManager.Windows.External
 		public void Close()
 		{
 			_listener.UnRegisterChannel(RequestChannelName);
+			_listener.UnRegisterChannel(ServerSettingsResponseChannel);
+			_listener.MessageReceived -= ListenerOnMessageReceived;
 			_log.Debug($"Unregistered listener to channel {RequestChannelName}.");
 			_log.Debug($"Unregistered broadcaster to channel {ResponseChannelName}.");
 		}

@@ -38,10 +38,10 @@ namespace FennoNo.SmartJobManager.Windows.External
 
 			if (job.Duplex != null)
 			{
-				if ((bool)job.Duplex) pageCount = pageCount / 2;
+				if ((bool)job.Duplex) pageCount = (pageCount + 1) / 2;
 			}
 
-			var paperPrice = counterPrices[paperIndex] * pageCount;
+			var paperPrice = counterPrices[paperIndex] * pageCount * multiCopy;
 
 			var price = colorPrice + monoPrice + paperPrice;
 

@@ -734,6 +734,8 @@ namespace FennoNo.SmartJobManager.Windows.UI
         /// </summary>
         private void JobManager_CurrentJobUpdated(object sender, Job e)
         {
+            _job.JobCompleted -= CloseNotificationWindow;
+            _job.JobReseted -= ShowedJob_JobReseted;
             _job = e;
             _job.JobCompleted += CloseNotificationWindow;
             _job.JobReseted += ShowedJob_JobReseted;
@@ -783,6 +785,8 @@ namespace FennoNo.SmartJobManager.Windows.UI
         private void NotificationWindowElement_Unloaded(object sender, RoutedEventArgs e)
         {
             WindowTools.OnNotificationMouseOverChange -= NotificationWindow_OnNotificationMouseOverChange;
+            // Loaded subscribes every window, external ones too.
+            JobManager.JobsListChanged -= JobManager_JobsListChanged;
 
             if (!IsExternal)
             {

@@ -36,8 +36,7 @@ namespace FennoNo.SmartJobManager.Windows.UI.Controls
         {
             InitializeComponent();
 
-            // The subscription is made once in the constructor and removed on Unloaded. A control
-            // that is unloaded and loaded again no longer receives questions.
+            // The subscription is removed on Unloaded and made again on Loaded.
             NotificationProvider.QuestionDisplayRequested += NotificationProvider_QuestionDisplayRequested;
         }
 
@@ -102,6 +101,13 @@ namespace FennoNo.SmartJobManager.Windows.UI.Controls
             questionAnswered.Value = true;
             DisplayedQuestion = null;
             questionAnswered = null;
+        }
+
+        private void UserControl_Loaded(object sender, RoutedEventArgs e)
+        {
+            // Removed first, so the first Loaded after the constructor keeps a single subscription.
+            NotificationProvider.QuestionDisplayRequested -= NotificationProvider_QuestionDisplayRequested;
+            NotificationProvider.QuestionDisplayRequested += NotificationProvider_QuestionDisplayRequested;
         }
 
         private void UserControl_Unloaded(object sender, RoutedEventArgs e)
