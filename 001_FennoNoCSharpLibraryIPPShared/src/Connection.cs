@@ -22,7 +22,7 @@ namespace FennoNo.CSharp.Library.IPP.Shared
         #region Constructor
 
         /// <summary>
-        /// Default initialization of Connction class object.
+        /// Default initialization of Connection class object.
         /// </summary>
         public Connection()
         {
@@ -30,7 +30,7 @@ namespace FennoNo.CSharp.Library.IPP.Shared
         }
 
         /// <summary>
-        /// Define your own HttpClient for Connection class objeect to use.
+        /// Define your own HttpClient for Connection class object to use.
         /// </summary>
         /// <param name="customClient"></param>
         public Connection(HttpClient customClient)
@@ -54,7 +54,7 @@ namespace FennoNo.CSharp.Library.IPP.Shared
         /// <param name="data">Stream of data that should be printed on the printer</param>
         public void SendData(string address, Request req, Stream data)
         {
-            //Usually , the address is provided with protocol “ipp://”; however,
+            //Usually, the address is provided with protocol “ipp://”; however,
             //FennoNo server accepts http or https protocol as well
             address = Regex.Replace(address, "^ipp", "http", RegexOptions.IgnoreCase);
 
