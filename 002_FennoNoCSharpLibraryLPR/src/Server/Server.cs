@@ -90,7 +90,7 @@ namespace FennoNo.CSharp.Library.LPR.Server
                 try
                 {
                     TcpClient client = await _listener.AcceptTcpClientAsync();
-                    log.Debug($"Connection accepted");
+                    log.Debug("Connection accepted");
                     lock (_locker)
                     {
                         HandleClient(client, ct);
@@ -98,7 +98,7 @@ namespace FennoNo.CSharp.Library.LPR.Server
                 }
                 catch (ObjectDisposedException)
                 {
-                    log.Info($"LPR server is being stopped, listener has been closed");
+                    log.Info("LPR server is being stopped, listener has been closed");
                     return;
                 }
                 catch (Exception ex)
@@ -138,7 +138,7 @@ namespace FennoNo.CSharp.Library.LPR.Server
         private void SendAck(NetworkStream stream)
         {
             byte[] ack = new byte[1];
-            ack[0] = 0;//acknowledge
+            ack[0] = (byte)Responses.Accepted;
             stream.Write(ack, 0, 1);
             stream.Flush();
         }
@@ -157,7 +157,7 @@ namespace FennoNo.CSharp.Library.LPR.Server
                 // Reads up to and including the terminating \0, never into the next command.
                 while (remaining >= 0 && !ct.IsCancellationRequested)
                 {
-                    var nrOfBytes = stream.Read(buf, 0, Math.Min(4096, remaining + 1));
+                    var nrOfBytes = stream.Read(buf, 0, Math.Min(buf.Length, remaining + 1));
                     if (nrOfBytes == 0)
                     {
                         break;
