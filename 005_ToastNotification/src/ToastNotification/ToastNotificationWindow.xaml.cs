@@ -114,8 +114,8 @@ namespace ToastNotification
         /// <param name="iconPath">The icon image</param>
         /// <param name="title">The title of the toast notification</param>
         /// <param name="message">The message of the toast notification</param>
-        /// <param name="TimeOut">Timeout to close of the toast window message</param>
-        public ToastNotificationWindow(string iconPath, string title, string message, int TimeOut = 5)
+        /// <param name="timeout">Timeout to close of the toast window message</param>
+        public ToastNotificationWindow(string iconPath, string title, string message, int timeout = 5)
         {
             InitializeComponent();
             this.BrandIcon = iconPath;
@@ -126,8 +126,8 @@ namespace ToastNotification
             this.UserInteraction = Visibility.Collapsed;
             this.MouseDown += ToastNotificationWindow_MouseDown;
 
-            // TimeOut is in seconds, 5 by default.
-            closeWindowTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(TimeOut) };
+            // The timeout is in seconds, 5 by default.
+            closeWindowTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(timeout) };
             closeWindowTimer.Tick += CloseWindowTimer_Tick;
         }
 

@@ -30,7 +30,7 @@ namespace FennoNo.AllaTia.Windows.Notifier
         private static string runningPath;
 
         private static object LockToastWindow;
-        private static ToastNotification.ToastNotificationWindow nfw;
+        private static ToastNotification.ToastNotificationWindow notificationWindow;
 
         private static IXDBroadcaster broadcastToSPS;
 
@@ -124,39 +124,39 @@ namespace FennoNo.AllaTia.Windows.Notifier
                 var notificationData = JsonConvert.DeserializeObject<Notification>(e.DataGram.Message);
 
                 // Each notification gets its own STA thread because WPF windows need one. The
-                // shared lock lets only one window exist at a time, so nfw always refers to the
-                // window being shown.
-                Thread thr;
+                // shared lock lets only one window exist at a time, so notificationWindow always
+                // refers to the window being shown.
+                Thread thread;
                 //Read the message and check if the user interactive notification is check
                 if (notificationData.UserInteractive)
                 {
                     // create a new thread to show the notification
-                    thr = new Thread((ThreadStart)(() =>
+                    thread = new Thread(() =>
                     {
                         //lock when closing the notification
                         lock (LockToastWindow)
                         {
                             //Create the new instance of the toast notification with request from the user
-                            nfw = new ToastNotification.ToastNotificationWindow(BrandIconPath, notificationData.Title, notificationData.Body, notificationData.YesButtonText, notificationData.CancelButtonText);
+                            notificationWindow = new ToastNotification.ToastNotificationWindow(BrandIconPath, notificationData.Title, notificationData.Body, notificationData.YesButtonText, notificationData.CancelButtonText);
 
                             //attach the handlers only for the buttons that have a text
                             if (!string.IsNullOrEmpty(notificationData.CancelButtonText))
-                                nfw.BtnNo.Click += BtnNo_Click;
+                                notificationWindow.BtnNo.Click += BtnNo_Click;
                             // A button with no text gets no handler, so no answer is sent for it.
                             if (!string.IsNullOrEmpty(notificationData.YesButtonText))
-                                nfw.BtnYes.Click += BtnYes_Click;
+                                notificationWindow.BtnYes.Click += BtnYes_Click;
 
                             // ShowDialog blocks while holding the lock, so later notifications
                             // wait until this window closes.
-                            nfw.ShowDialog();
+                            notificationWindow.ShowDialog();
                         }
-                    }));
-                    thr.SetApartmentState(ApartmentState.STA);
+                    });
+                    thread.SetApartmentState(ApartmentState.STA);
                 }
                 else
                 {
                     // create a new thread to show the notification
-                    thr = new Thread((ThreadStart)(() =>
+                    thread = new Thread(() =>
                     {
                         //lock when closing the notification
                         lock (LockToastWindow)
@@ -167,16 +167,16 @@ namespace FennoNo.AllaTia.Windows.Notifier
                                 notificationData.Timeout = 5;
 
                             //Create the new instance of the toast notification with the simple timeout
-                            nfw = new ToastNotification.ToastNotificationWindow(BrandIconPath, notificationData.Title, notificationData.Body, notificationData.Timeout);
-                            nfw.ShowDialog();
+                            notificationWindow = new ToastNotification.ToastNotificationWindow(BrandIconPath, notificationData.Title, notificationData.Body, notificationData.Timeout);
+                            notificationWindow.ShowDialog();
                         }
-                    }));
-                    thr.SetApartmentState(ApartmentState.STA);
+                    });
+                    thread.SetApartmentState(ApartmentState.STA);
                 }
                 // Foreground threads keep the process alive until an open window closes, even
                 // after Main returns.
-                thr.IsBackground = false;
-                thr.Start();
+                thread.IsBackground = false;
+                thread.Start();
             }
         }
 
@@ -189,7 +189,7 @@ namespace FennoNo.AllaTia.Windows.Notifier
             // handler runs on the window's own thread, while that thread still holds the lock.
             broadcastToSPS.SendToChannel(SpsToastNotificationReturn, "true");
             // close the window
-            nfw.Close();
+            notificationWindow.Close();
         }
 
         /// <summary>
@@ -198,7 +198,7 @@ namespace FennoNo.AllaTia.Windows.Notifier
         private static void BtnNo_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             broadcastToSPS.SendToChannel(SpsToastNotificationReturn, "false");
-            nfw.Close();
+            notificationWindow.Close();
         }
 
         /// <summary>
