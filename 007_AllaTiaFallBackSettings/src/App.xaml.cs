@@ -37,8 +37,8 @@ namespace AllaTia.FallBackSettings
             {
                 if (e.Args.Any(s => s.Contains("close")))
                 {
-                    var sender2 = client.Broadcasters.GetBroadcasterForMode(XDTransportMode.Compatibility);
-                    sender2.SendToChannel("CloseSpsFallBackNotification", "close");
+                    var broadcaster = client.Broadcasters.GetBroadcasterForMode(XDTransportMode.Compatibility);
+                    broadcaster.SendToChannel("CloseSpsFallBackNotification", "close");
                     Current.Shutdown();
                 }
             }
@@ -72,10 +72,10 @@ namespace AllaTia.FallBackSettings
             // FallbackWindowMessage.
             if (e.DataGram.Channel == "CloseSpsFallBackNotification" && e.DataGram.Message.ToLower().Contains("close"))
             {
-                Dispatcher.Invoke((Action)(() =>
+                Dispatcher.Invoke(() =>
                 {
                     App.Current.Shutdown();
-                }));
+                });
                 return;
             }
 
@@ -84,21 +84,21 @@ namespace AllaTia.FallBackSettings
             // opens the recent-printers list.
             if (fallbackMessage.DialogToShow.Equals(Constants.AlterFallbackPrintingDialog))
             {
-                Dispatcher.Invoke((Action)(() =>
+                Dispatcher.Invoke(() =>
                 {
-                    this.ShowAlterfallbackPrinterWindow(fallbackMessage.JobName);
-                }));
+                    this.ShowAlterFallbackPrinterWindow(fallbackMessage.JobName);
+                });
             }
             else
             {
-                Dispatcher.Invoke((Action)(() =>
+                Dispatcher.Invoke(() =>
                 {
                     this.ShowLastUsedPrintersFallbackWindow(fallbackMessage.JobName);
-                }));
+                });
             }
         }
 
-        private void ShowAlterfallbackPrinterWindow(string jobName)
+        private void ShowAlterFallbackPrinterWindow(string jobName)
         {
             PrincipalWindow = new MainWindow(jobName);
             PrincipalWindow.Show();

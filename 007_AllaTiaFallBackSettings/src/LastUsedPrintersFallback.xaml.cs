@@ -44,7 +44,7 @@ namespace AllaTia.FallBackSettings
             {
                 _printers = value;
                 if (this.PropertyChanged != null)
-                    this.PropertyChanged((object)this, new PropertyChangedEventArgs(nameof(Printers)));
+                    this.PropertyChanged(this, new PropertyChangedEventArgs(nameof(Printers)));
             }
         }
 
@@ -60,7 +60,7 @@ namespace AllaTia.FallBackSettings
             {
                 _selectedPrinter = value;
                 if (this.PropertyChanged != null)
-                    this.PropertyChanged((object)this, new PropertyChangedEventArgs(nameof(SelectedPrinter)));
+                    this.PropertyChanged(this, new PropertyChangedEventArgs(nameof(SelectedPrinter)));
             }
         }
 
@@ -77,7 +77,7 @@ namespace AllaTia.FallBackSettings
                 this._reachedOutServerMessage = value;
                 if (this.PropertyChanged == null)
                     return;
-                this.PropertyChanged((object)this, new PropertyChangedEventArgs(nameof(ReachedOutServerMessage)));
+                this.PropertyChanged(this, new PropertyChangedEventArgs(nameof(ReachedOutServerMessage)));
             }
         }
 
@@ -94,7 +94,7 @@ namespace AllaTia.FallBackSettings
                 this._iconPath = value;
                 if (this.PropertyChanged == null)
                     return;
-                this.PropertyChanged((object)this, new PropertyChangedEventArgs(nameof(IconPath)));
+                this.PropertyChanged(this, new PropertyChangedEventArgs(nameof(IconPath)));
             }
         }
 
@@ -111,7 +111,7 @@ namespace AllaTia.FallBackSettings
                 this._appTitle = value;
                 if (this.PropertyChanged == null)
                     return;
-                this.PropertyChanged((object)this, new PropertyChangedEventArgs(nameof(AppTitle)));
+                this.PropertyChanged(this, new PropertyChangedEventArgs(nameof(AppTitle)));
             }
         }
 
@@ -128,7 +128,7 @@ namespace AllaTia.FallBackSettings
                 this._jobToDisplay = value;
                 if (this.PropertyChanged == null)
                     return;
-                this.PropertyChanged((object)this, new PropertyChangedEventArgs(nameof(JobToDisplay)));
+                this.PropertyChanged(this, new PropertyChangedEventArgs(nameof(JobToDisplay)));
             }
         }
 
@@ -151,7 +151,7 @@ namespace AllaTia.FallBackSettings
             {
                 this._isPrintEnabled = value;
                 if (this.PropertyChanged != null)
-                    this.PropertyChanged((object)this, new PropertyChangedEventArgs(nameof(IsPrintEnabled)));
+                    this.PropertyChanged(this, new PropertyChangedEventArgs(nameof(IsPrintEnabled)));
             }
         }
 
@@ -163,7 +163,7 @@ namespace AllaTia.FallBackSettings
         private readonly string FallbackConfigurationFileName = "FbLastUsedPrinter.json";
         private string ConfigurationFile { get; set; }
 
-        private PrinterSettings LoadFbPrinterSettings { get; set; }
+        private PrinterSettings LoadedFbPrinterSettings { get; set; }
 
         public IXDBroadcaster Broadcaster { get; set; }
 
@@ -173,7 +173,7 @@ namespace AllaTia.FallBackSettings
         /// Disabled until the window has loaded and disabled again on Print or Cancel, so pings
         /// repeat only while the dialog is on screen.
         /// </summary>
-        private System.Timers.Timer refreshPrinterAvailabilty = new System.Timers.Timer();
+        private Timer refreshPrinterAvailability = new Timer();
 
         public LastUsedPrintersFallback(string jobName)
         {
@@ -227,10 +227,10 @@ namespace AllaTia.FallBackSettings
             Loaded += this.LastUsedPrintersFallback_Loaded;
 
             // Repeats every 3000 ms once enabled.
-            refreshPrinterAvailabilty.Interval = 3000;
-            refreshPrinterAvailabilty.Elapsed += CheckPrinterAvailability;
-            refreshPrinterAvailabilty.AutoReset = true;
-            refreshPrinterAvailabilty.Enabled = false;
+            refreshPrinterAvailability.Interval = 3000;
+            refreshPrinterAvailability.Elapsed += CheckPrinterAvailability;
+            refreshPrinterAvailability.AutoReset = true;
+            refreshPrinterAvailability.Enabled = false;
         }
 
         /// <summary>
@@ -257,10 +257,10 @@ namespace AllaTia.FallBackSettings
                     using (StreamReader r = new StreamReader(ConfigurationFile))
                     {
                         string json = r.ReadToEnd();
-                        LoadFbPrinterSettings = JsonConvert.DeserializeObject<PrinterSettings>(json);
+                        LoadedFbPrinterSettings = JsonConvert.DeserializeObject<PrinterSettings>(json);
                     }
 
-                    SelectedPrinter = new FennoNoPrinter { IpAddress = LoadFbPrinterSettings.PrinterAddress };
+                    SelectedPrinter = new FennoNoPrinter { IpAddress = LoadedFbPrinterSettings.PrinterAddress };
                 }
             }
             catch (Exception ex)
@@ -277,7 +277,7 @@ namespace AllaTia.FallBackSettings
             this.AppTitle = resources.GetString("ApplicationTitle");
 
             // Periodic pinging starts only now that the window is on screen.
-            this.refreshPrinterAvailabilty.Enabled = true;
+            this.refreshPrinterAvailability.Enabled = true;
             this.IsPrintEnabled = false;
 
             // With no remembered printer, the first entry is preselected and the handler is also
@@ -302,7 +302,7 @@ namespace AllaTia.FallBackSettings
             log.Info("Last Used Printers Application closed.");
 
             Broadcaster.SendToChannel("SpsFallBackNotificationReturnFail", "true");
-            this.refreshPrinterAvailabilty.Enabled = false;
+            this.refreshPrinterAvailability.Enabled = false;
             Hide();
         }
 
@@ -326,7 +326,7 @@ namespace AllaTia.FallBackSettings
                 // Writes only when the choice differs from what was loaded, so printing to the
                 // same printer again leaves the file untouched. With no file loaded, the
                 // comparison is against null and the choice is always saved.
-                if (selectedPrinterSettings.PrinterAddress != LoadFbPrinterSettings?.PrinterAddress)
+                if (selectedPrinterSettings.PrinterAddress != LoadedFbPrinterSettings?.PrinterAddress)
                 {
                     selectedPrinterSettings.SaveAsJsonTo(this.ConfigurationFile);
                 }
@@ -339,7 +339,7 @@ namespace AllaTia.FallBackSettings
             // The address is sent even if saving failed; a null address goes out as an empty
             // string.
             Broadcaster.SendToChannel("SpsFallBackNotificationReturn", selectedPrinterSettings.PrinterAddress ?? "");
-            this.refreshPrinterAvailabilty.Enabled = false;
+            this.refreshPrinterAvailability.Enabled = false;
             Hide();
         }
 
@@ -466,7 +466,7 @@ namespace AllaTia.FallBackSettings
         /// </summary>
         private void CheckPrinterAvailability(object source, System.Timers.ElapsedEventArgs e)
         {
-            var taskStatus = new List<FennoNoPrinter>();
+            var checkedPrinters = new List<FennoNoPrinter>();
 
             foreach (var printer in Printers)
             {
@@ -500,12 +500,12 @@ namespace AllaTia.FallBackSettings
                 {
                     // Every printer is added, so the new list keeps all entries in their CSV
                     // order.
-                    taskStatus.Add(printer);
+                    checkedPrinters.Add(printer);
                 }
             }
             // A new list instance is assigned so the notification hands the view a different
             // ItemsSource.
-            this.Printers = taskStatus;
+            this.Printers = checkedPrinters;
 
             // When nothing answers, the selection is dropped and printing is disabled.
             if (!Printers.Any(printer => printer.IsActive))

@@ -33,7 +33,7 @@ namespace AllaTia.FallBackSettings
             {
                 _iconPath = value;
                 if (this.PropertyChanged != null)
-                    this.PropertyChanged((object)this, new PropertyChangedEventArgs(nameof(IconPath)));
+                    this.PropertyChanged(this, new PropertyChangedEventArgs(nameof(IconPath)));
             }
         }
 
@@ -50,7 +50,7 @@ namespace AllaTia.FallBackSettings
                 this._appTitle = value;
                 if (this.PropertyChanged == null)
                     return;
-                this.PropertyChanged((object)this, new PropertyChangedEventArgs(nameof(AppTitle)));
+                this.PropertyChanged(this, new PropertyChangedEventArgs(nameof(AppTitle)));
             }
         }
 
@@ -67,7 +67,7 @@ namespace AllaTia.FallBackSettings
                 this._reachedOutServerMessage = value;
                 if (this.PropertyChanged == null)
                     return;
-                this.PropertyChanged((object)this, new PropertyChangedEventArgs(nameof(ReachedOutServerMessage)));
+                this.PropertyChanged(this, new PropertyChangedEventArgs(nameof(ReachedOutServerMessage)));
             }
         }
 
@@ -84,13 +84,13 @@ namespace AllaTia.FallBackSettings
                 this._jobToDisplay = value;
                 if (this.PropertyChanged == null)
                     return;
-                this.PropertyChanged((object)this, new PropertyChangedEventArgs(nameof(JobToDisplay)));
+                this.PropertyChanged(this, new PropertyChangedEventArgs(nameof(JobToDisplay)));
             }
         }
 
         private string CfgFile { get; set; }
 
-        private PrinterSettings LoadFbPrinterSettings { get; set; }
+        private PrinterSettings LoadedFbPrinterSettings { get; set; }
 
         /// <summary>
         /// Derived from the text box and backed by no field, so TextChanged and KeyDown raise its
@@ -147,10 +147,10 @@ namespace AllaTia.FallBackSettings
                     using (StreamReader r = new StreamReader(CfgFile))
                     {
                         string json = r.ReadToEnd();
-                        LoadFbPrinterSettings = JsonConvert.DeserializeObject<PrinterSettings>(json);
+                        LoadedFbPrinterSettings = JsonConvert.DeserializeObject<PrinterSettings>(json);
                     }
                     // Prefills the box with the last address sent, so Enter alone resends it.
-                    textPrinterIp.Text = LoadFbPrinterSettings.PrinterAddress;
+                    textPrinterIp.Text = LoadedFbPrinterSettings.PrinterAddress;
                     PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(PrintButtonEnabled)));
                 }
             }
@@ -181,7 +181,7 @@ namespace AllaTia.FallBackSettings
 
             try
             {
-                if (selectedPrinter.PrinterAddress != LoadFbPrinterSettings?.PrinterAddress)
+                if (selectedPrinter.PrinterAddress != LoadedFbPrinterSettings?.PrinterAddress)
                 {
                     selectedPrinter.SaveAsJsonTo(this.CfgFile);
                 }
