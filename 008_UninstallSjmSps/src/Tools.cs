@@ -32,12 +32,10 @@ namespace UninstallSjmSps
 
         private void SearchAndRunUninstallers(string searchString, RegistryView registryView)
         {
-            var registryHive = RegistryHive.LocalMachine;
-
             using (var baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, registryView))
             using (var uninstallKey = baseKey.OpenSubKey(UninstallRegistryPath))
             {
-                _logger.WriteLine($@"Searching for key that contains {searchString} in " + FormatRegistryPath(UninstallRegistryPath, registryHive, registryView));
+                _logger.WriteLine($@"Searching for key that contains {searchString} in " + FormatRegistryPath(UninstallRegistryPath, RegistryHive.LocalMachine, registryView));
 
                 // The match is an ordinal, case-sensitive substring test on the key name. With a
                 // brand of "X", the search "X Smart Job Manager" matches every key name containing
@@ -76,13 +74,13 @@ namespace UninstallSjmSps
         /// </summary>
         public void KillAllProcessesByName(string name)
         {
-            var engineProcesses = Process.GetProcessesByName(name);
-            _logger.WriteLine(string.Format("Found {0} running processes with name {1}", engineProcesses.Length, name));
+            var processes = Process.GetProcessesByName(name);
+            _logger.WriteLine(string.Format("Found {0} running processes with name {1}", processes.Length, name));
 
-            foreach (var engineProcess in engineProcesses)
+            foreach (var process in processes)
             {
-                _logger.WriteLine($"Killing {name} process id={engineProcess.Id} path={GetProcessPath(engineProcess)}");
-                engineProcess.Kill();
+                _logger.WriteLine($"Killing {name} process id={process.Id} path={GetProcessPath(process)}");
+                process.Kill();
                 _logger.WriteLine("Process killed");
             }
         }

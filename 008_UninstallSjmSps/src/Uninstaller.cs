@@ -53,11 +53,11 @@ namespace UninstallSjmSps
             }
         }
 
-        private void SearchAndRunUninstallers(string brand, bool onlyUnInstallSjm)
+        private void SearchAndRunUninstallers(string brand, bool onlyRunUninstallSjm)
         {
             _tools.SearchAndRunUninstallers(brand + " Smart Job Manager");
 
-            if (!onlyUnInstallSjm)
+            if (!onlyRunUninstallSjm)
             {
                 _tools.SearchAndRunUninstallers(brand + " Desktop Client");
                 _tools.SearchAndRunUninstallers(brand + " AllaTia");
