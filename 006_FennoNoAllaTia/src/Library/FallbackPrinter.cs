@@ -37,7 +37,7 @@ namespace FennoNo.AllaTia.Library
             // The dialog returns null or empty when the user cancels, and the marker string
             // "NoFbPrinterAvailable" when there is no printer to offer. Any other value is taken
             // as a printer address.
-            if (!string.IsNullOrEmpty(printAddress) && !printAddress.Equals("NoFbPrinterAvailable")) // when empty or null then job has no settings
+            if (!string.IsNullOrEmpty(printAddress) && !printAddress.Equals(Constants.NoFbPrinterAvailable)) // when empty or null then job has no settings
             {
                 // This overwrites the address on the shared device, so later Print calls go to the
                 // chosen printer.
@@ -58,14 +58,14 @@ namespace FennoNo.AllaTia.Library
                     Log.Warn($"Error deleting the temporal setting file: {tempSettingsPath}", ex);
                 }
             }
-            else if (!string.IsNullOrEmpty(printAddress) && printAddress.Equals("NoFbPrinterAvailable"))
+            else if (!string.IsNullOrEmpty(printAddress) && printAddress.Equals(Constants.NoFbPrinterAvailable))
             {
-                Log.Warn($"There are no fallback printers available.");
+                Log.Warn("There are no fallback printers available.");
                 result = FallbackPrinterOperationResult.NoFbPrinterAvailable;
             }
             else
             {
-                Log.Warn($"User cancel fallback printing. Job will be discarded.");
+                Log.Warn("User cancel fallback printing. Job will be discarded.");
                 result = FallbackPrinterOperationResult.UserCancelFbPrinter;
             }
             return result;

@@ -17,31 +17,31 @@ namespace FennoNo.AllaTia.Library
         static readonly string FallbackLastUsedPrintersFile = "printers.csv";
         private static readonly ILog log = LogManager.GetLogger(typeof(FallbackPrintingHelper));
         static readonly UpnFormatProvider userNameFormatProvider = new UpnFormatProvider();
-        private static object _RefreshServicesLocker = new object();
+        private static object _refreshServicesLocker = new object();
 
-        public static string getUserName()
+        public static string GetUserName()
         {
 
             string username;
             using (ManagementObjectSearcher query = new ManagementObjectSearcher("SELECT UserName FROM Win32_ComputerSystem") { Options = { ReturnImmediately = true, Timeout = TimeSpan.FromSeconds(2) } })
-            using (ManagementObjectCollection objCol = query.Get())
+            using (ManagementObjectCollection results = query.Get())
             {
-                username = (string)objCol.Cast<ManagementBaseObject>().First()["UserName"];
+                username = (string)results.Cast<ManagementBaseObject>().First()["UserName"];
             }
             if (string.IsNullOrEmpty(username))
             { 
                 //we need to get it on this way
                 log.Info("Username from WMI query is empty, process will be used to get the username");
-                foreach (Process loopProcess in Process.GetProcesses())
+                foreach (Process process in Process.GetProcesses())
                 {
-                    if (loopProcess.ProcessName.Contains("AllaTia.FallBackSettings")
-                        || loopProcess.ProcessName.Contains("TSTheme")
-                        || loopProcess.ProcessName.Contains("rdpclip")
-                        || loopProcess.ProcessName.Contains("explorer")
-                        || loopProcess.ProcessName.Contains("AllaTia Notification"))
+                    if (process.ProcessName.Contains("AllaTia.FallBackSettings")
+                        || process.ProcessName.Contains("TSTheme")
+                        || process.ProcessName.Contains("rdpclip")
+                        || process.ProcessName.Contains("explorer")
+                        || process.ProcessName.Contains("AllaTia Notification"))
                     {
-                        username = GetProcessOwner(loopProcess.Id);
-                        log.Info($"Get username from {loopProcess.ProcessName} process {username}");
+                        username = GetProcessOwner(process.Id);
+                        log.Info($"Get username from {process.ProcessName} process {username}");
                         break;
                     }
                 }
@@ -70,9 +70,9 @@ namespace FennoNo.AllaTia.Library
             {
                 string username = string.Empty;
                 string userFolder = username;
-                lock (_RefreshServicesLocker)
+                lock (_refreshServicesLocker)
                 {
-                    username = getUserName();
+                    username = GetUserName();
                     log.Info($"Username before parsing {username}");
                     if (string.IsNullOrEmpty(username))
                         throw new SpsException("User logged can't be detected");

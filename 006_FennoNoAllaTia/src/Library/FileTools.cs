@@ -12,8 +12,8 @@ namespace FennoNo.AllaTia.Library
             string[] files = Directory.GetFiles(dir, "*.*", SearchOption.AllDirectories);
 
             long totalLength = 0;
-            foreach (string s in files)
-                totalLength += new FileInfo(s).Length;
+            foreach (string file in files)
+                totalLength += new FileInfo(file).Length;
 
             return totalLength;
         }

@@ -13,7 +13,7 @@ namespace FennoNo.AllaTia.Library
 
         public NetworkAddressChanged()
         {
-            NetworkChange.NetworkAddressChanged += new NetworkAddressChangedEventHandler(AddressChangedCallback);
+            NetworkChange.NetworkAddressChanged += AddressChangedCallback;
         }
 
         private static void AddressChangedCallback(object sender, EventArgs e)

@@ -130,12 +130,11 @@ namespace FennoNo.AllaTia.Library
 
         private void SendIppJob(string address, Stream data)
         {
-            HttpClient client = null;
-            client = new HttpClient(new HttpClientHandler()
+            var client = new HttpClient(new HttpClientHandler()
             {
                 SslProtocols = SslProtocols.Tls12,
                 // As for the server: only AllowUnsecureCommunication lets an invalid certificate pass.
-                ServerCertificateCustomValidationCallback = (httpRequestMessage, cert, cetChain, policyErrors) =>
+                ServerCertificateCustomValidationCallback = (httpRequestMessage, cert, certChain, policyErrors) =>
                 {
                     return policyErrors == SslPolicyErrors.None || !UniversalSettings.Instance.ValidateCertificate;
                 }
@@ -165,13 +164,11 @@ namespace FennoNo.AllaTia.Library
         public static IPAddress[] DnsResolve(this string addressString)
         {
             IPAddress ip;
-            IPAddress[] ipArray = null;
             if (!IPAddress.TryParse(addressString, out ip))
             {
                 return Dns.GetHostAddresses(addressString);
             }
-            ipArray = new IPAddress[] { ip };
-            return ipArray;
+            return new IPAddress[] { ip };
         }
         public static string GetValueString(this Microsoft.Win32.RegistryKey key, string name)
         {

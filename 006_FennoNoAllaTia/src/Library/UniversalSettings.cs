@@ -20,7 +20,7 @@ namespace FennoNo.AllaTia.Library
         public static readonly string SoftwareId = "SOFTWARE_ID_PLACEHOLDER";
         public static readonly string SoftwareSecret = "SOFTWARE_SECRET_PLACEHOLDER";
 
-        private static object _UniveralSettingsLock = new object();
+        private static object _universalSettingsLock = new object();
 
         #region Internal File Settings
 
@@ -66,7 +66,7 @@ namespace FennoNo.AllaTia.Library
         {
             get
             {
-                lock (_UniveralSettingsLock)
+                lock (_universalSettingsLock)
                 {
                     if (_loadedSettings == null)
                     {
@@ -92,7 +92,7 @@ namespace FennoNo.AllaTia.Library
         /// </summary>
         public static void ResetSettings()
         {
-            lock (_UniveralSettingsLock)
+            lock (_universalSettingsLock)
             {
                 _loadedSettings = null;
             }
@@ -277,7 +277,7 @@ namespace FennoNo.AllaTia.Library
             // before it keep their new values.
             try
             {
-                RegistryKey settingsKey = Registry.LocalMachine.OpenSubKey("Software\\" + Constants.Branding.ToString() + "\\AllaTia\\Settings");
+                RegistryKey settingsKey = Registry.LocalMachine.OpenSubKey("Software\\" + Constants.Branding + "\\AllaTia\\Settings");
 
                 RegistryKey fallbackKey = settingsKey.OpenSubKey("FallbackPrinter");
                 PrintDevice.PrintingProtocols printDevProtocol = PrintDevice.PrintingProtocols.Unknown;
@@ -336,7 +336,7 @@ namespace FennoNo.AllaTia.Library
             }
             catch (Exception ex)
             {
-                log.Info($"Loading values from registry fail!", ex);
+                log.Info("Loading values from registry fail!", ex);
                 throw ex;
             }
         }
@@ -398,7 +398,7 @@ namespace FennoNo.AllaTia.Library
         {
             try
             {
-                log.Info($"Storing values in registry finished successfully!");
+                log.Info("Storing values in registry finished successfully!");
                 string settingsRegPath = "Software\\" + Constants.Branding + "\\AllaTia";
                 RegistryKey settingsKey = Registry.LocalMachine.OpenSubKey(settingsRegPath + "\\Settings", true);
 
@@ -458,7 +458,7 @@ namespace FennoNo.AllaTia.Library
             }
             catch (Exception ex)
             {
-                log.Info($"Error during storing values in registry!", ex);
+                log.Info("Error during storing values in registry!", ex);
                 throw ex;
             }
         }

@@ -9,7 +9,7 @@ namespace FennoNo.AllaTia.Windows
         static string cacheFilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Site.config");
         static ReaderWriterLockSlim lockFileAccess = new ReaderWriterLockSlim();
 
-        public static void SaveTocache(string value)
+        public static void SaveToCache(string value)
         {
             lockFileAccess.EnterWriteLock();
             try

@@ -10,7 +10,7 @@ namespace FennoNo.AllaTia.Windows {
         private static readonly log4net.ILog log = log4net.LogManager.GetLogger(typeof(Service));
         Lpm _lpmProvider;
 
-        readonly Library.Service.Sps _svcProvider = new Library.Service.Sps() {
+        readonly Library.Service.Sps _spsProvider = new Library.Service.Sps() {
             FallbackSettingsProvider = new FallbackPrintSettingsProvider(),
             NotificationProvider = new WindowsNotificationProvider()
         };
@@ -30,10 +30,10 @@ namespace FennoNo.AllaTia.Windows {
                 if (UniversalSettings.LpmEnabled) {
                     // The LPM provider is built on the SPS provider's queue, which the field
                     // initializer has already created.
-                    _lpmProvider = new Lpm(_svcProvider.Queue);
+                    _lpmProvider = new Lpm(_spsProvider.Queue);
                 }
                 if (UniversalSettings.AppendDomain) {
-                    _svcProvider.UsernameFormatProvider = new UpnFormatProvider();
+                    _spsProvider.UsernameFormatProvider = new UpnFormatProvider();
                 }
             } catch (Exception e) {
                 log.Error("Service Constructor error", e);
@@ -45,13 +45,13 @@ namespace FennoNo.AllaTia.Windows {
 
             // Both providers are tried even if the first fails; any failure then stops the
             // service.
-            bool errOccured = false;
+            bool errorOccurred = false;
 
             try {
                 log.Info("Launching SPS provider");
-                _svcProvider.Start();
+                _spsProvider.Start();
             } catch (Exception e) {
-                errOccured = true;
+                errorOccurred = true;
                 log.Fatal("Failed to start SPS provider, shutting down service", e);
             }
 
@@ -61,12 +61,12 @@ namespace FennoNo.AllaTia.Windows {
                     _lpmProvider.Start();
                 }
             } catch (Exception e) {
-                errOccured = true;
+                errorOccurred = true;
                 log.Fatal("Failed to start LPM provider", e);
             }
 
             // Failed to start some of services
-            if (errOccured) {
+            if (errorOccurred) {
                 // Stop runs OnStop, which also disposes the SPS provider.
                 Stop();
             }
@@ -80,9 +80,9 @@ namespace FennoNo.AllaTia.Windows {
                 _lpmProvider.Stop();
             }
             log.Info("Stopping SPS provider");
-            _svcProvider.Stop();
+            _spsProvider.Stop();
             log.Info("Cleaning up SPS provider");
-            _svcProvider.Dispose();
+            _spsProvider.Dispose();
             log.Info("AllaTia Windows " + _version + " successfully stopped");
         }
 

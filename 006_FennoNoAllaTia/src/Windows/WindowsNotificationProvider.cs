@@ -72,7 +72,7 @@ namespace FennoNo.AllaTia.Windows
 			// Every resource string has its {Branding} placeholder replaced with
 			// Constants.Branding.
 			return Properties.Resources.ResourceManager.GetString(name)
-				.Replace("{Branding}", Constants.Branding.ToString());
+				.Replace("{Branding}", Constants.Branding);
 		}
 	}
 }

@@ -163,8 +163,8 @@ namespace FennoNo.AllaTia.Library.ApiCaller
                 {
                     apiPath = "/api/v2/";
                 }
-                var mediator = new FennoNoApiClient($"https://{UniversalSettings.FennoNoAddress}:{UniversalSettings.Port}{apiPath}", base64encodedData);
-                var response = mediator.PostWithoutToken<ClientInfoResponse>("clients", clientInfo).Result;
+                var registrationClient = new FennoNoApiClient($"https://{UniversalSettings.FennoNoAddress}:{UniversalSettings.Port}{apiPath}", base64encodedData);
+                var response = registrationClient.PostWithoutToken<ClientInfoResponse>("clients", clientInfo).Result;
 
                 UniversalSettings.ClientID = response.ClientId;
                 UniversalSettings.ClientPassword = response.ClientSecret;

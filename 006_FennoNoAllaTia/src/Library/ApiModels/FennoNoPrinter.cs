@@ -117,10 +117,10 @@ namespace FennoNo.AllaTia.Library.ApiModels
         /// <summary>
         /// Constructor for Backup Printers
         /// </summary>
-        public FennoNoPrinter(string printerIp, States states)
+        public FennoNoPrinter(string printerIp, States state)
         {
             // Stores the enum name in lower case, so States.Monitored becomes "monitored".
-            Type = states.ToString().ToLowerInvariant();
+            Type = state.ToString().ToLowerInvariant();
             IpAddress = printerIp;
 
             snmp = new SimpleSnmp(IpAddress, "public");
@@ -135,7 +135,7 @@ namespace FennoNo.AllaTia.Library.ApiModels
                 {
                     if (queryResult.TryGetValue(OidModel, out string result))
                     {
-                        Model = result.ToString();
+                        Model = result;
                         // Brand is the text before the first space. For example, "ABC Series 5"
                         // gives "ABC", and a model with no space is used whole.
                         int spaceIndex = Model.IndexOf(' ');
@@ -146,12 +146,12 @@ namespace FennoNo.AllaTia.Library.ApiModels
                     {
                         // Spaces in the returned text become dashes, so "00 1A 2B" becomes
                         // "00-1A-2B".
-                        Mac = result.ToString().Replace(' ', '-');
+                        Mac = result.Replace(' ', '-');
                     }
 
                     if (queryResult.TryGetValue(OidSerialNumber, out result))
                     {
-                        SerialNumber = result.ToString();
+                        SerialNumber = result;
                     }
 
                     Name = $"Backup Printer {Model} [{SerialNumber}]";
@@ -181,18 +181,18 @@ namespace FennoNo.AllaTia.Library.ApiModels
         {
             var results = new Dictionary<string, string>();
 
-            foreach (string oidsStr in oids)
+            foreach (string oidList in oids)
             {
-                string[] split = oidsStr.Split(',');
-                foreach (var oi in split)
+                string[] split = oidList.Split(',');
+                foreach (var oid in split)
                 {
-                    var result = snmp.Get(SnmpVersion.Ver1, new[] { oi.Trim() });
+                    var result = snmp.Get(SnmpVersion.Ver1, new[] { oid.Trim() });
 
-                    if (result != null && result.TryGetValue(new Oid(oi.Trim()), out AsnType value))
+                    if (result != null && result.TryGetValue(new Oid(oid.Trim()), out AsnType value))
                     {
                         if (!string.IsNullOrEmpty(value.ToString()))
                         {
-                            results.Add(oidsStr, value.ToString());
+                            results.Add(oidList, value.ToString());
                             break;
                         }
                     }

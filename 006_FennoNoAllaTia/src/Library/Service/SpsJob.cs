@@ -112,7 +112,7 @@ namespace FennoNo.AllaTia.Library.Service
             {
                 var buffer = new byte[4096];
                 int read;
-                while ((read = metadataStream.Read(buffer, 0, 4096)) > 0)
+                while ((read = metadataStream.Read(buffer, 0, buffer.Length)) > 0)
                 {
                     mem.Write(buffer, 0, read);
                 }
@@ -177,7 +177,7 @@ namespace FennoNo.AllaTia.Library.Service
             {
                 var buffer = new byte[4096];
                 int read;
-                while ((read = metadataStream.Read(buffer, 0, 4096)) > 0)
+                while ((read = metadataStream.Read(buffer, 0, buffer.Length)) > 0)
                 {
                     mem.Write(buffer, 0, read);
                 }
@@ -195,8 +195,7 @@ namespace FennoNo.AllaTia.Library.Service
 
         public void Save()
         {
-            var raw = JsonConvert.SerializeObject(this);
-            File.WriteAllText(this.JobFilePath, raw);
+            File.WriteAllText(this.JobFilePath, JsonConvert.SerializeObject(this));
         }
 
         /// <summary>

@@ -36,7 +36,7 @@ namespace FennoNo.AllaTia.Windows.ServerConfiguration
     {
         private static readonly ILog log = LogManager.GetLogger(typeof(ServerSettingsHelper));
         private readonly List<ServerConfig> serversSettings;
-        private static object _updateServerSettings = new object();
+        private static object _updateServerSettingsLock = new object();
 
         /// <summary>
         /// If loading fails, the error is logged and serversSettings stays null.
@@ -124,11 +124,11 @@ namespace FennoNo.AllaTia.Windows.ServerConfiguration
                 // logged and not rethrown.
                 FennoNoApiCaller._credentialsReady = false;
                 FennoNoApiCaller.Caller.UpdateSpsCredentials();
-                log.Debug($"Client credentials successfully created!");
+                log.Debug("Client credentials successfully created!");
             }
             catch (Exception e)
             {
-                log.Error($"Error while getting the client credentials from the server", e);
+                log.Error("Error while getting the client credentials from the server", e);
             }
         }
 
@@ -146,28 +146,27 @@ namespace FennoNo.AllaTia.Windows.ServerConfiguration
         {
             UpdateCredentials();
             // The JSON round trip builds a separate object, so masking the password does not touch
-            // the live settings. The local name shadows the logger field, hence the qualified name
-            // below.
-            var log = JsonConvert.DeserializeObject<UniversalSettings>(JsonConvert.SerializeObject(UniversalSettings.Instance));
-            log.SetupClientPassword = String.IsNullOrEmpty(log.SetupClientPassword) ? string.Empty : "******";
-            ServerSettingsHelper.log.Info("New Service Configuration: \n\r" + JsonConvert.SerializeObject(log, Formatting.Indented));
+            // the live settings.
+            var loggedSettings = JsonConvert.DeserializeObject<UniversalSettings>(JsonConvert.SerializeObject(UniversalSettings.Instance));
+            loggedSettings.SetupClientPassword = String.IsNullOrEmpty(loggedSettings.SetupClientPassword) ? string.Empty : "******";
+            log.Info("New Service Configuration: \n\r" + JsonConvert.SerializeObject(loggedSettings, Formatting.Indented));
         }
 
         private static IPAddress[] LocalIPAddress()
         {
-            int attemps = 0;
+            int attempts = 0;
 
             // Polls up to three times with 2-second sleeps, and throws if the network is still
             // unavailable after the last one.
-            while (!NetworkInterface.GetIsNetworkAvailable() && attemps < 3)
+            while (!NetworkInterface.GetIsNetworkAvailable() && attempts < 3)
             {
-                attemps++;
+                attempts++;
                 Thread.Sleep(2000);
             }
 
             if (!NetworkInterface.GetIsNetworkAvailable())
             {
-                throw new Exception($"No network connection is available.");
+                throw new Exception("No network connection is available.");
             }
 
             var host = Dns.GetHostEntry(Dns.GetHostName());
@@ -179,9 +178,9 @@ namespace FennoNo.AllaTia.Windows.ServerConfiguration
         {
             // A static lock serializes refreshes, so concurrent calls never interleave writes to
             // UniversalSettings.
-            lock (_updateServerSettings)
+            lock (_updateServerSettingsLock)
             {
-                var setParsed = false;
+                var settingsUpdated = false;
                 // force resets settings and credential readiness, and also bypasses the cache in
                 // the central-server branch.
                 if (force)
@@ -196,7 +195,7 @@ namespace FennoNo.AllaTia.Windows.ServerConfiguration
                     // the setting out of both lookup branches.
                     if (CacheHelper.IsCached() && !force)
                     {
-                        log.Info($"Loading Site settings from the cache!");
+                        log.Info("Loading Site settings from the cache!");
                         var cacheData = CacheHelper.GetDataFromCache();
                         if (cacheData != null)
                         {
@@ -234,8 +233,8 @@ namespace FennoNo.AllaTia.Windows.ServerConfiguration
                                         UniversalSettings.FennoNoAddress = site.address.Split(':')[0];
                                         UniversalSettings.Port = Convert.ToInt32(site.address.Split(':')[1]);
                                         UniversalSettings.ServerSource = ServerSource.StandAlone;
-                                        log.Info($"Storing site settings to the cache");
-                                        CacheHelper.SaveTocache(site.address);
+                                        log.Info("Storing site settings to the cache");
+                                        CacheHelper.SaveToCache(site.address);
                                         break;
                                     }
                                 }
@@ -255,20 +254,20 @@ namespace FennoNo.AllaTia.Windows.ServerConfiguration
                 }
                 else if (UniversalSettings.ServerSource == ServerSource.CsvFile)
                 {
-                    log.Info($"Starting the update server settings from csv.");
+                    log.Info("Starting the update server settings from csv.");
                     try
                     {
                         // The CSV table is read on every call, from the path held in settings.
-                        var subnet = new ServerSettingsHelper(UniversalSettings.CsvTableServerInfo);
+                        var serverTable = new ServerSettingsHelper(UniversalSettings.CsvTableServerInfo);
                         // Each IPv4 address is tried in order, and the first with a matching
                         // subnet sets the server.
                         foreach (var addr in LocalIPAddress())
                         {
                             if (addr.AddressFamily == AddressFamily.InterNetwork)
                             {
-                                if (subnet.UpdateServerSettings(addr.ToString()))
+                                if (serverTable.UpdateServerSettings(addr.ToString()))
                                 {
-                                    setParsed = true;
+                                    settingsUpdated = true;
                                     break;
                                 }
                             }
@@ -281,9 +280,9 @@ namespace FennoNo.AllaTia.Windows.ServerConfiguration
                     finally
                     {
                         // With no match, the settings loaded from the registry stay in effect.
-                        if (!setParsed)
+                        if (!settingsUpdated)
                         {
-                            log.Info($"There is not matching server default settings to connect to the server loaded from registry.");
+                            log.Info("There is not matching server default settings to connect to the server loaded from registry.");
                         }
                     }
                 }
@@ -309,7 +308,7 @@ namespace FennoNo.AllaTia.Windows.ServerConfiguration
             }
             catch (Exception e)
             {
-                log.Error($"Error while encoding the file!", e);
+                log.Error("Error while encoding the file!", e);
                 throw e;
             }
         }

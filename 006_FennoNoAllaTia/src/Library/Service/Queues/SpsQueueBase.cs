@@ -19,7 +19,6 @@ using FennoNo.CSharp.Library.LPR.Server;
 using FennoNo.CSharp.Library.LPR.Shared.Commands;
 using XDMessaging;
 using XDMessaging.Entities.Listeners;
-using Wsf;
 using Nito.AsyncEx;
 using FennoNo.SmarPrintService.Library.Providers;
 using FennoNo.AllaTia.Library.ApiModels;
@@ -349,7 +348,7 @@ namespace FennoNo.AllaTia.Library.Service.Queues
         {
             try
             {
-                Log.Warn($"Confirmation for retry send the job to the server");
+                Log.Warn("Confirmation for retry send the job to the server");
                 // Cleared first so a reply left over from an earlier prompt is not taken as this
                 // answer.
                 InteractiveToastNotificationResult = false;
@@ -363,7 +362,7 @@ namespace FennoNo.AllaTia.Library.Service.Queues
                 // If user no choice retry send the job, we will delete the job from the SPS                
                 if (!InteractiveToastNotificationResult)
                 {
-                    Log.Warn($"User cancel the operation and job will be deleted");
+                    Log.Warn("User cancel the operation and job will be deleted");
                     Notification userNotification = new Notification();
                     userNotification.Title = "DeleteJobTitle";
                     userNotification.Body = "JobDiscarded";
@@ -668,7 +667,7 @@ namespace FennoNo.AllaTia.Library.Service.Queues
                             job.ServerJobData.owner = "*unauthenticated";
                             await FennoNoApiCaller.Caller.CreateAccountingJob(job.ServerJobData);
                             success = true;
-                            Log.Info($"Local job was accounted to user *unauthenticated");
+                            Log.Info("Local job was accounted to user *unauthenticated");
                         }
                         catch (Exception)
                         {
@@ -737,7 +736,7 @@ namespace FennoNo.AllaTia.Library.Service.Queues
                         {
                             job.ServerJobData.owner = "*unauthenticated";
                             await FennoNoApiCaller.Caller.CreateAccountingJob(job.ServerJobData);
-                            Log.Info($"The job printed to failover printer was accounted to user *unauthenticated");
+                            Log.Info("The job printed to failover printer was accounted to user *unauthenticated");
                         }
                         catch (Exception x)
                         {
@@ -952,7 +951,7 @@ namespace FennoNo.AllaTia.Library.Service.Queues
 
             Log.Debug("Checking job folder size");
 
-            SpsJob oldestJob = GetJobsOverSizeLimit(growthSize); ;
+            SpsJob oldestJob = GetJobsOverSizeLimit(growthSize);
 
             try
             {

@@ -47,23 +47,23 @@ namespace FennoNo.AllaTia.Windows.AllaTia.Library.Service.Queues
 				{
 					// This is needed for right split up pjl commands while inject it.
 					sw.NewLine = "\n";
-					var l = String.Empty;
-					while ((l = await sr.ReadLineAsync()) != null)
+					string line;
+					while ((line = await sr.ReadLineAsync()) != null)
 					{
 						// Header lines are handled one at a time. The first line without @PJL, or
 						// the ENTER LANGUAGE line, ends the header and stops line parsing.
-						if (l.Contains("@PJL") && !l.Contains("ENTER LANGUAGE"))
+						if (line.Contains("@PJL") && !line.Contains("ENTER LANGUAGE"))
 						{
 							pclHeader = true;
-							l = InjectPjlCmd(l, pjlCmds);
-							await sw.WriteLineAsync(l);
+							line = InjectPjlCmd(line, pjlCmds);
+							await sw.WriteLineAsync(line);
 						}
 						else
 						{
 							// Commands that replaced no header line are inserted just before the
 							// closing line, but only if at least one PJL line was seen.
-							l = pclHeader ? AddNotInjectedPjlCmd(l, pjlCmds, sw.NewLine) : l;
-							await sw.WriteLineAsync(l);
+							line = pclHeader ? AddNotInjectedPjlCmd(line, pjlCmds, sw.NewLine) : line;
+							await sw.WriteLineAsync(line);
 							break;
 						}
 					}

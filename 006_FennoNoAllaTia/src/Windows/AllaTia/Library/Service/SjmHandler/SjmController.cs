@@ -165,7 +165,7 @@ namespace FennoNo.AllaTia.Windows.AllaTia.Library.Service.SjmHandler
                 }
                 else
                 {
-                    Log.Info($"IPC SjmController Print command sent to SJM: TimeOut");
+                    Log.Info("IPC SjmController Print command sent to SJM: TimeOut");
                     // A timeout returns null, so callers must treat null as "no reply from SJM".
                     SjmPrintResponse = null;
                 }
