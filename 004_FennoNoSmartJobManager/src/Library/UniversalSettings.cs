@@ -309,8 +309,8 @@ namespace FennoNo.SmartJobManager.Library
         {
             try
             {
-                var SoftwareRoot = $"Software\\{Constants.Branding}\\AllaTia\\Settings";
-                var result = Registry.LocalMachine.OpenSubKey(SoftwareRoot, writable: false)?.GetValue("AllowUnsecureCommunication") as string;
+                var softwareRoot = $"Software\\{Constants.Branding}\\AllaTia\\Settings";
+                var result = Registry.LocalMachine.OpenSubKey(softwareRoot, writable: false)?.GetValue("AllowUnsecureCommunication") as string;
                 if (result != null)
                     return result == "1";
             }
@@ -341,23 +341,23 @@ namespace FennoNo.SmartJobManager.Library
 
         private void StoreInRegistry()
         {
-            var SoftwareRoot = $"Software\\{Constants.Branding}\\AllaTia";
-            RegistryKey settReg = Registry.LocalMachine.OpenSubKey(SoftwareRoot + @"\Settings", writable: true);
-            if (settReg == null)
+            var softwareRoot = $"Software\\{Constants.Branding}\\AllaTia";
+            RegistryKey settingsKey = Registry.LocalMachine.OpenSubKey(softwareRoot + @"\Settings", writable: true);
+            if (settingsKey == null)
             {
-                settReg = Registry.LocalMachine.CreateSubKey(SoftwareRoot + @"\Settings");
+                settingsKey = Registry.LocalMachine.CreateSubKey(softwareRoot + @"\Settings");
             }
-            if (Registry.LocalMachine.OpenSubKey(SoftwareRoot + @"\Settings\Other", writable: true) == null)
-                Registry.LocalMachine.CreateSubKey(SoftwareRoot + @"\Settings\Other");
-            settReg.SetValue("AuthenticationType", SetupAuthenticationType, RegistryValueKind.String);
-            settReg.SetValue("LoginType", SetupLoginType, RegistryValueKind.String);
-            settReg.SetValue("RememberMe", RememberMe, RegistryValueKind.String);
-            settReg.SetValue("ServerAddress", SetupFennoNoAddress, RegistryValueKind.String);
-            settReg.SetValue("ServerPort", SetupPort, RegistryValueKind.String);
-            settReg.SetValue("ServerSSL", SetupSsl, RegistryValueKind.String);
-            settReg.SetValue("EnabledDeletePendingJobs", EnabledDeletePendingJobs, RegistryValueKind.String);
-            settReg.SetValue("InactivityTimeout", IdleClientTimeChecker, RegistryValueKind.String);
-            var softwareRootSubKey = Registry.LocalMachine.OpenSubKey(SoftwareRoot ?? "", writable: true);
+            if (Registry.LocalMachine.OpenSubKey(softwareRoot + @"\Settings\Other", writable: true) == null)
+                Registry.LocalMachine.CreateSubKey(softwareRoot + @"\Settings\Other");
+            settingsKey.SetValue("AuthenticationType", SetupAuthenticationType, RegistryValueKind.String);
+            settingsKey.SetValue("LoginType", SetupLoginType, RegistryValueKind.String);
+            settingsKey.SetValue("RememberMe", RememberMe, RegistryValueKind.String);
+            settingsKey.SetValue("ServerAddress", SetupFennoNoAddress, RegistryValueKind.String);
+            settingsKey.SetValue("ServerPort", SetupPort, RegistryValueKind.String);
+            settingsKey.SetValue("ServerSSL", SetupSsl, RegistryValueKind.String);
+            settingsKey.SetValue("EnabledDeletePendingJobs", EnabledDeletePendingJobs, RegistryValueKind.String);
+            settingsKey.SetValue("InactivityTimeout", IdleClientTimeChecker, RegistryValueKind.String);
+            var softwareRootSubKey = Registry.LocalMachine.OpenSubKey(softwareRoot ?? "", writable: true);
             softwareRootSubKey.SetValue("Path", Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
             softwareRootSubKey.SetValue("Version", Assembly.GetEntryAssembly().GetName().Version);
         }
@@ -442,8 +442,7 @@ namespace FennoNo.SmartJobManager.Library
             {
                 try
                 {
-                    var upn = Environment.UserName + $"@{Domain.GetComputerDomain()}";
-                    return upn;
+                    return Environment.UserName + $"@{Domain.GetComputerDomain()}";
                 }
                 catch
                 {
@@ -499,8 +498,8 @@ namespace FennoNo.SmartJobManager.Library
             try
             {
                 var baseKey = GetSettings(Registry.CurrentUser);
-                using (var SoftwareSubKey = baseKey?.OpenSubKey("", true))
-                    SoftwareSubKey?.DeleteSubKeyTree("Login", false);
+                using (var softwareSubKey = baseKey?.OpenSubKey("", true))
+                    softwareSubKey?.DeleteSubKeyTree("Login", false);
             }
             catch (Exception e){ log.Error(e); }
         }
@@ -564,11 +563,11 @@ namespace FennoNo.SmartJobManager.Library
                         LogIfTrue("currentUser", baseUserKey, allowLog: logIt);
                         LogIfTrue("localMachine", localMachineKey, allowLog: logIt);
 
-                        var us = localMachineKey.ToUniversalSettings();
-                        if (us == null)
+                        var machineSettings = localMachineKey.ToUniversalSettings();
+                        if (machineSettings == null)
                             return null;
 
-                        settings = us.Overlap(baseUserKey);
+                        settings = machineSettings.Overlap(baseUserKey);
                     }
                 }
             }
@@ -597,109 +596,109 @@ namespace FennoNo.SmartJobManager.Library
 
         private static RegistryKey GetSettings(RegistryKey baseKey)
         {
-            var SoftwareRoot = $"Software\\{Constants.Branding}\\AllaTia\\Settings";
-            var WoWSoftwareRoot = $"{Constants.Branding}\\AllaTia\\Settings";
-            Logger.Debug(SoftwareRoot);
-            Logger.Debug(WoWSoftwareRoot);
-            RegistryKey SettReg = baseKey.OpenSubKey(SoftwareRoot);
-            RegistryKey WoWSettReg = baseKey.OpenSubKey(WoWSoftwareRoot);
-            if (SettReg == null)
+            var softwareRoot = $"Software\\{Constants.Branding}\\AllaTia\\Settings";
+            var wowSoftwareRoot = $"{Constants.Branding}\\AllaTia\\Settings";
+            Logger.Debug(softwareRoot);
+            Logger.Debug(wowSoftwareRoot);
+            RegistryKey settingsKey = baseKey.OpenSubKey(softwareRoot);
+            RegistryKey wowSettingsKey = baseKey.OpenSubKey(wowSoftwareRoot);
+            if (settingsKey == null)
             {
-                SettReg = WoWSettReg;
+                settingsKey = wowSettingsKey;
             }
-            return SettReg;
+            return settingsKey;
         }
 
-        public static UniversalSettings ToUniversalSettings(this RegistryKey settReg)
+        public static UniversalSettings ToUniversalSettings(this RegistryKey settingsKey)
         {
-            if (settReg == null)
+            if (settingsKey == null)
                 return null;
-            if (settReg.OpenSubKey("Other") == null)
+            if (settingsKey.OpenSubKey("Other") == null)
                 return null;
 
             return new UniversalSettings
             {
-                SetupFennoNoAddress = (string)settReg.GetValue(ServerAddress),
-                SetupPort = int.Parse((string)settReg.GetValue(ServerPort)),
-                SetupAuthenticationType = int.Parse((string)settReg.GetValue(AuthenticationType)),
-                SetupLoginType = (string)settReg.GetValue(LoginType, string.Empty),
-                RememberMe = int.Parse((string)settReg.GetValue(RememberMe)),
-                EnabledDeletePendingJobs = int.Parse((string)settReg.GetValue(EnabledDeletePendingJobs)),
-                IdleClientTimeChecker = int.Parse((string)settReg.GetValue(IdleClientTime)),
+                SetupFennoNoAddress = (string)settingsKey.GetValue(ServerAddress),
+                SetupPort = int.Parse((string)settingsKey.GetValue(ServerPort)),
+                SetupAuthenticationType = int.Parse((string)settingsKey.GetValue(AuthenticationType)),
+                SetupLoginType = (string)settingsKey.GetValue(LoginType, string.Empty),
+                RememberMe = int.Parse((string)settingsKey.GetValue(RememberMe)),
+                EnabledDeletePendingJobs = int.Parse((string)settingsKey.GetValue(EnabledDeletePendingJobs)),
+                IdleClientTimeChecker = int.Parse((string)settingsKey.GetValue(IdleClientTime)),
                 // StoreInRegistry writes no ConnectAfterStart, ServerSource or ServerSSL: missing is 0.
-                ConnectAfterStart = int.Parse((string)settReg.GetValue("ConnectAfterStart", "0")),
-                ServerSourceType = (ServerSource)int.Parse((string)settReg.GetValue("ServerSource", "0")),
-                SetupSsl = int.Parse((string)settReg.GetValue(ServerSSL, "0")),
+                ConnectAfterStart = int.Parse((string)settingsKey.GetValue("ConnectAfterStart", "0")),
+                ServerSourceType = (ServerSource)int.Parse((string)settingsKey.GetValue("ServerSource", "0")),
+                SetupSsl = int.Parse((string)settingsKey.GetValue(ServerSSL, "0")),
             };
         }
 
-        public static UniversalSettings Overlap(this UniversalSettings us, RegistryKey registerBaseKey)
+        public static UniversalSettings Overlap(this UniversalSettings settings, RegistryKey registerBaseKey)
         {
             string address;
             if (registerBaseKey.TryGetRegistryValue(ServerAddress, out address))
-                us.SetupFennoNoAddress = address;
+                settings.SetupFennoNoAddress = address;
 
 
             int port;
             if (registerBaseKey.TryGetRegistryValue(ServerPort, out port))
-                us.SetupPort = port;
+                settings.SetupPort = port;
 
             int ssl;
             if (registerBaseKey.TryGetRegistryValue(ServerSSL, out ssl))
-                us.SetupSsl = ssl;
+                settings.SetupSsl = ssl;
 
 
             int authenticationType;
             if (registerBaseKey.TryGetRegistryValue(AuthenticationType, out authenticationType))
-                us.SetupAuthenticationType = authenticationType;
+                settings.SetupAuthenticationType = authenticationType;
 
             string loginType;
             if (registerBaseKey.TryGetRegistryValue(LoginType, out loginType))
-                us.SetupLoginType = loginType;
+                settings.SetupLoginType = loginType;
 
             int rememberMe;
             if (registerBaseKey.TryGetRegistryValue(RememberMe, out rememberMe))
-                us.RememberMe = rememberMe;
+                settings.RememberMe = rememberMe;
 
             int enabledDeletePendingJobs;
             if (registerBaseKey.TryGetRegistryValue(EnabledDeletePendingJobs, out enabledDeletePendingJobs))
-                us.EnabledDeletePendingJobs = enabledDeletePendingJobs;
+                settings.EnabledDeletePendingJobs = enabledDeletePendingJobs;
 
             int idleClientTime;
             if (registerBaseKey.TryGetRegistryValue(IdleClientTime, out idleClientTime))
-                us.IdleClientTimeChecker = idleClientTime;
+                settings.IdleClientTimeChecker = idleClientTime;
 
             using (var loginKey = registerBaseKey?.OpenSubKey("Login"))
             {
                 if (loginKey != null)
                 {
-                    us.UserAuthInfo = new AuthInfo();
+                    settings.UserAuthInfo = new AuthInfo();
                     string card;
                     if (loginKey.TryGetRegistryValue("card", out card))
-                        us.UserAuthInfo.Card = card;
+                        settings.UserAuthInfo.Card = card;
 
                     string pin;
                     if (loginKey.TryGetRegistryValue("pin", out pin))
-                        us.UserAuthInfo.Pin = pin;
+                        settings.UserAuthInfo.Pin = pin;
 
                     string pwd;
                     if (loginKey.TryGetRegistryValue("pwd", out pwd))
-                        us.UserAuthInfo.Pwd = pwd;
+                        settings.UserAuthInfo.Pwd = pwd;
 
                     string username;
                     if (loginKey.TryGetRegistryValue("username", out username))
-                        us.UserAuthInfo.User = username;
+                        settings.UserAuthInfo.User = username;
                 }
             }
 
-            return us;
+            return settings;
         }
 
 
-        private static bool TryGetRegistryValue<T>(this RegistryKey settReg, string key, out T value)
+        private static bool TryGetRegistryValue<T>(this RegistryKey settingsKey, string key, out T value)
         {
             value = default(T);
-            var container = settReg?.GetValue(key);
+            var container = settingsKey?.GetValue(key);
             if (container == null)
                 return false;
 

@@ -143,7 +143,7 @@ namespace FennoNo.SmartJobManager.Windows
 
             barIcon = (TaskbarIcon)FindResource("SJMTaskbarIcon");
             barIcon.ToolTipText = string.Format(FennoNo.SmartJobManager.Windows.Properties.Resources.AppName, Constants.Branding);
-            // This is a placeholder; ResfreshSystrayIcon below sets the icon that matches the real
+            // This is a placeholder; RefreshSystrayIcon below sets the icon that matches the real
             // state.
             barIcon.Icon = ConnectedIcon;
             barIcon.TrayLeftMouseDown += BarIcon_TrayLeftMouseDown;
@@ -162,7 +162,7 @@ namespace FennoNo.SmartJobManager.Windows
                 MessagingManager.Instance.SendServerSettingsRequest();
             }
             
-            ResfreshSystrayIcon();
+            RefreshSystrayIcon();
             UdpClientHandler.Client.KeepAlive(UniversalSettings.GetEnvironmentUser(), true);
             UdpClientHandler.PacketReceived += UdpAgentHandlerOnPacketReceived;
             
@@ -259,11 +259,11 @@ namespace FennoNo.SmartJobManager.Windows
 
         private void SessionManager_ConnectionStateChanged(object sender, bool e)
         {
-            ResfreshSystrayIcon();
+            RefreshSystrayIcon();
             log.Info($"Connection state changed to {e}");
         }
 
-        private void ResfreshSystrayIcon()
+        private void RefreshSystrayIcon()
         {
             // The icon is chosen now, not after the delay, so the state at call time is what gets
             // shown.
@@ -303,7 +303,7 @@ namespace FennoNo.SmartJobManager.Windows
 
         private void Application_Exit(object sender, ExitEventArgs e)
         {
-            log.Debug($"Application shutting down");
+            log.Debug("Application shutting down");
             // The icon is hidden so that it does not linger in the notification area after exit.
             barIcon.Visibility = Visibility.Hidden;
             SessionManager.OnAppExit();
@@ -312,7 +312,7 @@ namespace FennoNo.SmartJobManager.Windows
         
         private void Application_SessionEnding(object sender, SessionEndingCancelEventArgs e)
         {
-            log.Debug($"Windows session ending");
+            log.Debug("Windows session ending");
             // OnAppExit can run twice, here and again in Application_Exit.
             SessionManager.OnAppExit();
         }

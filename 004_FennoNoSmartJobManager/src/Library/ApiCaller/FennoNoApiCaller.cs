@@ -319,7 +319,7 @@ namespace FennoNo.SmartJobManager.Library.ApiCaller
                     {
                         Balance = new CreditBalance()
                         {
-                            Amount = (double)creditAccount.Limits.Price.Value
+                            Amount = creditAccount.Limits.Price.Value
                         }
                     };
                 }
@@ -367,8 +367,7 @@ namespace FennoNo.SmartJobManager.Library.ApiCaller
             {
                 // A 422 is logged as there being no printers on the no-terminal profile, and null
                 // is returned. Other failures propagate to the caller.
-                var priceList = await _ccHttpClientV3.GetAsync<UserPriceList>($"priceList?userId={userId}", false, (HttpStatusCode)UnprocessableEntityStatusCode);
-                return priceList;
+                return await _ccHttpClientV3.GetAsync<UserPriceList>($"priceList?userId={userId}", false, (HttpStatusCode)UnprocessableEntityStatusCode);
             }
             catch (SmartJobManagerApiException apiEx) when (apiEx.StatusCode == (HttpStatusCode)UnprocessableEntityStatusCode)
             {
@@ -473,13 +472,13 @@ namespace FennoNo.SmartJobManager.Library.ApiCaller
 
         public async Task<Stream> DownloadFile(string source)
         {
-            var http = new HttpClient();
+            var httpClient = new HttpClient();
             // The address is built from BaseAddress, not the API address, and the request goes
             // through a new HttpClient rather than any of the API clients. The caller owns the
             // returned stream.
             var requestMsg = new HttpRequestMessage(HttpMethod.Get, BaseAddress + source);
 
-            var response = await http.SendAsync(requestMsg);
+            var response = await httpClient.SendAsync(requestMsg);
             response.EnsureSuccessStatusCode();
 
             return await response.Content.ReadAsStreamAsync();

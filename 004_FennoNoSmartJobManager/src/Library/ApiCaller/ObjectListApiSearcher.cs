@@ -74,7 +74,7 @@ namespace FennoNo.SmartJobManager.Library.ApiCaller
                 }
                 catch (Exception exception)
                 {
-                    log.Error($"Search error.", exception);
+                    log.Error("Search error.", exception);
                     SearchResultsRetrieved?.Invoke(this, null);
                 }
             }

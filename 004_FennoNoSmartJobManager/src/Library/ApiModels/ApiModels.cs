@@ -209,7 +209,7 @@ namespace FennoNo.SmartJobManager.Library.ApiModels
 
     public class ListItem
     {
-        public bool Seleted { get; set; }
+        public bool Selected { get; set; }
         public object Value { get; set; }
     }
 

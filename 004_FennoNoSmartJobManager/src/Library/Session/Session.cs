@@ -16,7 +16,7 @@ namespace FennoNo.SmartJobManager.Library.Session
     {
         protected static readonly ILog log = LogManager.GetLogger(typeof(Session));
 
-        private readonly object lockobject = new object();
+        private readonly object userLock = new object();
 
         private Timer _refreshUserTimer;
 
@@ -58,7 +58,7 @@ namespace FennoNo.SmartJobManager.Library.Session
         {
             RefreshUserTimer.Stop();
 
-            lock (lockobject)
+            lock (userLock)
             {
                 _user = Task.Run(() =>
                 {

@@ -460,7 +460,7 @@ namespace FennoNo.SmartJobManager.Library.Session
 
         private static void UdpClientHandler_PacketReceived(object sender, Packet e)
         {
-            log.Info($"Session Manager UdpClientHandler_PacketReceived event!");
+            log.Info("Session Manager UdpClientHandler_PacketReceived event!");
             ResetConnectionChecker();
         }
 
@@ -509,13 +509,13 @@ namespace FennoNo.SmartJobManager.Library.Session
             }
             catch (Exception e)
             {
-                log.Error($"Unexpected error.", e);
+                log.Error("Unexpected error.", e);
             }
         }
 
         private static ServerCompatibility CheckServerCompatibility()
         {
-            log.Info($"Checking SJM and Sever version compatibility...");
+            log.Info("Checking SJM and Sever version compatibility...");
             ServerInfoModel.CallUpdateServerInfo();
             var sjmVersion = Assembly.GetExecutingAssembly().GetName().Version;
             log.Info($"SJM version is {sjmVersion}");

@@ -27,11 +27,11 @@ namespace FennoNo.SmartJobManager.Library.UdpCaller
             PacketType = (MessageTypes)BitConverter.ToInt32(data, 0);
             if (data.Length > 4)
             {
-                var temp = Encoding.UTF8.GetString(data, 4, data.Length - 4).Split('\0');
-                if (temp.Length >= 1)
-                    UserName = temp[0];
-                if (temp.Length > 1)
-                    Message = temp[1];
+                var packetData = Encoding.UTF8.GetString(data, 4, data.Length - 4).Split('\0');
+                if (packetData.Length >= 1)
+                    UserName = packetData[0];
+                if (packetData.Length > 1)
+                    Message = packetData[1];
             }
         }
 
@@ -39,8 +39,8 @@ namespace FennoNo.SmartJobManager.Library.UdpCaller
         {
             List<byte> result = new List<byte>();
             result.AddRange(BitConverter.GetBytes((int)PacketType));
-            var Username = Encoding.UTF8.GetBytes(UserName + '\0');
-            result.AddRange(Username);
+            var userNameBytes = Encoding.UTF8.GetBytes(UserName + '\0');
+            result.AddRange(userNameBytes);
             if (!string.IsNullOrEmpty(Message))
             {
                 var messageBytes = Encoding.UTF8.GetBytes(this.Message + '\0');

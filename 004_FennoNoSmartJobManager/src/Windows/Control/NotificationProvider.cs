@@ -26,18 +26,18 @@ public class NotificationProvider : INotificationProvider
     /// <inheritdoc />
     public void ShowJob(Job job, bool isExternal = false, bool isFailoverPrinting = false)
     {
-        NotificationWindow notifWindow = null;
+        NotificationWindow notificationWindow = null;
         Application.Current.Dispatcher.Invoke(() =>
         {
             // Only external jobs get a time limit, the idle client time in minutes; local jobs
             // pass zero.
             var maxPrintTime = isExternal ? TimeSpan.FromMinutes(UniversalSettings.IdleClientTime) : TimeSpan.Zero;
-            notifWindow = new NotificationWindow(job, isExternal, maxPrintTime, isFailoverPrinting);
+            notificationWindow = new NotificationWindow(job, isExternal, maxPrintTime, isFailoverPrinting);
 
             // A window already closed, or a finished job, is never shown.
-            if (notifWindow.IsClosed || job.IsFinished) return;
+            if (notificationWindow.IsClosed || job.IsFinished) return;
             
-            notifWindow.Show();
+            notificationWindow.Show();
             WindowTools.RequestRealign(isExternal);
         });
        
@@ -45,7 +45,7 @@ public class NotificationProvider : INotificationProvider
         // A finished job still keeps the window up for 2 seconds from the start of the wait,
         // polled every 100 ms.
         DateTime startWaitTime = DateTime.UtcNow;
-        while (!notifWindow.IsClosed)
+        while (!notificationWindow.IsClosed)
         {
             if (job.IsFinished && DateTime.UtcNow - startWaitTime > TimeSpan.FromSeconds(2))
             {
@@ -65,19 +65,19 @@ public class NotificationProvider : INotificationProvider
         if (isExternal)
         {
             // back communication
-            int? projectId = notifWindow.SelectedProject?.Id;
-            string accountReference = notifWindow.SelectedAccount?.Reference;
-            string accountType = notifWindow.SelectedAccount?.Type;
+            int? projectId = notificationWindow.SelectedProject?.Id;
+            string accountReference = notificationWindow.SelectedAccount?.Reference;
+            string accountType = notificationWindow.SelectedAccount?.Type;
             PrintResponse result = new PrintResponse
             {
-                Result = notifWindow.Result,
+                Result = notificationWindow.Result,
                 ProjectId = projectId,
                 AccountReference = accountReference,
                 AccountType = accountType,
                 UserId = SessionManager.CurrentSession?.User.Id,
                 UserName = SessionManager.CurrentSession?.User.Username
                 ,
-                IsOnline = notifWindow.IsOnline
+                IsOnline = notificationWindow.IsOnline
             };
             MessagingManager.Instance.SendPrintResponse(result);
         }

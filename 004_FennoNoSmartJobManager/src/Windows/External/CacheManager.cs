@@ -134,12 +134,12 @@ namespace FennoNo.SmartJobManager.Windows.External
         /// </summary>
         public async Task UpdateAllAsync()
         {
-            List<Project> projs = new List<Project>();
+            List<Project> projects = new List<Project>();
             if (SessionManager.CurrentServerInfo.Projects.Enabled)
             {
-                projs = await ApiCallerAccessor.Caller.GetProjects(100, null, SearchMode.Contains, SearchProperty.Code);
+                projects = await ApiCallerAccessor.Caller.GetProjects(100, null, SearchMode.Contains, SearchProperty.Code);
             }
-            await UpdateInNormalModeAsync(projs);
+            await UpdateInNormalModeAsync(projects);
         }
 
         /// <summary>

@@ -95,10 +95,10 @@ namespace FennoNo.SmartJobManager.Windows.External
 			switch (e.DataGram.Channel)
 			{
 				case ServerSettingsResponseChannel:
-					var esmInfo = JsonConvert.DeserializeObject<ExternalServerInfo>(e.DataGram.Message);
-					UniversalSettings.FennoNoAddress = esmInfo.ServerAddress;
-					UniversalSettings.Port = esmInfo.Port;
-					UniversalSettings.ServerSource = esmInfo.ServerSource;
+					var serverInfo = JsonConvert.DeserializeObject<ExternalServerInfo>(e.DataGram.Message);
+					UniversalSettings.FennoNoAddress = serverInfo.ServerAddress;
+					UniversalSettings.Port = serverInfo.Port;
+					UniversalSettings.ServerSource = serverInfo.ServerSource;
 					// Settings are written before the handle is set, so a waiting sender sees them
 					// as soon as it wakes.
 					SpsWaitHandle.Set();

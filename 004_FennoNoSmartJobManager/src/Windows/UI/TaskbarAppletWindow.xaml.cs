@@ -265,7 +265,7 @@ namespace FennoNo.SmartJobManager.Windows.UI
             }
         }
 
-        private void OpeningAnimtion_Completed(object sender, EventArgs e)
+        private void OpeningAnimation_Completed(object sender, EventArgs e)
         {
             // Only the parameterless window takes focus once it has slid in. The timed one stays
             // in the background.

@@ -58,12 +58,12 @@ namespace FennoNo.SmartJobManager.Windows.UI.Controls
                 if(field.Value == null)
                 {
                     // A list field with no value preselects its first item.
-                    field.Items[0].Seleted = true;
+                    field.Items[0].Selected = true;
                 }
                 else
                 {
                     // First throws if no item equals the current value.
-                    field.Items.First(x => Equals(x.Value, field.Value)).Seleted = true;
+                    field.Items.First(x => Equals(x.Value, field.Value)).Selected = true;
                 }                
             }
             foreach (var field in e.Question.Fields.OfType<MultiSelectField>())
@@ -72,7 +72,7 @@ namespace FennoNo.SmartJobManager.Windows.UI.Controls
                 var values = field.Value as object[];
                 if (values != null)
                 {
-                    field.Items.Where(x => values.Any(y => Equals(y, x.Value))).ToList().ForEach(x => x.Seleted = true);
+                    field.Items.Where(x => values.Any(y => Equals(y, x.Value))).ToList().ForEach(x => x.Selected = true);
                 }
             }
 
@@ -89,11 +89,11 @@ namespace FennoNo.SmartJobManager.Windows.UI.Controls
                 {
                     // Relies on the preselection above leaving at least one selected item; First
                     // throws otherwise.
-                    field.Value = field.Items.First(x => x.Seleted == true).Value;
+                    field.Value = field.Items.First(x => x.Selected == true).Value;
                 }
                 foreach (var field in displayedQuestion.Fields.OfType<MultiSelectField>())
                 {
-                    field.Value = field.Items.Where(x => x.Seleted == true).Select(x => x.Value).ToArray();
+                    field.Value = field.Items.Where(x => x.Selected == true).Select(x => x.Value).ToArray();
                 }
             }
 
